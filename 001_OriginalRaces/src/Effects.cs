@@ -351,7 +351,7 @@ namespace OriginalRaces
             if (lookTick >= 5)
             {
                 lookTick = 0;
-                if (Looks.EnforceLook(p, race))
+                if (Looks.EnforceLook(p, race, null))
                 {
                     Plugin.Log.LogInfo(race.Name + " look rule applied to " + p.GetPlayerName() + ".");
                 }

@@ -50,7 +50,7 @@ internal static class HearthBranches
     // One basic talent; per = added per rank.
     private static Node N(string name, int max, string icon, string text, string key, float per,
         Fmt fmt = Fmt.Pct, int cost = 1)
-        => new()
+        => new Node
         {
             Name = name, MaxRank = max, Cost = cost, Tier = Tier.Basic, Icon = icon, Text = text, Fmt = fmt
         }.And(key, per);

@@ -72,7 +72,7 @@ internal static class PickupCheck
 
             // Distance is measured from one metre above the player's position. Only the six
             // nearest items within 8 m are listed.
-            List<(ItemDrop d, float dist)> near = Object.FindObjectsOfType<ItemDrop>().Where(d => d != null && d.m_itemData != null).Select(d => (d, Vector3.Distance(d.transform.position, p.transform.position + Vector3.up))).Where(x => x.dist <= 8f).OrderBy(x => x.dist).Take(6).ToList();
+            List<(ItemDrop d, float dist)> near = Object.FindObjectsOfType<ItemDrop>().Where(d => d != null && d.m_itemData != null).Select(d => (d, dist: Vector3.Distance(d.transform.position, p.transform.position + Vector3.up))).Where(x => x.dist <= 8f).OrderBy(x => x.dist).Take(6).ToList();
             if (near.Count == 0) { Print("No items on the ground within 8 m. Drop one (or stand next to one) and run this again."); return; }
             foreach ((ItemDrop d, float dist) in near)
             {

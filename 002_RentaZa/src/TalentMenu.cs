@@ -679,7 +679,7 @@ namespace RentaZa
             var V = new Vector2(-Mathf.Sin(rad), Mathf.Cos(rad));  // along the arm
 
             bool horizontal = Mathf.Abs(U.y) > 0.7f;              // pointing up or down
-            var starters = t.Nodes.Where(n => n.Tier == Tier.Starter && !n.AbovePortrait).ToList();
+            var starters = t.Nodes.Where(n => n.Tier == Tier.Basic && !n.AbovePortrait).ToList();
             var keystone = t.Nodes.Where(n => n.Tier == Tier.Keystone).ToList();
             var caps = t.Nodes.Where(n => n.Tier == Tier.Capstone).ToList();
             // A tree with no starter outside the portrait is not drawn as an arm.
@@ -879,7 +879,7 @@ namespace RentaZa
                 int k = Progress.PointsIn(t);
 
                 // Frost-string talents are left out here; DrawArtBranches draws them on the art.
-                var starters = t.Nodes.Where(n => n.Tier == Tier.Starter
+                var starters = t.Nodes.Where(n => n.Tier == Tier.Basic
                     && !n.AbovePortrait && !FrostString.Has(n)).ToList();
                 var portraitStarters = t.Nodes.Where(n => n.AbovePortrait).ToList();
                 var keystone = t.Nodes.Where(n => n.Tier == Tier.Keystone).ToList();
@@ -1150,7 +1150,7 @@ namespace RentaZa
             bool lit = rank > 0;
             bool maxed = rank >= n.MaxRank;
             bool can = Progress.WhyNot(n) == null;
-            bool bigger = n.Tier != Tier.Starter;
+            bool bigger = n.Tier != Tier.Basic;
             bool capstone = n.Tier == Tier.Capstone;
             // The hover area is a disc of half the drawn size.
             bool over = (mouse - c).sqrMagnitude <= size * size / 4f;
@@ -2214,7 +2214,7 @@ namespace RentaZa
             int rank = Progress.Rank(n);
             bool lit = rank > 0;
             bool can = Progress.WhyNot(n) == null;
-            bool bigger = n.Tier != Tier.Starter;
+            bool bigger = n.Tier != Tier.Basic;
             var col = n.Tree.Color;
 
             // Glow: non-starters radiate (dim when locked/planned), learnable starters pulse
@@ -2493,7 +2493,7 @@ namespace RentaZa
                 + "</color></b></size>\n");
             string tail = n.Prefabs != null
                 ? "Rank " + rank + "/" + n.MaxRank + "  ·  paid with trophies, kept on talent resets"
-                : n.Tier == Tier.Starter
+                : n.Tier == Tier.Basic
                     ? "Rank " + rank + " of " + n.MaxRank
                       + (pending > 0 ? " (" + pending + " not applied)" : "")
                       + "  ·  1 point per rank"
@@ -2502,7 +2502,7 @@ namespace RentaZa
             sb.Append(n.Text + "\n");
 
             // Locked keystones and capstones show the tree investment and any boss gate.
-            if (n.Tier != Tier.Starter && rank == 0 && !n.Planned)
+            if (n.Tier != Tier.Basic && rank == 0 && !n.Planned)
             {
                 string boss = n.BossGate;
                 sb.Append("\nTree investment: "

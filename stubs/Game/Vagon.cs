@@ -1,0 +1,6 @@
+// Stand-in for the game's Vagon (only the members the plugins use).
+using UnityEngine;
+
+public partial class Vagon : MonoBehaviour
+{
+}

@@ -1,0 +1,34 @@
+// Stand-in for the game's ZInput (only the members the plugins use).
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+// The game's input layer over the stand-in key state; named buttons are bound to keyboard keys
+// (the game's defaults), and no gamepad is ever active.
+public partial class ZInput
+{
+    private static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode>
+    {
+        { "Hide", KeyCode.R },
+        { "Use", KeyCode.E },
+        { "Inventory", KeyCode.Tab },
+        { "Map", KeyCode.M },
+        { "Jump", KeyCode.Space },
+    };
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool GetButtonDown(string name)
+    {
+        return s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
+    }
+
+    public static bool GetKeyDown(KeyCode key, bool logWarning = true)
+    {
+        return Input.GetKeyDown(key);
+    }
+
+    public static bool IsGamepadActive()
+    {
+        return false;
+    }
+}
