@@ -57,7 +57,7 @@ public partial class Player : Humanoid
     private float m_maxEitr;
     private float m_staminaRegenTimer;
     private float m_adrenaline;
-    private bool m_enableAutoPickup = true;
+    private static bool m_enableAutoPickup = true;
     private bool m_underRoof;
     private bool m_pvp;
     private long m_playerID;
