@@ -668,11 +668,6 @@ public partial class Player : Humanoid
         return m_selectedPiece;
     }
 
-    public void SetSelectedPiece(Piece piece)
-    {
-        m_selectedPiece = piece;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private float GetBuildStamina()
     {

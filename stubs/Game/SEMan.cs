@@ -154,38 +154,6 @@ public partial class SEMan
         }
     }
 
-    public void ModifySpeed(float baseSpeed, ref float speed)
-    {
-        foreach (StatusEffect se in m_statusEffects)
-        {
-            se.ModifySpeed(baseSpeed, ref speed);
-        }
-    }
-
-    public void ModifyJump(Vector3 baseJump, ref Vector3 jump)
-    {
-        foreach (StatusEffect se in m_statusEffects)
-        {
-            se.ModifyJump(baseJump, ref jump);
-        }
-    }
-
-    public void ModifyFallDamage(float baseDamage, ref float damage)
-    {
-        foreach (StatusEffect se in m_statusEffects)
-        {
-            se.ModifyFallDamage(baseDamage, ref damage);
-        }
-    }
-
-    public void ModifyRunStaminaDrain(float baseDrain, ref float drain)
-    {
-        foreach (StatusEffect se in m_statusEffects)
-        {
-            se.ModifyRunStaminaDrain(baseDrain, ref drain);
-        }
-    }
-
     public void ModifyHomeItemStaminaUsage(float baseStaminaUse, ref float staminaUse)
     {
         foreach (StatusEffect se in m_statusEffects)

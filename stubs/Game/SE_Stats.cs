@@ -106,31 +106,6 @@ public partial class SE_Stats : StatusEffect
         limit += m_addMaxCarryWeight;
     }
 
-    public override void ModifySpeed(float baseSpeed, ref float speed)
-    {
-        speed += baseSpeed * m_speedModifier;
-    }
-
-    // Each axis of the jump grows by its modifier's share.
-    public override void ModifyJump(Vector3 baseJump, ref Vector3 jump)
-    {
-        jump += new Vector3(baseJump.x * m_jumpModifier.x, baseJump.y * m_jumpModifier.y, baseJump.z * m_jumpModifier.z);
-    }
-
-    public override void ModifyFallDamage(float baseDamage, ref float damage)
-    {
-        damage += baseDamage * m_fallDamageModifier;
-        if (damage < 0f)
-        {
-            damage = 0f;
-        }
-    }
-
-    public override void ModifyRunStaminaDrain(float baseDrain, ref float drain)
-    {
-        drain += baseDrain * m_runStaminaDrainModifier;
-    }
-
     public override void ModifyHomeItemStaminaUsage(float baseStaminaUse, ref float staminaUse)
     {
         staminaUse += baseStaminaUse * m_homeItemStaminaUseModifier;

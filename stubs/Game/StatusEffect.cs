@@ -59,22 +59,6 @@ public partial class StatusEffect : ScriptableObject
     {
     }
 
-    public virtual void ModifySpeed(float baseSpeed, ref float speed)
-    {
-    }
-
-    public virtual void ModifyJump(Vector3 baseJump, ref Vector3 jump)
-    {
-    }
-
-    public virtual void ModifyFallDamage(float baseDamage, ref float damage)
-    {
-    }
-
-    public virtual void ModifyRunStaminaDrain(float baseDrain, ref float drain)
-    {
-    }
-
     public virtual void ModifyHomeItemStaminaUsage(float baseStaminaUse, ref float staminaUse)
     {
     }
