@@ -25,28 +25,13 @@ namespace Jotunn
             if (!patched)
             {
                 Harmony harmony = new Harmony(ModGuid);
-                harmony.Patch(AccessTools.Method(typeof(ObjectDB), "Awake"), postfix: new HarmonyMethod(typeof(Main), nameof(ObjectDBAwake)));
-                harmony.Patch(AccessTools.Method(typeof(ZNetScene), "Awake"), postfix: new HarmonyMethod(typeof(Main), nameof(ZNetSceneAwake)));
+                harmony.Patch(AccessTools.Method(typeof(ObjectDB), "Awake"), postfix: new HarmonyMethod(typeof(Main), nameof(PrefabsAwake)));
+                harmony.Patch(AccessTools.Method(typeof(ZNetScene), "Awake"), postfix: new HarmonyMethod(typeof(Main), nameof(PrefabsAwake)));
                 patched = true;
             }
         }
 
-        /// <summary>
-        /// After every plugin's Awake: registers into a game that was already up before Jotunn loaded.
-        /// </summary>
-        private void Start()
-        {
-            ItemManager.Instance.Register();
-            PrefabManager.Instance.CheckVanillaPrefabs();
-        }
-
-        private static void ObjectDBAwake()
-        {
-            ItemManager.Instance.Register();
-            PrefabManager.Instance.CheckVanillaPrefabs();
-        }
-
-        private static void ZNetSceneAwake()
+        private static void PrefabsAwake()
         {
             ItemManager.Instance.Register();
             PrefabManager.Instance.CheckVanillaPrefabs();
