@@ -30,7 +30,7 @@ public static partial class GamePrefabs
     {
         ("Raspberry", 7, 20, 0, 600, 1), ("Blueberries", 8, 25, 0, 600, 1), ("Cloudberry", 13, 40, 0, 900, 1),
         ("Carrot", 10, 32, 0, 900, 1), ("Turnip", 18, 55, 0, 1200, 1), ("Onion", 13, 40, 0, 900, 1),
-        ("Mushroom", 15, 15, 0, 900, 1), ("Dandelion", 10, 10, 0, 600, 1), ("Thistle", 10, 10, 0, 600, 1),
+        ("Mushroom", 15, 15, 0, 900, 1), ("MushroomYellow", 10, 0, 13, 600, 1), ("Dandelion", 10, 10, 0, 600, 1), ("Thistle", 10, 10, 0, 600, 1),
         ("CookedMeat", 30, 10, 0, 1200, 2), ("QueensJam", 14, 44, 0, 1200, 2), ("CarrotSoup", 15, 45, 0, 1500, 2),
         ("Eyescream", 21, 65, 0, 1500, 1), ("FeastMeadows", 35, 35, 0, 3000, 3), ("MeadHealthMinor", 0, 0, 0, 0, 0)
     };
@@ -93,6 +93,7 @@ public static partial class GamePrefabs
         {
             Item(name, Type.Trophy, 2f, 20);
         }
+        Item("Ruby", Type.Material, 0.1f, 50).m_value = 20;
         CreateGear();
         CreateWorld();
         CreateRecipes();
@@ -312,6 +313,8 @@ public static partial class GamePrefabs
             character.m_name = "$enemy_" + name.ToLowerInvariant();
             character.m_health = health;
             character.m_boss = boss;
+            character.m_faction = boss ? Character.Faction.Boss
+                : name == "Skeleton" || name == "Wraith" ? Character.Faction.Undead : character.m_faction;
             if (animal)
             {
                 go.AddComponent<AnimalAI>();

@@ -231,6 +231,7 @@ public partial class ItemDrop : MonoBehaviour
             public float m_upgradeChance;
             public float m_breakChance;
             public float m_maxAdrenaline;
+            public int m_value;
         }
     }
 }
