@@ -34,6 +34,7 @@ public partial class Attack
     private ItemDrop.ItemData m_weapon;
     private int m_currentAttackCainLevel;
     private bool m_done;
+    private float m_time;
 
     public Attack Clone()
     {
@@ -46,6 +47,7 @@ public partial class Attack
         m_character = character;
         m_weapon = weapon;
         m_done = false;
+        m_time = 0f;
         float stamina = GetAttackStamina();
         float eitr = GetAttackEitr();
         if (!character.HaveStamina(stamina) || !character.HaveEitr(eitr))
@@ -62,7 +64,7 @@ public partial class Attack
         return true;
     }
 
-    // The hit lands at once: melee and area hit nearby creatures, projectiles are fired.
+    // The hit lands at once (melee and area hit nearby creatures, projectiles are fired); the swing lasts on.
     public void Trigger()
     {
         switch (m_attackType)
@@ -83,7 +85,13 @@ public partial class Attack
                 break;
         }
         m_currentAttackCainLevel = m_attackChainLevels > 1 ? (m_currentAttackCainLevel + 1) % m_attackChainLevels : 0;
-        m_done = true;
+    }
+
+    // The swing's animation takes a fifth of a second at normal speed; dt is animation time.
+    public void Update(float dt)
+    {
+        m_time += dt;
+        m_done = m_time >= 0.2f;
     }
 
     public bool IsDone()

@@ -22,9 +22,6 @@ public partial class CharacterAnimEvent : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CustomFixedUpdate(float fixedDeltaTime)
     {
-        if (m_character != null && m_character.IsStaggering())
-        {
-            m_animator.speed = 0f;
-        }
+        m_animator.speed = m_character != null && m_character.IsStaggering() ? 0f : 1f;
     }
 }

@@ -20,6 +20,7 @@ public partial class Humanoid : Character
     protected ItemDrop.ItemData m_utilityItem;
     protected ItemDrop.ItemData m_trinketItem;
     protected Attack m_currentAttack;
+    protected Animator m_animator;
     protected bool m_currentAttackIsSecondary;
     protected float m_blockTimer = 9999f;
     protected bool m_blocking;
@@ -244,6 +245,11 @@ public partial class Humanoid : Character
         base.Update();
         float dt = Time.deltaTime;
         m_blockTimer += dt;
+        if (m_currentAttack != null)
+        {
+            // The animator's speed makes the swing pass faster or slower.
+            m_currentAttack.Update(dt * (m_animator != null ? m_animator.speed : 1f));
+        }
         if (m_currentAttack != null && m_currentAttack.IsDone())
         {
             m_currentAttack = null;

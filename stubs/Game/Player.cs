@@ -87,6 +87,11 @@ public partial class Player : Humanoid
         m_faction = Faction.Players;
         m_playerID = GetInstanceID();
         m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
+        // The body whose animator plays the swings; its CharacterAnimEvent sets the speed each physics step.
+        GameObject visual = new GameObject("Visual");
+        visual.transform.SetParent(transform, false);
+        m_animator = visual.AddComponent<Animator>();
+        visual.AddComponent<CharacterAnimEvent>();
         m_foods = new List<Food>();
         m_knownMaterial = new HashSet<string>();
         m_knownTexts = new Dictionary<string, string>();
@@ -643,11 +648,11 @@ public partial class Player : Humanoid
         }
     }
 
-    // The chance that an upgrade at the station succeeds beyond the recipe's own.
+    // The roll of an upgrade with an upgrader resource, 0..1: lower is better.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetItemUpgradeChance()
     {
-        return 0f;
+        return Random.value;
     }
 
     private void SetWeaponLoaded(ItemDrop.ItemData weapon)
