@@ -74,6 +74,18 @@ namespace Tests
             return hit;
         }
 
+        // An axe-skill weapon that the stand-in game's table lacks (a mod's, or a two-handed one).
+        private static ItemDrop.ItemData Weapon(string prefab, ItemDrop.ItemData.ItemType type)
+        {
+            GameObject go = new GameObject(prefab);
+            go.SetActive(false);
+            ItemDrop.ItemData item = go.AddComponent<ItemDrop>().m_itemData;
+            item.m_dropPrefab = go;
+            item.m_shared.m_itemType = type;
+            item.m_shared.m_skillType = Skills.SkillType.Axes;
+            return item;
+        }
+
         // A swing at the troll, then the frames for the swing to end.
         private static void Swing(Player p, Character target)
         {
@@ -128,6 +140,15 @@ namespace Tests
             Program.Run("wait 11.5");
             Assert.Null(p.GetSEMan().GetStatusEffect("RotR_BerserkirFrenzy".GetStableHashCode()));
             Assert.Equal(2f, TalentHooks.Adrenaline);
+
+            // a two-handed axe neither builds Frenzy nor saves stamina
+            Assert.True(p.EquipItem(Weapon("Battleaxe", ItemDrop.ItemData.ItemType.TwoHandedWeapon)));
+            float stamina = p.GetStamina() - 10f * (1f - 0.33f * p.GetSkillFactor(Skills.SkillType.Axes));
+            Swing(p, troll);
+            Assert.Equal(stamina, p.GetStamina(), 3);
+            Swing(p, troll);
+            Swing(p, troll);
+            Assert.Null(p.GetSEMan().GetStatusEffect("RotR_BerserkirFrenzy".GetStableHashCode()));
         }
 
         public static void Rage()
@@ -163,14 +184,95 @@ namespace Tests
 
         public static void LightSlots()
         {
+            Player p = Play();
+            SetRace(p, "dwegir");
+            Inventory inventory = p.GetInventory();
+            ItemDrop.ItemData iron = Give(p, "Iron", 10);
+            Assert.Equal(120f, inventory.GetTotalWeight());
+            // the light slots are the last column's rows 1 and 2 (3 with the talent)
+            iron.m_gridPos = new Vector2i(7, 3);
+            Assert.Equal(120f, inventory.GetTotalWeight());
+            TalentHooks.Value = key => key == "pouch.slots" ? 1f : 0f;
+            Assert.Equal(60f, inventory.GetTotalWeight());
+            iron.m_gridPos = new Vector2i(7, 1);
+            TalentHooks.Value = key => 0f;
+            Assert.Equal(60f, inventory.GetTotalWeight());
+            Assert.Contains("Light slot: weighs 60 instead of 120 (-50%)", iron.GetTooltip());
+            InventoryGui.instance.Show(null);
+            Program.Frames(1);
+            var slots = Traverse.Create(InventoryGui.instance.m_playerGrid).Field<System.Collections.Generic.List<InventoryElement>>("m_elements").Value;
+            Assert.NotNull(slots[1 * 8 + 7].transform.Find("RotR_Feather"));
+            Assert.Null(slots[1 * 8 + 6].transform.Find("RotR_Feather"));
+
+            // an old pouch is emptied into the inventory
+            Inventory pouch = new Inventory("Dwegir pouch", null, 2, 1);
+            pouch.AddItem(ZNetScene.instance.GetPrefab("Coal"), 5);
+            ZPackage package = new ZPackage();
+            pouch.Save(package);
+            p.m_customData["RotR.Pouch"] = Convert.ToBase64String(package.GetArray());
+            Program.Run("wait 1");
+            Assert.Equal(5, inventory.CountItems("$item_coal"));
+            Assert.False(p.m_customData.ContainsKey("RotR.Pouch"));
+
+            // a dual pickaxe counts as Pickaxes
+            Assert.True(p.EquipItem(Weapon("PickaxeDualMiner", ItemDrop.ItemData.ItemType.OneHandedWeapon)));
+            Assert.True(p.StartAttack(Troll(p), false));
+            Assert.Equal(0f, p.GetSkills().GetSkillLevel(Skills.SkillType.Axes));
+            Assert.True(p.GetSkills().GetSkillLevel(Skills.SkillType.Pickaxes) > 15f);
         }
 
         public static void Forge()
         {
+            Player p = Play();
+            SetRace(p, "dwegir");
+            Give(p, "Wood", 10);
+            Give(p, "Bronze", 20);
+            Recipe recipe = ObjectDB.instance.m_recipes.Find(r => r.name == "Recipe_AxeBronze");
+            Traverse gui = Traverse.Create(InventoryGui.instance);
+            gui.Field("m_craftRecipe").SetValue(recipe);
+            gui.Method("DoCrafting", p).GetValue();
+            ItemDrop.ItemData axe = p.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "$item_axebronze");
+            // 15% more max durability for Dwegir work
+            Assert.Equal(115f, axe.GetMaxDurability());
+            Assert.Equal(115f, axe.m_durability);
+            Assert.Equal("1", axe.m_customData["RotR.Dwegir"]);
+
+            // an upgrade with a Forge of Potential idol: its 60% chance rises by 10 points, by 15 with Deep Delve
+            Give(p, "Upgrader0Weapon");
+            recipe.m_resources = recipe.m_resources.Append(new Piece.Requirement
+            {
+                m_resItem = ZNetScene.instance.GetPrefab("Upgrader0Weapon").GetComponent<ItemDrop>(), m_amount = 0, m_upgraderResource = true
+            }).ToArray();
+            gui.Field("m_craftUpgradeItem").SetValue(axe);
+            string log = Fresh.Output(() => gui.Method("DoCrafting", p).GetValue());
+            Assert.Contains("Dwegir forge luck: success 60% + 10% (max 95%)", log);
+            p.GetSEMan().AddStatusEffect("RotR_DeepDelve".GetStableHashCode());
+            log = Fresh.Output(() => p.GetItemUpgradeChance());
+            Assert.Contains("success 60% + 15% (max 100%, Deep Delve)", log);
         }
 
         public static void Armor()
         {
+            Player p = Play();
+            SetRace(p, "mirewalkers");
+            p.EquipItem(Give(p, "HelmetLeather"));
+            p.EquipItem(Give(p, "ArmorLeatherChest"));
+            p.EquipItem(Give(p, "ArmorBronzeLegs"));
+            // light pieces add 3% speed each, the medium piece 10% of its armour
+            Assert.Equal(0.06f - 0.05f, p.GetEquipmentMovementModifier(), 3);
+            Assert.Equal(2f + 3f + 8f * 1.1f, p.GetBodyArmor(), 3);
+            Assert.Equal(2, TalentHooks.Pieces(p, "light"));
+            Assert.Equal(8f, TalentHooks.MediumArmor(p));
+
+            // the lists are read again when a setting changes; unknown names are ignored
+            Setting<string>("Armor classes", "Light (mods)").Value = "ArmorBronzeLegs, NoSuchArmor";
+            Assert.Equal(3, TalentHooks.Pieces(p, "light"));
+            Assert.Equal(0, TalentHooks.Pieces(p, "medium"));
+            Assert.Equal(13f, p.GetBodyArmor(), 3);
+            Setting<string>("Armor classes", "Light").Value = "HelmetLeather,NoSuchHelmet";
+            string log = Fresh.Output(() => Program.Run("wait 1"));
+            Assert.Contains("Armor classes: no item named NoSuchHelmet", log);
+            Assert.Equal(2, TalentHooks.Pieces(p, "light"));
         }
     }
 }
