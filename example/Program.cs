@@ -134,6 +134,7 @@ namespace Example
             }
             string race = p.m_customData.TryGetValue("RotR.Race", out string id) ? id : "none";
             System.Console.WriteLine("name: " + p.GetPlayerName() + ", race: " + race);
+            System.Console.WriteLine("looks: hair " + p.GetHair() + ", beard " + p.GetBeard());
             System.Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "health {0:0.#}/{1:0.#}, stamina {2:0.#}/{3:0.#}, eitr {4:0.#}/{5:0.#}",
                 p.GetHealth(), p.GetMaxHealth(), p.GetStamina(), p.GetMaxStamina(), p.GetEitr(), p.GetMaxEitr()));
             foreach (StatusEffect se in p.GetSEMan().GetStatusEffects())
@@ -171,7 +172,12 @@ namespace Example
                     continue;
                 }
                 object v = f.GetValue(se);
-                if (v == null || v.Equals(f.GetValue(fresh)) || !(v is float || v is int || v is bool || v is Enum))
+                if (v is List<HitData.DamageModPair> mods)
+                {
+                    // The damage modifiers, e.g. "Frost Resistant".
+                    v = mods.Count == 0 ? null : string.Join(", ", mods.Select(m => m.m_type + " " + m.m_modifier));
+                }
+                if (v == null || v.Equals(f.GetValue(fresh)) || !(v is float || v is int || v is bool || v is Enum || v is Vector3 || v is string))
                 {
                     continue;
                 }

@@ -149,5 +149,36 @@ namespace OriginalRaces
                     level += Plugin.ExtraSkillAmount(skill);
             }
         }
+
+        // The new-character panel opens the race grid in creator mode.
+        [HarmonyPatch(typeof(FejdStartup), nameof(FejdStartup.OnNewCharacter))]
+        private static class CreatorOpens
+        {
+            private static void Postfix()
+            {
+                RaceMenu.OpenCreator();
+            }
+        }
+
+        // While the grid is open, or on the frame its Escape was used, Escape does not cancel
+        // character creation.
+        [HarmonyPatch(typeof(FejdStartup), nameof(FejdStartup.OnNewCharacterCancel))]
+        private static class CreatorNotCancelled
+        {
+            private static bool Prefix()
+            {
+                return !RaceMenu.BlocksCreatorCancel;
+            }
+        }
+
+        // Finishing creation closes the creator screens; PendingRace gives the race in the world.
+        [HarmonyPatch(typeof(FejdStartup), nameof(FejdStartup.OnNewCharacterDone))]
+        private static class CreatorCloses
+        {
+            private static void Postfix()
+            {
+                RaceMenu.CloseCreator();
+            }
+        }
     }
 }

@@ -192,6 +192,15 @@ public static partial class GamePrefabs
         Armor("ArmorMageLegs", Type.Legs, 8f, 0f);
         Armor("BeltStrength", Type.Utility, 0f, 0f);
         Armor("TrinketBronzeStamina", Type.Trinket, 0f, 0f).m_maxAdrenaline = 40f;
+        // The creator's hair and beard styles that the races' look presets name.
+        foreach (int n in new[] { 1, 5, 6, 11, 13, 24 })
+        {
+            Item("Hair" + n, Type.Customization, 0f, 1).m_name = "$customization_hair" + n.ToString("00");
+        }
+        foreach (int n in new[] { 1, 2, 3, 5, 17, 18 })
+        {
+            Item("Beard" + n, Type.Customization, 0f, 1).m_name = "$customization_beard" + n.ToString("00");
+        }
         // The Forge of Potential idols: the chance that an upgrade with them works, and that it breaks the item.
         for (int tier = 0; tier <= 6; tier++)
         {
