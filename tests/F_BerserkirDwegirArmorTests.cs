@@ -124,22 +124,30 @@ namespace Tests
             Program.Frames(1);
             Assert.Equal(1.05f, animator.speed, 3);
             Program.Frames(15);
+            // at the most stacks, a hit costs nothing more
+            Setting<int>("Berserkir", "Axe frenzy max stacks").Value = 1;
+            health = p.GetHealth();
+            Assert.True(p.StartAttack(troll, false));
+            Assert.Equal(health, p.GetHealth());
+            Program.Frames(1);
+            Assert.Equal(1.05f, animator.speed, 3);
+            Program.Frames(15);
             Assert.NotNull(p.GetSEMan().GetStatusEffect("RotR_BerserkirFrenzy".GetStableHashCode()));
             p.Damage(Hit(troll, 1f));
-            Assert.Equal(4f, TalentHooks.Adrenaline);
+            Assert.Equal(5f, TalentHooks.Adrenaline);
 
             // the game's own gain is blocked; its bar shows the meter with the raised maximum and the offsets
             p.AddAdrenaline(10f);
             Setting<float>("UI", "AdrenalineHudOffsetX").Value = 10f;
             Program.Frames(1);
-            Assert.Equal(4f, Traverse.Create(p).Field<float>("m_adrenaline").Value);
+            Assert.Equal(5f, Traverse.Create(p).Field<float>("m_adrenaline").Value);
             Assert.Equal(60f, p.GetMaxAdrenaline());
             Assert.Equal(10f, Hud.instance.m_adrenalineBarRoot.anchoredPosition.x);
 
             // Frenzy is lost after 4 s without a hit; 5 s out of combat, a point goes every 3 s
             Program.Run("wait 11.5");
             Assert.Null(p.GetSEMan().GetStatusEffect("RotR_BerserkirFrenzy".GetStableHashCode()));
-            Assert.Equal(2f, TalentHooks.Adrenaline);
+            Assert.Equal(3f, TalentHooks.Adrenaline);
 
             // a two-handed axe neither builds Frenzy nor saves stamina
             Assert.True(p.EquipItem(Weapon("Battleaxe", ItemDrop.ItemData.ItemType.TwoHandedWeapon)));
@@ -155,7 +163,7 @@ namespace Tests
         {
             Player p = Play();
             SetRace(p, "berserkir");
-            Setting<float>("Berserkir", "Rage seconds").Value = 2f;
+            Setting<float>("Berserkir", "Rage seconds").Value = 3f;
             int ended = 0;
             TalentHooks.RageEnded += () => ended++;
             Character troll = Troll(p);
@@ -172,8 +180,12 @@ namespace Tests
             p.Damage(Hit(troll, 1000f));
             Assert.Equal(1f, p.GetHealth());
             Assert.False(p.IsDead());
+            // the stagger of that hit pauses the swing for a second
+            Program.Run("wait 1.3");
+            Assert.True(p.StartAttack(troll, false));
+            Assert.Equal(1f, p.GetHealth(), 2);
             TalentHooks.ExtendRage(2f);
-            Program.Run("wait 3");
+            Program.Run("wait 2.4");
             Assert.True(TalentHooks.Raging);
             Assert.Equal(0, ended);
             Program.Run("wait 1.2");
