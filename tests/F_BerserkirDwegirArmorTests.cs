@@ -90,8 +90,7 @@ namespace Tests
         private static void Swing(Player p, Character target)
         {
             Assert.True(p.StartAttack(target, false));
-            Program.Frames(1);
-            Program.Frames(15);
+            Program.Frames(16);
         }
 
         public static void Adrenaline()
