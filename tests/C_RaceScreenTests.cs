@@ -91,6 +91,9 @@ namespace Tests
 
             // The second card, by keyboard: the change is refused until the setting allows it.
             Run("key F9");
+            Run("click Details");
+            Assert.True(Drawn("your Bows: 0 -> 15"));
+            Run("key Escape");
             Run("key RightArrow");
             Run("key Return");
             Assert.True(Drawn("Change race at Eikthyr") && !Drawn("Choose Ashkin"));

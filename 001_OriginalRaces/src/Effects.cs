@@ -365,7 +365,8 @@ namespace OriginalRaces
             foreach (Skills.SkillType t in new[] { r.Skill1, r.Skill2, r.Skill3, r.Skill4 })
             {
                 if (t == Skills.SkillType.None) continue;
-                float before = p.GetSkills().GetSkillLevel(t);
+                // The learned level: GetSkillLevel already holds the status effects' changes.
+                float before = p.GetSkills().GetSkillList().Find(k => k.m_info.m_skill == t)?.m_level ?? 0f;
                 float after = before;
                 p.GetSEMan().ModifySkillLevel(t, ref after);
                 report += " | " + Races.SkillName(t) + " " + before.ToString("0") + " -> " + after.ToString("0");

@@ -1042,7 +1042,8 @@ namespace OriginalRaces
                 // A skill line is matched by its ending " <skill name>", and only skills that are
                 // set are tried. The second figure includes status-effect changes to the level.
                 if (s == Skills.SkillType.None || !line.EndsWith(" " + Races.SkillName(s))) continue;
-                float baseLevel = p.GetSkills().GetSkillLevel(s);
+                // The learned level: GetSkillLevel already holds the status effects' changes.
+                float baseLevel = p.GetSkills().GetSkillList().Find(k => k.m_info.m_skill == s)?.m_level ?? 0f;
                 float now = baseLevel;
                 p.GetSEMan().ModifySkillLevel(s, ref now);
                 return "  <color=#b8a888>(your " + Races.SkillName(s) + ": "
