@@ -67,7 +67,7 @@ namespace Example
                     }
                     break;
                 case "click":
-                    Engine.DrawnItem b = Engine.Drawn.FirstOrDefault(d => d.Kind == "Button" && d.Text != null && d.Text.Contains(rest));
+                    Engine.DrawnItem b = Engine.Drawn.FirstOrDefault(d => d.Kind == "Button" && d.Text != null && d.Text.Contains(rest)) ?? Picture(rest);
                     if (b == null)
                     {
                         System.Console.WriteLine("no button with \"" + rest + "\"");
@@ -106,6 +106,17 @@ namespace Example
             {
                 Engine.Step(1f / 60f);
             }
+        }
+
+        /// <summary>
+        /// The picture that a label names (a talent's star, the portrait): the last square picture drawn before the
+        /// first label holding <paramref name="text"/>, larger than the label is high.
+        /// </summary>
+        private static Engine.DrawnItem Picture(string text)
+        {
+            int label = Engine.Drawn.FindIndex(d => d.Kind == "Label" && d.Text.Contains(text));
+            return Engine.Drawn.Take(Math.Max(0, label)).LastOrDefault(d => d.Kind == "Texture"
+                && Mathf.Abs(d.Rect.width - d.Rect.height) < 0.5f && d.Rect.width > Engine.Drawn[label].Rect.height);
         }
 
         /// <summary>Presses the last key of "A+B+C" for one frame while the others are held.</summary>

@@ -21,11 +21,13 @@ public partial class GameCamera : MonoBehaviour
         UpdateCamera(Time.deltaTime);
     }
 
-    // The mouse is held by the game while the local player lives.
+    // The mouse is held by the game, the cursor locked and hidden, while the local player lives.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateMouseCapture()
     {
         m_mouseCapture = Player.m_localPlayer != null && !Player.m_localPlayer.IsDead();
+        Cursor.lockState = m_mouseCapture ? CursorLockMode.Locked : CursorLockMode.None;
+        Cursor.visible = !m_mouseCapture;
     }
 
     // The camera stays behind the local player at its distance.

@@ -55,6 +55,7 @@ public static partial class GameHost
         hud.AddComponent<Chat>();
         hud.AddComponent<GameCamera>();
         Player player = new GameObject("Player").AddComponent<Player>();
+        player.gameObject.AddComponent<PlayerController>();
         player.SetPlayerName(name);
         Player.m_localPlayer = player;
     }

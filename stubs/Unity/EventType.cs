@@ -5,6 +5,7 @@ namespace UnityEngine
     {
         MouseDown = 0,
         MouseUp = 1,
+        MouseMove = 2,
         MouseDrag = 3,
         Repaint = 7,
         ScrollWheel = 6,
