@@ -45,10 +45,12 @@ namespace OriginalRaces
             "wolf", "bjorn", "lox", "seekerbrute", "moose"
         };
         /// <summary>
-        /// Read once, when the class first loads.
+        /// Read each time it is used: the talents plugin joins the plugin list after this one loads.
         /// </summary>
-        private static readonly bool TalentsInstalled =
-            BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("telverel.talents");
+        private static bool TalentsInstalled
+        {
+            get { return BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("telverel.talents"); }
+        }
         internal static bool RuneSightActive(Player p)
         {
             return runeGlow != null && p.GetSEMan().HaveStatusEffect(runeGlow.NameHash());

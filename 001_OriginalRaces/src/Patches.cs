@@ -180,5 +180,15 @@ namespace OriginalRaces
                 RaceMenu.CloseCreator();
             }
         }
+
+        // The routed RPCs (power effects, boss credits) are registered once the network starts.
+        [HarmonyPatch(typeof(ZNet), "Awake")]
+        private static class RegisterRpcOnStart
+        {
+            private static void Postfix()
+            {
+                Effects.RegisterRpc();
+            }
+        }
     }
 }

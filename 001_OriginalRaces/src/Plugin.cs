@@ -295,7 +295,7 @@ namespace OriginalRaces
             var harmony = new Harmony(GUID);
             // Only classes nested in these types get patched. A patch class placed anywhere else
             // is never applied unless its outer type is added here.
-            Type[] groups = new Type[] { typeof(Patches), typeof(ArmorClasses), typeof(Berserkir), typeof(Dwegir), typeof(Homeland), typeof(Respec), typeof(AshkinTorch), typeof(RaceMenu) };
+            Type[] groups = new Type[] { typeof(Patches), typeof(ArmorClasses), typeof(Berserkir), typeof(Dwegir), typeof(Homeland), typeof(Respec), typeof(AshkinTorch), typeof(RaceMenu), typeof(Effects) };
             foreach (Type g in groups)
             {
                 foreach (Type t in g.GetNestedTypes(BindingFlags.NonPublic | BindingFlags.Public))

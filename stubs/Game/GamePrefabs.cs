@@ -324,13 +324,18 @@ public static partial class GamePrefabs
             character.m_boss = boss;
             character.m_faction = boss ? Character.Faction.Boss
                 : name == "Skeleton" || name == "Wraith" ? Character.Faction.Undead : character.m_faction;
-            if (animal)
+            // A boar is tameable: a monster mind that can follow its tamer.
+            if (animal && name != "Boar")
             {
                 go.AddComponent<AnimalAI>();
             }
             else
             {
                 go.AddComponent<MonsterAI>();
+            }
+            if (name == "Boar")
+            {
+                go.AddComponent<Tameable>();
             }
             CharacterDrop drops = go.AddComponent<CharacterDrop>();
             if (trophy != null)

@@ -144,6 +144,13 @@ public partial class Humanoid : Character
         item.m_equipped = false;
     }
 
+    // Holsters the weapons: the items in both hands come off.
+    public void HideHandItems()
+    {
+        UnequipItem(m_rightItem);
+        UnequipItem(m_leftItem);
+    }
+
     // Starts the current weapon's attack (or its secondary one) and lands it at once.
     public bool StartAttack(Character target, bool secondaryAttack)
     {

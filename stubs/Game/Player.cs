@@ -108,7 +108,8 @@ public partial class Player : Humanoid
         s_players.Remove(this);
     }
 
-    // Each frame: foods wear off, stats regenerate, new items become known, items nearby are picked up.
+    // Each frame: foods wear off, stats regenerate, new items become known, items nearby are picked up, the holster
+    // button puts the hand items away.
     protected override void Update()
     {
         base.Update();
@@ -129,6 +130,10 @@ public partial class Player : Humanoid
         AutoPickup(dt);
         if (this == m_localPlayer)
         {
+            if (ZInput.GetButtonDown("Hide"))
+            {
+                HideHandItems();
+            }
             UpdatePlacement(TakeInput(), dt);
         }
     }
