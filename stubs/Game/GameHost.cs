@@ -50,6 +50,7 @@ public static partial class GameHost
         hud.AddComponent<Hud>();
         hud.AddComponent<Minimap>();
         hud.AddComponent<InventoryGui>();
+        hud.AddComponent<UnifiedPopup>();
         hud.AddComponent<StoreGui>();
         hud.AddComponent<Menu>();
         hud.AddComponent<Chat>();

@@ -89,6 +89,14 @@ public static partial class GamePrefabs
             food.m_foodBurnTime = time;
             food.m_foodRegen = regen;
         }
+        // The healing mead: 50 health over its 10 s.
+        SE_Stats healing = ScriptableObject.CreateInstance<SE_Stats>();
+        healing.name = "Potion_health_minor";
+        healing.m_name = "$se_potion_healthminor";
+        healing.m_ttl = 10f;
+        healing.m_healthOverTime = 50f;
+        healing.m_healthOverTimeInterval = 1f;
+        Drop("MeadHealthMinor").m_itemData.m_shared.m_consumeStatusEffect = healing;
         foreach (string name in Trophies)
         {
             Item(name, Type.Trophy, 2f, 20);

@@ -1,0 +1,284 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
+using OriginalRaces;
+using UnityEngine;
+using Xunit;
+using Program = Example.Program;
+
+namespace Tests
+{
+    public class K_CraftingTests
+    {
+        [Fact]
+        public void T7_crafting()
+        {
+            Fresh.Run(typeof(K_CraftingTests), nameof(Pantry));
+            Fresh.Run(typeof(K_CraftingTests), nameof(Smithing));
+            Fresh.Run(typeof(K_CraftingTests), nameof(RaceCrafts));
+        }
+
+        [Fact]
+        public void T8_smaller_features()
+        {
+            Fresh.Run(typeof(K_CraftingTests), nameof(Fang));
+            Fresh.Run(typeof(K_CraftingTests), nameof(PotionsAndChests));
+            Fresh.Run(typeof(K_CraftingTests), nameof(DurabilityRefund));
+            Fresh.Run(typeof(K_CraftingTests), nameof(Pickup));
+        }
+
+        // A character of the race at level 50, so it has points to spend.
+        private static Player Play(string race)
+        {
+            Program.Boot();
+            Program.Run("play");
+            Player p = Player.m_localPlayer;
+            SetRace(p, race);
+            Program.Run("console talentlevel 50");
+            Program.Frames(1);
+            return p;
+        }
+
+        private static void SetRace(Player p, string race)
+        {
+            AccessTools.Method("OriginalRaces.Effects:SetRace").Invoke(null, new object[] { p, Races.Get(race) });
+        }
+
+        private static readonly Type Progress = AccessTools.TypeByName("RentaZa.Progress");
+
+        // Learns the active node that gives the key up to the rank, as the talent screen does, then applies it.
+        private static void Learn(string key, int ranks = 1)
+        {
+            object node = ((IDictionary)AccessTools.Field(AccessTools.TypeByName("RentaZa.Talents"), "ById").GetValue(null)).Values.Cast<object>()
+                .First(n => (bool)AccessTools.Method("RentaZa.Talents:Active").Invoke(null, new[] { Traverse.Create(n).Field("Tree").GetValue() })
+                    && Traverse.Create(n).Field<List<KeyValuePair<string, float>>>("Keys").Value.Any(k => k.Key == key));
+            while ((int)AccessTools.Method(Progress, "Rank").Invoke(null, new[] { node }) < ranks)
+            {
+                LearnRank(node);
+            }
+            AccessTools.Method(Progress, "Apply").Invoke(null, null);
+        }
+
+        // A predecessor first where WhyNot says so.
+        private static void LearnRank(object node)
+        {
+            string why = (string)AccessTools.Method(Progress, "WhyNot").Invoke(null, new[] { node });
+            if (why != null && why.StartsWith("Learn "))
+            {
+                LearnRank(Traverse.Create(node).Field<Array>("Predecessors").Value.GetValue(0));
+                why = (string)AccessTools.Method(Progress, "WhyNot").Invoke(null, new[] { node });
+            }
+            Assert.True((bool)AccessTools.Method(Progress, "Learn").Invoke(null, new[] { node }), why);
+        }
+
+        private static ItemDrop.ItemData Give(Player p, string prefab, int amount = 1)
+        {
+            p.GetInventory().AddItem(ZNetScene.instance.GetPrefab(prefab), amount);
+            return p.GetInventory().GetAllItems().Last();
+        }
+
+        private static GameObject Place(string prefab, Player p, float metres)
+        {
+            return UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), p.transform.position + Vector3.forward * metres, Quaternion.identity);
+        }
+
+        private static void StandAt(Player p, string station)
+        {
+            Traverse.Create(p).Field("m_currentStation").SetValue(ZNetScene.instance.GetPrefab(station).GetComponent<CraftingStation>());
+        }
+
+        private static ItemDrop.ItemData Craft(Player p, string recipe, ItemDrop.ItemData upgrade = null)
+        {
+            Traverse gui = Traverse.Create(InventoryGui.instance);
+            gui.Field("m_craftRecipe").SetValue(ObjectDB.instance.m_recipes.Find(r => r.name == "Recipe_" + recipe));
+            gui.Field("m_craftUpgradeItem").SetValue(upgrade);
+            gui.Method("DoCrafting", p).GetValue();
+            return upgrade ?? p.GetInventory().GetAllItems().Last();
+        }
+
+        private static List<string> Recipes(Player p)
+        {
+            List<Recipe> list = new List<Recipe>();
+            p.GetAvailableRecipes(ref list);
+            return list.Select(r => r.name).ToList();
+        }
+
+        public static void Pantry()
+        {
+            Player p = Play("hearthfolk");
+            Inventory chest = Place("piece_chest_wood", p, 10f).GetComponent<Container>().GetInventory();
+            chest.AddItem(ZNetScene.instance.GetPrefab("Wood"), 10);
+            Give(p, "Wood", 2);
+            // without the talent the chest's wood does not count
+            Craft(p, "Club");
+            Assert.Equal(2, p.GetInventory().CountItems("$item_wood"));
+            Learn("craft.storage");
+            string log = Fresh.Output(() => Craft(p, "Club"));
+            Assert.Contains("Took 4 items from your chests", log);
+            Assert.Equal("$item_club", p.GetInventory().GetAllItems().Last().m_shared.m_name);
+            Assert.Equal(0, p.GetInventory().CountItems("$item_wood"));
+            Assert.Equal(6, chest.CountItems("$item_wood"));
+        }
+
+        public static void Smithing()
+        {
+            Player p = Play("dwegir");
+            StandAt(p, "forge");
+            // Idol Smith opens after Bonemass
+            Assert.DoesNotContain("Recipe_EST_Upgrader0Weapon", Recipes(p));
+            ZoneSystem.instance.m_globalKeys.Add("defeated_bonemass");
+            Learn("idol.smith");
+            Assert.Contains("Recipe_EST_Upgrader6Armor", Recipes(p));
+
+            // Edge Smith and Plate Smith: what the character crafts; the race adds 15% durability
+            Learn("dur.craftedWeapon");
+            Learn("armor.plate", 2);
+            Give(p, "Wood", 10);
+            Give(p, "Bronze", 40);
+            Give(p, "DeerHide", 2);
+            Give(p, "LeatherScraps", 10);
+            ItemDrop.ItemData sword = Craft(p, "SwordBronze");
+            Assert.Equal(100f * 1.15f * 1.1f, sword.GetMaxDurability(), 3);
+            Assert.Equal(6f + 1f, Craft(p, "HelmetBronze").GetArmor(), 3);
+            Assert.Equal(100f, Give(p, "SwordBronze").GetMaxDurability());
+
+            // upgrades cost 30% less; Thrifty Smith keeps one material now and then
+            Learn("upgrade.weapon", 3);
+            Learn("craft.thrifty", 3);
+            int bronze = p.GetInventory().CountItems("$item_bronze");
+            string log = Fresh.Output(() => Craft(p, "SwordBronze", sword));
+            Assert.Equal(2, sword.m_quality);
+            Assert.Equal(bronze - 3 + (log.Contains("Thrifty Smith: kept 1 $item_bronze") ? 1 : 0), p.GetInventory().CountItems("$item_bronze"));
+            for (int i = 0; i < 20 && !log.Contains("Thrifty Smith: kept 1"); i++)
+            {
+                log = Fresh.Output(() => Craft(p, "Club"));
+            }
+            Assert.Contains("Thrifty Smith: kept 1", log);
+
+            // Salvager: hover the item at the forge, press End, confirm
+            Learn("salvage");
+            ItemDrop.ItemData old = Give(p, "SwordBronze");
+            Inventory inv = p.GetInventory();
+            int wood = inv.CountItems("$item_wood");
+            bronze = inv.CountItems("$item_bronze");
+            InventoryGui.instance.Show(null);
+            Program.Frames(1);
+            InventoryGrid grid = InventoryGui.instance.m_playerGrid;
+            Traverse.Create(grid).Field("m_hoveredElement").SetValue(Traverse.Create(grid).Field<List<InventoryElement>>("m_elements").Value
+                .First(e => e.m_pos.x == old.m_gridPos.x && e.m_pos.y == old.m_gridPos.y));
+            log = Fresh.Output(() => Program.Run("key End"));
+            Assert.Contains("Dismantle [item_swordbronze]?", log);
+            Assert.True(inv.ContainsItem(old));
+            Program.Run("key Return");
+            Assert.False(inv.ContainsItem(old));
+            Assert.Equal(bronze + 4, inv.CountItems("$item_bronze"));
+            Assert.Equal(wood + 1, inv.CountItems("$item_wood"));
+
+            // Smelter's Luck: extra bars from a coal smelter near the player only
+            Learn("smelt.extra", 3);
+            foreach (float metres in new[] { 40f, 5f })
+            {
+                Smelter smelter = Place("smelter", p, metres).GetComponent<Smelter>();
+                Traverse.Create(smelter).Method("Spawn", "CopperOre", 20).GetValue();
+            }
+            int[] bars = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => d.m_itemData.m_shared.m_name == "$item_copper")
+                .OrderBy(d => d.transform.position.z).Select(d => d.m_itemData.m_stack).ToArray();
+            Assert.InRange(bars[0], 22, 30);
+            Assert.Equal(20, bars[1]);
+        }
+
+        public static void RaceCrafts()
+        {
+            Player p = Play("wildwood");
+            Give(p, "Wood");
+            Give(p, "BoneFragments");
+            Give(p, "Feathers");
+            Program.Frames(1);
+            Assert.DoesNotContain(Recipes(p), r => r.Contains("ArrowBone_EST"));
+            Learn("craft.bonearrow");
+            Assert.Contains(Recipes(p), r => r.Contains("ArrowBone_EST"));
+            // between flint (22) and bronze (32); the fang has the silver sword's damage times the razor's share of bronze
+            Assert.Equal(27f, ObjectDB.instance.GetItemPrefab("ArrowBone_EST").GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_pierce);
+            Assert.Equal(75f * 20f / 35f, ObjectDB.instance.GetItemPrefab("KnifeObsidian_EST").GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_slash, 3);
+        }
+
+        public static void Fang()
+        {
+            Player p = Play("mirewalkers");
+            p.EquipItem(Give(p, "KnifeObsidian_EST"));
+            Character troll = Place("Troll", p, 1f).GetComponent<Character>();
+            Assert.True(p.StartAttack(troll, false));
+            float health = troll.GetHealth();
+            Assert.True(troll.GetSEMan().HaveStatusEffect("EmbT_Bleeding".GetStableHashCode()));
+            Program.Run("wait 4");
+            // quality 1: 1 damage a second for 3 s
+            Assert.Equal(health - 3f, troll.GetHealth(), 3);
+            Assert.False(troll.GetSEMan().HaveStatusEffect("EmbT_Bleeding".GetStableHashCode()));
+
+            // a bleeding creature takes 15% more elemental damage
+            p.StartAttack(troll, false);
+            health = troll.GetHealth();
+            HitData hit = new HitData();
+            hit.m_damage.m_poison = 20f;
+            troll.Damage(hit);
+            Assert.Equal(health - 23f, troll.GetHealth(), 3);
+        }
+
+        public static void PotionsAndChests()
+        {
+            Player p = Play("mirewalkers");
+            Learn("potion.duration", 2);
+            p.ConsumeItem(p.GetInventory(), Give(p, "MeadHealthMinor"));
+            SE_Stats mead = (SE_Stats)p.GetSEMan().GetStatusEffects().Last();
+            Assert.Equal(1.5f * 10f, mead.m_ttl);
+
+            // Roomy Chests: a wood chest built with the talent has a sixth column, also when loaded again
+            SetRace(p, "hearthfolk");
+            Learn("chest.size");
+            Traverse.Create(p).Method("PlacePiece", ZNetScene.instance.GetPrefab("piece_chest_wood").GetComponent<Piece>(), Vector3.forward, Quaternion.identity, true, false).GetValue();
+            Container chest = UnityEngine.Object.FindObjectsOfType<Container>().Last();
+            Assert.Equal(6, chest.GetInventory().GetWidth());
+            chest.m_width = 5;
+            Traverse.Create(chest).Method("Load").GetValue();
+            Assert.Equal(6, chest.GetInventory().GetWidth());
+        }
+
+        public static void DurabilityRefund()
+        {
+            Player p = Play("dwegir");
+            ZoneSystem.instance.m_globalKeys.Add("defeated_gdking");
+            Learn("dur.weapon", 3);
+            Learn("dur.armor", 2);
+            ItemDrop.ItemData axe = Give(p, "AxeBronze");
+            ItemDrop.ItemData chest = Give(p, "ArmorBronzeChest");
+            p.EquipItem(axe);
+            p.EquipItem(chest);
+            Assert.True(p.StartAttack(Place("Troll", p, 1f).GetComponent<Character>(), false));
+            Assert.Equal(100f - 0.7f, axe.m_durability, 3);
+            HitData hit = new HitData();
+            hit.m_damage.m_blunt = 40f;
+            p.Damage(hit);
+            // the bronze chest soaks 8; a fifth of the wear on the 32 left comes back
+            Assert.Equal(100f - 32f * 0.5f * 0.8f, chest.m_durability, 3);
+        }
+
+        public static void Pickup()
+        {
+            Player p = Play("hearthfolk");
+            Assert.Contains("No items on the ground within 8 m.", Fresh.Output(() => Program.Run("console pickupcheck")));
+            Learn("craft.storage");
+            foreach (float metres in new[] { 3f, 6f })
+            {
+                ItemDrop.DropItem(ZNetScene.instance.GetPrefab("Stone").GetComponent<ItemDrop>().m_itemData, 1, p.transform.position + Vector3.forward * metres, Quaternion.identity);
+            }
+            string log = Fresh.Output(() => Program.Run("console pickupcheck"));
+            Assert.Contains("Pickup range 4.0 m (incl. +2 m Pantry Reach)", log);
+            Assert.Contains("[item_stone] x1 at 3.2 m: OK, should be picked up", log);
+            Assert.Contains("x1 at 6.1 m: outside the pickup range", log);
+            Program.Frames(1);
+            Assert.Equal(1, p.GetInventory().CountItems("$item_stone"));
+        }
+    }
+}
