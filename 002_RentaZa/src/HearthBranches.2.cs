@@ -180,7 +180,7 @@ internal static class HearthBranches
         return n;
     }
 
-    // Per-frame work from Talents.Update: the Bush Sense sparkles.
+    // Per-frame work from Plugin.Update: the Bush Sense sparkles.
     internal static void Tick(Player p) => BushSense(p);
 
     // ...............................................  the effects the other branches use

@@ -147,6 +147,7 @@ public class Plugin : BaseUnityPlugin
             menu.Update();
             if (player == null) return;
             Effects.Update(player);
+            HearthBranches.Tick(player);
             // The timer is reset to 1 and not carried over, so a long frame causes no catch-up
             // ticks.
             tick -= Time.deltaTime;
@@ -154,7 +155,6 @@ public class Plugin : BaseUnityPlugin
             {
                 tick = 1f;
                 Effects.Tick(player);
-                HearthBranches.Tick(player);
             }
         }
         catch (Exception e) { Log.LogError(e); }

@@ -99,6 +99,15 @@ public partial class Attack
         return m_done;
     }
 
+    // A swing after another of the same weapon takes the next step of its combo.
+    public void ContinueChain(Attack previous)
+    {
+        if (previous != null && previous.m_weapon == m_weapon)
+        {
+            m_currentAttackCainLevel = previous.m_currentAttackCainLevel;
+        }
+    }
+
     public float GetDrawPercentage()
     {
         return 0f;
@@ -188,6 +197,31 @@ public partial class Attack
     private void DoMeleeAttack()
     {
         HitAll(Targets(m_attackRange));
+        HitWood(m_attackRange);
+    }
+
+    // Trees, logs and stumps within reach take the swing too.
+    private void HitWood(float range)
+    {
+        foreach (MonoBehaviour wood in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+        {
+            if (Vector3.Distance(wood.transform.position, m_character.transform.position) > range)
+            {
+                continue;
+            }
+            if (wood is TreeBase tree)
+            {
+                tree.Damage(MakeHit(null));
+            }
+            else if (wood is TreeLog log)
+            {
+                log.Damage(MakeHit(null));
+            }
+            else if (wood is Destructible stump)
+            {
+                stump.Damage(MakeHit(null));
+            }
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

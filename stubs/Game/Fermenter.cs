@@ -45,6 +45,19 @@ public partial class Fermenter : MonoBehaviour
         return m_conversion.Find(c => c.m_from != null && c.m_from.gameObject.name == itemName);
     }
 
+    // An empty fermenter takes one mead base from the user's inventory and starts fermenting it.
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (GetStatus() != Status.Empty || item == null || GetItemConversion(item.m_dropPrefab.name) == null)
+        {
+            return false;
+        }
+        user.GetInventory().RemoveItem(item.m_shared.m_name, 1);
+        m_content = item.m_dropPrefab.name;
+        m_startTime = Time.time;
+        return true;
+    }
+
     // Tapping a ready fermenter drops the finished drinks at the output point and empties it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid user, bool hold, bool alt)

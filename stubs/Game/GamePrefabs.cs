@@ -58,6 +58,12 @@ public static partial class GamePrefabs
         ("Fader", 15000, true, "TrophyFader", 1f, Heightmap.Biome.None)
     };
 
+    // What a creature drops beside its trophy.
+    private static readonly Dictionary<string, string> Goods = new Dictionary<string, string>
+    {
+        { "Boar", "RawMeat" }, { "Deer", "DeerHide" }, { "Wolf", "WolfPelt" }, { "Troll", "TrollHide" }
+    };
+
     // Plain effect prefabs (a particle system each).
     private static readonly string[] Effects =
     {
@@ -150,9 +156,12 @@ public static partial class GamePrefabs
         ItemDrop.ItemData.SharedData axe = Weapon("AxeBronze", Type.OneHandedWeapon, Skills.SkillType.Axes, 2f, 1);
         axe.m_damages.m_slash = 30f;
         axe.m_damages.m_chop = 40f;
+        axe.m_attack.m_attackChainLevels = 3;
         Weapon("PickaxeAntler", Type.TwoHandedWeapon, Skills.SkillType.Pickaxes, 2f, 1).m_damages.m_pickaxe = 20f;
         Weapon("Bow", Type.Bow, Skills.SkillType.Bows, 1f, 1).m_drawStaminaDrain = 10f;
-        Weapon("CrossbowArbalest", Type.Bow, Skills.SkillType.Crossbows, 4f, 1).m_reloadTime = 3.2f;
+        ItemDrop.ItemData.SharedData crossbow = Weapon("CrossbowArbalest", Type.Bow, Skills.SkillType.Crossbows, 4f, 1);
+        crossbow.m_reloadTime = 3.2f;
+        crossbow.m_attack.m_requiresReload = true;
         Weapon("Torch", Type.Torch, Skills.SkillType.Clubs, 1f, 1).m_damages.m_fire = 10f;
         Weapon("ShieldWood", Type.Shield, Skills.SkillType.Blocking, 4f, 1).m_blockPower = 10f;
         Weapon("ShieldBronzeBuckler", Type.Shield, Skills.SkillType.Blocking, 3f, 1).m_blockPower = 28f;
@@ -292,20 +301,26 @@ public static partial class GamePrefabs
             ("Pickable_Carrot", "Carrot", 0f), ("Pickable_Turnip", "Turnip", 0f), ("Pickable_Onion", "Onion", 0f),
             ("Pickable_Barley", "Barley", 0f), ("Pickable_Flax", "Flax", 0f), ("RaspberryBush", "Raspberry", 300f),
             ("BlueberryBush", "Blueberries", 300f), ("CloudberryBush", "Cloudberry", 300f), ("Pickable_Mushroom", "Mushroom", 240f),
-            ("Pickable_Dandelion", "Dandelion", 240f), ("Pickable_Thistle", "Thistle", 240f)
+            ("Pickable_Dandelion", "Dandelion", 240f), ("Pickable_Thistle", "Thistle", 240f),
+            ("Pickable_SeedCarrot", "CarrotSeeds", 0f)
         })
         {
             Pickable pickable = Networked(name).AddComponent<Pickable>();
             pickable.m_itemPrefab = Find(item);
             pickable.m_respawnTimeMinutes = respawn;
+            pickable.gameObject.AddComponent<Collider>().size = new Vector3(0.5f, 0.5f, 0.5f);
         }
 
         foreach (string tree in new[] { "Beech1", "Birch1", "Oak1", "FirTree", "Pinetree_01" })
         {
             GameObject log = Networked(tree + "_log");
-            log.AddComponent<TreeLog>();
+            log.AddComponent<TreeLog>().m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData
+            {
+                m_item = Find("Wood"), m_stackMin = 10, m_stackMax = 10
+            });
             TreeBase standing = Networked(tree).AddComponent<TreeBase>();
             standing.m_logPrefab = log;
+            standing.m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = Find("Wood"), m_stackMin = 5, m_stackMax = 5 });
         }
         Networked("Beech_Stub").AddComponent<Destructible>().m_destructibleType = DestructibleType.Tree;
         Networked("MineRock_Tin").AddComponent<MineRock>();
@@ -340,6 +355,7 @@ public static partial class GamePrefabs
             else
             {
                 go.AddComponent<MonsterAI>();
+                ((Humanoid)character).m_defaultItems = new[] { Find("Club") };
             }
             if (name == "Boar")
             {
@@ -349,6 +365,10 @@ public static partial class GamePrefabs
             if (trophy != null)
             {
                 drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = Find(trophy), m_chance = chance });
+            }
+            if (Goods.TryGetValue(name, out string good))
+            {
+                drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = Find(good), m_amountMin = 1, m_amountMax = 2 });
             }
             if (biome != Heightmap.Biome.None)
             {
@@ -492,5 +512,6 @@ public static partial class GamePrefabs
         Plant plant = go.AddComponent<Plant>();
         plant.m_grownPrefabs = new[] { Find(grown) };
         plant.m_needCultivatedGround = cultivated;
+        go.AddComponent<Collider>().size = new Vector3(0.2f, 1f, 0.2f);
     }
 }

@@ -142,6 +142,10 @@ public partial class Humanoid : Character
         if (m_utilityItem == item) m_utilityItem = null;
         if (m_trinketItem == item) m_trinketItem = null;
         item.m_equipped = false;
+        if (this is Player player)
+        {
+            player.ResetLoadedWeapon(item);
+        }
     }
 
     // Holsters the weapons: the items in both hands come off.
@@ -168,6 +172,7 @@ public partial class Humanoid : Character
         {
             return false;
         }
+        attack.ContinueChain(m_currentAttack);
         m_currentAttack = attack;
         m_currentAttackIsSecondary = secondaryAttack;
         attack.Trigger();

@@ -108,8 +108,8 @@ public partial class Player : Humanoid
         s_players.Remove(this);
     }
 
-    // Each frame: foods wear off, stats regenerate, new items become known, items nearby are picked up, the holster
-    // button puts the hand items away.
+    // Each frame: foods wear off, stats regenerate, new items become known, items nearby are picked up, the ground
+    // underfoot is noted, the holster button puts the hand items away.
     protected override void Update()
     {
         base.Update();
@@ -128,6 +128,10 @@ public partial class Player : Humanoid
             }
         }
         AutoPickup(dt);
+        if (Physics.Raycast(transform.position + Vector3.up, Vector3.down, out RaycastHit ground, 2f, LayerMask.GetMask("terrain")))
+        {
+            m_lastGroundCollider = ground.collider;
+        }
         if (this == m_localPlayer)
         {
             if (ZInput.GetButtonDown("Hide"))
@@ -663,6 +667,15 @@ public partial class Player : Humanoid
     private void SetWeaponLoaded(ItemDrop.ItemData weapon)
     {
         m_weaponLoaded = weapon;
+    }
+
+    // A weapon put away loses its load.
+    internal void ResetLoadedWeapon(ItemDrop.ItemData item)
+    {
+        if (m_weaponLoaded == item)
+        {
+            m_weaponLoaded = null;
+        }
     }
 
     // ---------- input and building ----------
