@@ -154,7 +154,8 @@ namespace Tests
             oak.m_health = 1000f;
             for (int swing = 0; swing < 3; swing++)
             {
-                p.StartAttack(null, false);
+                Assert.True(p.StartAttack(null, false));
+                Example.Program.Frames(15);
             }
             // 40 chop +5 (Woodcutting) twice, then twice that on the third swing of the combo (Timberfall).
             Assert.Equal(1000f - 45f - 45f - 90f, oak.m_health);

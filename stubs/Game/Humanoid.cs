@@ -20,6 +20,7 @@ public partial class Humanoid : Character
     protected ItemDrop.ItemData m_utilityItem;
     protected ItemDrop.ItemData m_trinketItem;
     protected Attack m_currentAttack;
+    protected Attack m_previousAttack;
     protected Animator m_animator;
     protected bool m_currentAttackIsSecondary;
     protected float m_blockTimer = 9999f;
@@ -172,7 +173,7 @@ public partial class Humanoid : Character
         {
             return false;
         }
-        attack.ContinueChain(m_currentAttack);
+        attack.ContinueChain(m_previousAttack);
         m_currentAttack = attack;
         m_currentAttackIsSecondary = secondaryAttack;
         attack.Trigger();
@@ -264,6 +265,7 @@ public partial class Humanoid : Character
         }
         if (m_currentAttack != null && m_currentAttack.IsDone())
         {
+            m_previousAttack = m_currentAttack;
             m_currentAttack = null;
         }
         DrainEquipedItemDurability(m_leftItem != null && m_leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Torch ? m_leftItem : null, dt);
