@@ -355,6 +355,9 @@ public static partial class GamePrefabs
             else
             {
                 go.AddComponent<MonsterAI>();
+            }
+            if (!animal)
+            {
                 ((Humanoid)character).m_defaultItems = new[] { Find("Club") };
             }
             if (name == "Boar")
