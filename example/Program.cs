@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 
 namespace Example
@@ -15,8 +16,21 @@ namespace Example
     {
         public static int Main(string[] args)
         {
-            TextReader input = args.Length > 0 ? new StreamReader(args[0]) : System.Console.In;
-            Boot();
+            // "--mod NAME" also loads the stand-in of another mod (stubs/Mods: EpicMMOSystem, PathOfValheiman, ArtisanMastery).
+            List<Assembly> mods = new List<Assembly>();
+            TextReader input = System.Console.In;
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--mod" && i + 1 < args.Length)
+                {
+                    mods.Add(Assembly.Load(args[++i]));
+                }
+                else
+                {
+                    input = new StreamReader(args[i]);
+                }
+            }
+            Boot(mods.ToArray());
             string line;
             while ((line = input.ReadLine()) != null)
             {
@@ -38,10 +52,10 @@ namespace Example
             return 0;
         }
 
-        /// <summary>Starts the game on the start screen with Jotunn's stand-in and both plugins loaded.</summary>
-        public static void Boot()
+        /// <summary>Starts the game on the start screen with Jotunn's stand-in, both plugins and the given mods loaded.</summary>
+        public static void Boot(params Assembly[] mods)
         {
-            GameHost.Boot(typeof(OriginalRaces.Plugin).Assembly, typeof(RentaZa.Plugin).Assembly);
+            GameHost.Boot(new[] { typeof(OriginalRaces.Plugin).Assembly, typeof(RentaZa.Plugin).Assembly }.Concat(mods).ToArray());
         }
 
         public static void Run(string line)

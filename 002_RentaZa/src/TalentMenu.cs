@@ -157,9 +157,11 @@ namespace RentaZa
                 openRequested = false;
                 // The request is dropped, not retried, when the screen is already open, there is
                 // no player, or CanOpen refuses.
+                // The request comes from a button on the inventory screen, which is shut first, so that
+                // CanOpen does not refuse for it.
+                if (!Open && p != null) InventoryGui.instance?.Hide();
                 if (!Open && p != null && CanOpen())
                 {
-                    InventoryGui.instance?.Hide();
                     // For this race the Hunting Lodge is rebuilt on every open, before the first
                     // draw.
                     if (Progress.RaceId == "wildwood") Professions.BuildLodge();

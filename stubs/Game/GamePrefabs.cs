@@ -451,6 +451,8 @@ public static partial class GamePrefabs
         shared.m_itemType = type;
         shared.m_weight = weight;
         shared.m_maxStackSize = stack;
+        // The art is missing: each item's icon is a blank placeholder.
+        shared.m_icons = new[] { Sprite.Create(new Texture2D(64, 64), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f)) };
         s_items.Add(go);
         return shared;
     }
