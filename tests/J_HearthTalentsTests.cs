@@ -41,13 +41,17 @@ namespace Tests
             return AccessTools.Method(AccessTools.TypeByName("RentaZa.Progress"), method).Invoke(null, args);
         }
 
+        private static object Node(string id)
+        {
+            return ((IDictionary)AccessTools.Field(AccessTools.TypeByName("RentaZa.Talents"), "ById").GetValue(null))[id];
+        }
+
         /// <summary>Learns each node (and first a path of predecessors to it) as the talent screen does, then applies.</summary>
         private static void Learn(params string[] ids)
         {
-            IDictionary byId = (IDictionary)AccessTools.Field(AccessTools.TypeByName("RentaZa.Talents"), "ById").GetValue(null);
             foreach (string id in ids)
             {
-                Learn(byId[id]);
+                Learn(Node(id));
             }
             Progress("Apply");
         }
@@ -99,6 +103,8 @@ namespace Tests
             Assert.Contains(Engine.Drawn, d => d.Text == "Black Forest   <color=#9e958a>1 / 3 found</color>");
             Learn("wildwood.hunt.TrophyTroll", "wildwood.hunt.TrophyTroll", "wildwood.hunt.TrophyTroll", "wildwood.hunt.TrophyTroll");
             Assert.Equal(0, p.GetInventory().CountItems("$item_trophytroll"));
+            Assert.False((bool)Progress("Learn", Node("wildwood.hunt.TrophyWolf")));
+            Assert.Equal("Bring a Wolf trophy to sacrifice", Progress("WhyNot", Node("wildwood.hunt.TrophyWolf")));
             ((BepInEx.Configuration.ConfigEntry<float>)AccessTools.Field(typeof(RentaZa.Plugin), "CritChance").GetValue(null)).Value = 0f;
             Humanoid troll = Place<Humanoid>("Troll", new Vector3(20f, 0f, 0f));
             Humanoid wolf = Place<Humanoid>("Wolf", new Vector3(25f, 0f, 0f));
