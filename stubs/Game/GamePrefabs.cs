@@ -342,7 +342,8 @@ public static partial class GamePrefabs
             GameObject go = Networked(name);
             bool animal = name == "Deer" || name == "Hen" || name == "Boar" || name == "Neck";
             Character character = animal ? go.AddComponent<Character>() : go.AddComponent<Humanoid>();
-            character.m_name = "$enemy_" + name.ToLowerInvariant();
+            // The name key drops the prefab name's underscores: gd_king is $enemy_gdking.
+            character.m_name = "$enemy_" + name.ToLowerInvariant().Replace("_", "");
             character.m_health = health;
             character.m_boss = boss;
             character.m_faction = boss ? Character.Faction.Boss
