@@ -111,10 +111,17 @@ namespace Tests
             Inventory chest = Place("piece_chest_wood", p, 10f).GetComponent<Container>().GetInventory();
             chest.AddItem(ZNetScene.instance.GetPrefab("Wood"), 10);
             Give(p, "Wood", 2);
+            InventoryGui.instance.Show(null);
+            Func<bool> craftable = () => Traverse.Create(InventoryGui.instance).Field<List<KeyValuePair<Recipe, bool>>>("m_availableRecipes").Value
+                .First(r => r.Key.name == "Recipe_Club").Value;
             // without the talent the chest's wood does not count
+            Program.Frames(2);
+            Assert.False(craftable());
             Craft(p, "Club");
             Assert.Equal(2, p.GetInventory().CountItems("$item_wood"));
             Learn("craft.storage");
+            Program.Frames(1);
+            Assert.True(craftable());
             string log = Fresh.Output(() => Craft(p, "Club"));
             Assert.Contains("Took 4 items from your chests", log);
             Assert.Equal("$item_club", p.GetInventory().GetAllItems().Last().m_shared.m_name);
@@ -157,10 +164,27 @@ namespace Tests
             }
             Assert.Contains("Thrifty Smith: kept 1", log);
 
+            // Master Weaponsmith: one first upgrade in four costs nothing
+            ZoneSystem.instance.m_globalKeys.Add("defeated_gdking");
+            Learn("cap.masterWeapon");
+            Inventory inv = p.GetInventory();
+            for (int i = 0; i < 20 && !log.Contains("Master Weaponsmith"); i++)
+            {
+                inv.RemoveItem(sword);
+                Give(p, "Wood", 3);
+                Give(p, "LeatherScraps", 3);
+                Give(p, "Bronze", 12);
+                sword = Craft(p, "SwordBronze");
+                bronze = inv.CountItems("$item_bronze");
+                log = Fresh.Output(() => Craft(p, "SwordBronze", sword));
+            }
+            Assert.Contains("Master Weaponsmith: this first upgrade cost no materials", log);
+            Assert.Equal(2, sword.m_quality);
+            Assert.Equal(bronze, inv.CountItems("$item_bronze"));
+
             // Salvager: hover the item at the forge, press End, confirm
             Learn("salvage");
             ItemDrop.ItemData old = Give(p, "SwordBronze");
-            Inventory inv = p.GetInventory();
             int wood = inv.CountItems("$item_wood");
             bronze = inv.CountItems("$item_bronze");
             InventoryGui.instance.Show(null);

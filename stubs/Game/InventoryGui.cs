@@ -1,4 +1,5 @@
 // Stand-in for the game's InventoryGui (only the members the plugins use).
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -15,6 +16,8 @@ public partial class InventoryGui : MonoBehaviour
     private Recipe m_craftRecipe;
     private ItemDrop.ItemData m_craftUpgradeItem;
     private bool m_visible;
+    // The crafting panel: each recipe offered here, with whether its materials are at hand.
+    private readonly List<KeyValuePair<Recipe, bool>> m_availableRecipes = new List<KeyValuePair<Recipe, bool>>();
 
     private void Awake()
     {
@@ -44,6 +47,19 @@ public partial class InventoryGui : MonoBehaviour
             {
                 m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), null, null);
             }
+            List<Recipe> recipes = new List<Recipe>();
+            player.GetAvailableRecipes(ref recipes);
+            UpdateRecipeList(recipes);
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateRecipeList(List<Recipe> recipes)
+    {
+        m_availableRecipes.Clear();
+        foreach (Recipe recipe in recipes)
+        {
+            m_availableRecipes.Add(new KeyValuePair<Recipe, bool>(recipe, Player.m_localPlayer.HaveRequirements(recipe, false, 1)));
         }
     }
 

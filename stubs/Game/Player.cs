@@ -639,6 +639,19 @@ public partial class Player : Humanoid
         return true;
     }
 
+    // The inventory holds each material of the recipe at that quality level.
+    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel)
+    {
+        foreach (Piece.Requirement req in recipe.m_resources)
+        {
+            if (req.m_resItem != null && m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.GetAmount(qualityLevel))
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+
     // Takes each requirement's amount (for that quality level, times the multiplier) from the inventory.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
