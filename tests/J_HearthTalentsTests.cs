@@ -28,7 +28,10 @@ namespace Tests
         private static Player Enter(string race)
         {
             Example.Program.Boot();
-            Example.Program.Run("play");
+            GameHost.Play("Viking");
+            // The world's ZNetScene wakes with it, before the first frame: the Hunting Lodge is built then.
+            Assert.NotEmpty(Traverse.Create(AccessTools.TypeByName("RentaZa.Professions")).Field("Lodge").Field("Nodes").GetValue<IList>());
+            Example.Program.Frames(1);
             Player p = Player.m_localPlayer;
             p.m_customData["RotR.Race"] = race;
             Example.Program.Frames(2);
