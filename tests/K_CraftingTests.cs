@@ -282,10 +282,14 @@ namespace Tests
             Assert.True(p.StartAttack(Place("Troll", p, 1f).GetComponent<Character>(), false));
             Assert.Equal(100f - 0.7f, axe.m_durability, 3);
             HitData hit = new HitData();
-            hit.m_damage.m_blunt = 40f;
+            hit.m_damage.m_blunt = 20f;
             p.Damage(hit);
-            // the bronze chest soaks 8; a fifth of the wear on the 32 left comes back
-            Assert.Equal(100f - 32f * 0.5f * 0.8f, chest.m_durability, 3);
+            // the bronze chest soaks 8; a fifth of the wear on the 12 left comes back
+            Assert.Equal(100f - 12f * 0.5f * 0.8f, chest.m_durability, 3);
+            // a block wears the axe too
+            p.SetBlocking(true);
+            p.Damage(new HitData { m_blockable = true });
+            Assert.Equal(100f - 0.7f * 2f, axe.m_durability, 3);
         }
 
         public static void Pickup()
