@@ -60,7 +60,7 @@ public static partial class GameHost
         hud.AddComponent<StoreGui>();
         hud.AddComponent<Menu>();
         hud.AddComponent<Chat>();
-        hud.AddComponent<GameCamera>();
+        new GameObject("Main Camera", typeof(Camera)).AddComponent<GameCamera>();
         Player player = new GameObject("Player").AddComponent<Player>();
         player.gameObject.AddComponent<PlayerController>();
         player.SetPlayerName(name);

@@ -2,7 +2,7 @@
 using System.Text.RegularExpressions;
 
 // The stand-in game has no translation table: each "$token" word comes out as "[token]", the
-// game's form for a token without a translation.
+// game's form for a token without a translation; "$KEY_<button>" is the key bound to that button.
 public partial class Localization
 {
     private static Localization m_instance;
@@ -14,6 +14,7 @@ public partial class Localization
 
     public string Localize(string text)
     {
-        return text == null ? null : Regex.Replace(text, @"\$([A-Za-z0-9_]+)", m => "[" + m.Groups[1].Value + "]");
+        return text == null ? null : Regex.Replace(text, @"\$([A-Za-z0-9_]+)", m => m.Groups[1].Value.StartsWith("KEY_")
+            ? ZInput.GetBoundKeyString(m.Groups[1].Value.Substring(4)) : "[" + m.Groups[1].Value + "]");
     }
 }

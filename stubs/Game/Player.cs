@@ -48,6 +48,7 @@ public partial class Player : Humanoid
     public float m_maxAdrenaline = 100f;
     public float m_staminaRegen = 6f;
     public float m_eitrRegen = 2f;
+    public float m_maxInteractDistance = 5f;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 
     private Skills m_skills;
@@ -92,6 +93,10 @@ public partial class Player : Humanoid
         visual.transform.SetParent(transform, false);
         m_animator = visual.AddComponent<Animator>();
         visual.AddComponent<CharacterAnimEvent>();
+        if (GetComponent<VisEquipment>() == null)
+        {
+            gameObject.AddComponent<VisEquipment>();
+        }
         m_foods = new List<Food>();
         m_knownMaterial = new HashSet<string>();
         m_knownTexts = new Dictionary<string, string>();
@@ -139,6 +144,7 @@ public partial class Player : Humanoid
                 HideHandItems();
             }
             UpdatePlacement(TakeInput(), dt);
+            UpdateHover(TakeInput());
         }
     }
 
@@ -215,6 +221,27 @@ public partial class Player : Humanoid
     public GameObject GetHoverObject()
     {
         return m_hovering;
+    }
+
+    // The nearest thing within reach that has a hover text is the one looked at; Use (E) uses it, the
+    // alternative use while AltPlace (Shift) is held.
+    private void UpdateHover(bool takeInput)
+    {
+        m_hovering = null;
+        float best = m_maxInteractDistance;
+        foreach (MonoBehaviour b in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+        {
+            float d = b is Hoverable ? Vector3.Distance(b.transform.position, transform.position) : float.MaxValue;
+            if (d <= best)
+            {
+                best = d;
+                m_hovering = b.gameObject;
+            }
+        }
+        if (takeInput && m_hovering != null && ZInput.GetButtonDown("Use"))
+        {
+            m_hovering.GetComponent<Interactable>()?.Interact(this, false, ZInput.GetButton("AltPlace"));
+        }
     }
 
     public Collider GetLastGroundCollider()

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public partial class Vegvisir : MonoBehaviour
+public partial class Vegvisir : MonoBehaviour, Hoverable, Interactable
 {
     public partial class VegvisrLocation
     {

@@ -5,4 +5,13 @@ public partial class VisEquipment : MonoBehaviour
 {
     public Transform m_leftHand;
     public Transform m_rightHand;
+
+    // The model's hand bones, where held items and hand effects hang.
+    private void Awake()
+    {
+        m_leftHand = new GameObject("LeftHand").transform;
+        m_leftHand.SetParent(transform, false);
+        m_rightHand = new GameObject("RightHand").transform;
+        m_rightHand.SetParent(transform, false);
+    }
 }

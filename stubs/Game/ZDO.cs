@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-// A network object's data: values by key, a string key stored under its stable hash.
+// A network object's data: values by key, a string key stored under its stable hash (GetStableHashCode).
 public partial class ZDO
 {
     public ZDOID m_uid;
@@ -27,12 +27,7 @@ public partial class ZDO
 
     public static int GetHash(string name)
     {
-        int hash = 5381;
-        foreach (char c in name)
-        {
-            hash = unchecked(hash * 33 ^ c);
-        }
-        return hash;
+        return name.GetStableHashCode();
     }
 
     public void Set(string name, int value) { Set(GetHash(name), value); }

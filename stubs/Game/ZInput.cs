@@ -11,6 +11,7 @@ public partial class ZInput
     {
         { "Hide", KeyCode.R },
         { "Use", KeyCode.E },
+        { "AltPlace", KeyCode.LeftShift },
         { "Inventory", KeyCode.Tab },
         { "Map", KeyCode.M },
         { "Jump", KeyCode.Space },
@@ -20,6 +21,17 @@ public partial class ZInput
     public static bool GetButtonDown(string name)
     {
         return s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
+    }
+
+    public static bool GetButton(string name)
+    {
+        return s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKey(key);
+    }
+
+    // The name of the key a button is bound to, as hover texts show it.
+    public static string GetBoundKeyString(string name)
+    {
+        return s_buttons.TryGetValue(name, out KeyCode key) ? key.ToString() : name;
     }
 
     public static bool GetKeyDown(KeyCode key, bool logWarning = true)

@@ -65,21 +65,15 @@ namespace UnityEngine
             return !(a == b);
         }
 
+        // As in Unity, the object goes at the end of the frame (or after t seconds), not at once.
         public static void Destroy(Object obj)
         {
-            Engine.DestroyNow(obj);
+            Destroy(obj, 0f);
         }
 
         public static void Destroy(Object obj, float t)
         {
-            if (t <= 0f)
-            {
-                Engine.DestroyNow(obj);
-            }
-            else
-            {
-                Engine.DestroyLater(obj, Time.time + t);
-            }
+            Engine.DestroyLater(obj, Time.time + Mathf.Max(0f, t));
         }
 
         public static void DestroyImmediate(Object obj)
