@@ -25,9 +25,9 @@ namespace Tests
             AccessTools.Method("OriginalRaces.Effects:SetRace").Invoke(null, new object[] { p, Races.Get(race) });
         }
 
-        private static BepInEx.Configuration.ConfigEntry<bool> Setting(string name)
+        private static void Set<T>(string name, T value)
         {
-            return (BepInEx.Configuration.ConfigEntry<bool>)AccessTools.Field("OriginalRaces.Plugin:" + name).GetValue(null);
+            ((BepInEx.Configuration.ConfigEntry<T>)AccessTools.Field("OriginalRaces.Plugin:" + name).GetValue(null)).Value = value;
         }
 
         private static bool Has(Player p, string effect)
@@ -36,7 +36,7 @@ namespace Tests
         }
 
         [Fact]
-        public void R11_homeland_effect_on_at_home_off_elsewhere()
+        public void R11_homeland_effect_on_at_home_off_elsewhere_and_glacier_skin_calms_the_storm()
         {
             Fresh.Run(typeof(G_HomelandRespecLooksTests), nameof(Homeland));
         }
@@ -48,14 +48,17 @@ namespace Tests
             Assert.True(Has(p, "RotR_FrostStride"));
             Assert.Null(p.GetSEMan().AddStatusEffect(SEMan.s_statusEffectCold));
             EnvMan.instance.m_startDayFraction = 0.9f;
+            EnvMan.instance.m_currentEnv = "SnowStorm";
+            Example.Program.Run("key R");
             Example.Program.Run("wait 1");
             Assert.True(Has(p, "RotR_Starlit"));
+            Assert.Equal("Snow", EnvMan.instance.GetCurrentEnvironment().m_name);
             Object.FindObjectOfType<Heightmap>().m_biome = Heightmap.Biome.Meadows;
             Example.Program.Run("wait 1");
             Assert.False(Has(p, "RotR_Home_frostborn"));
             Assert.False(Has(p, "RotR_FrostStride"));
         }
-    
+
         [Fact]
         public void R11_each_race_home_rule()
         {
@@ -83,24 +86,9 @@ namespace Tests
             Assert.Null(p.GetComponentInChildren<Demister>());
             SE_Stats home = (SE_Stats)p.GetSEMan().GetStatusEffect("RotR_Home_berserkir".GetStableHashCode());
             Assert.Equal(-0.25f, home.m_runStaminaDrainModifier);
-            Setting("HomelandBonuses").Value = false;
+            Set("HomelandBonuses", false);
             Example.Program.Run("wait 1");
             Assert.False(Has(p, "RotR_Home_berserkir"));
-        }
-
-        [Fact]
-        public void R11_glacier_skin_calms_the_snowstorm()
-        {
-            Fresh.Run(typeof(G_HomelandRespecLooksTests), nameof(CalmStorm));
-        }
-
-        public static void CalmStorm()
-        {
-            Enter("frostborn", Heightmap.Biome.Mountain);
-            EnvMan.instance.m_currentEnv = "SnowStorm";
-            Example.Program.Run("key R");
-            Example.Program.Run("wait 1");
-            Assert.Equal("Snow", EnvMan.instance.GetCurrentEnvironment().m_name);
         }
 
         [Fact]
@@ -112,8 +100,7 @@ namespace Tests
         public static void Vegvisir()
         {
             Player p = Enter("frostborn", Heightmap.Biome.Meadows);
-            GameObject stone = Object.Instantiate(ZNetScene.instance.GetPrefab("Vegvisir_Eikthyr"), p.transform.position + Vector3.forward, Quaternion.identity);
-            Assert.Contains("LeftShift + E</b></color>] Change race", stone.GetComponent<global::Vegvisir>().GetHoverText());
+            Assert.Contains("LeftShift + E</b></color>] Change race", p.GetHoverObject().GetComponent<global::Vegvisir>().GetHoverText());
             Example.Program.Run("key E");
             Assert.DoesNotContain(Engine.Drawn, d => d.Text == "Be reborn");
             Example.Program.Run("key LeftShift+E");
@@ -130,11 +117,6 @@ namespace Tests
         private static bool Change(Player p, string race)
         {
             return (bool)AccessTools.Method("OriginalRaces.Respec:TryChange").Invoke(null, new object[] { p, Races.Get(race) });
-        }
-
-        private static void Set<T>(string name, T value)
-        {
-            ((BepInEx.Configuration.ConfigEntry<T>)AccessTools.Field("OriginalRaces.Plugin:" + name).GetValue(null)).Value = value;
         }
 
         public static void ChangeRules()
@@ -180,7 +162,7 @@ namespace Tests
             Transform hand = p.GetComponent<VisEquipment>().m_leftHand;
             Assert.NotNull(hand.Find("RotR_HandGlow_Glacier"));
             Assert.Contains(Object.FindObjectsOfType<GameObject>(), g => g.name == "RotR PowerRing");
-            Setting("HandGlowOn").Value = false;
+            Set("HandGlowOn", false);
             Example.Program.Run("wait 2");
             Assert.Equal(0, hand.childCount);
 

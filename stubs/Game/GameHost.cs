@@ -65,5 +65,7 @@ public static partial class GameHost
         player.gameObject.AddComponent<PlayerController>();
         player.SetPlayerName(name);
         Player.m_localPlayer = player;
+        // Eikthyr's rune stone stands a few steps ahead of where the character enters the world.
+        Object.Instantiate(ZNetScene.instance.GetPrefab("Vegvisir_Eikthyr"), new Vector3(0f, 0f, 3f), Quaternion.identity);
     }
 }
