@@ -93,10 +93,7 @@ public partial class Player : Humanoid
         visual.transform.SetParent(transform, false);
         m_animator = visual.AddComponent<Animator>();
         visual.AddComponent<CharacterAnimEvent>();
-        if (GetComponent<VisEquipment>() == null)
-        {
-            gameObject.AddComponent<VisEquipment>();
-        }
+        gameObject.AddComponent<VisEquipment>();
         m_foods = new List<Food>();
         m_knownMaterial = new HashSet<string>();
         m_knownTexts = new Dictionary<string, string>();
