@@ -92,7 +92,7 @@ namespace Tests
         }
 
         [Fact]
-        public void R12_shift_e_at_eikthyrs_vegvisir_opens_the_respec_screen()
+        public void R12_shift_e_at_eikthyrs_vegvisir_changes_race_on_the_respec_screen()
         {
             Fresh.Run(typeof(G_HomelandRespecLooksTests), nameof(Vegvisir));
         }
@@ -106,6 +106,11 @@ namespace Tests
             Example.Program.Run("key LeftShift+E");
             Example.Program.Run("frames 1");
             Assert.Contains(Engine.Drawn, d => d.Text == "Be reborn");
+            Example.Program.Run("click Got it");
+            Example.Program.Run("key RightArrow");
+            Example.Program.Run("key Return");
+            Example.Program.Run("click Become Ashkin");
+            Assert.Equal("ashkin", p.m_customData["RotR.Race"]);
         }
 
         [Fact]
