@@ -2193,7 +2193,6 @@ namespace RentaZa
                 var race = w != null && Talents.RaceWeapon(w, dual ? Skills.SkillType.Pickaxes : w.m_shared.m_skillType);
                 var cut = V("stam.attack") + (race ? V("stam.weapon") : 0f) + (dual ? V("twin.picks") : 0f)
                     + (race && RacesBridge.Raging ? V("stam.rageWeapon") : 0f)
-                    + (race && RacesBridge.Raging && Has("cap.unstoppable") ? 0.15f : 0f)
                     + (w != null && w.m_shared.m_skillType == Skills.SkillType.Knives && RacesBridge.PowerActive(me, "Bogveil")
                         ? V("stam.veiledKnife") : 0f)
                     + (ArtisanCompat.IsPickaxe(w) && RacesBridge.PowerActive(me, "DeepDelve") ? V("delve.stamina") : 0f)
