@@ -22,6 +22,30 @@ namespace Tests
             Fresh.Run(typeof(I_TalentEffectsTests), nameof(DefaultDefence));
         }
 
+        [Fact]
+        public void T4_berserkir_trees()
+        {
+            Fresh.Run(typeof(I_TalentEffectsTests), nameof(Berserkir));
+        }
+
+        [Fact]
+        public void T4_frostborn_trees()
+        {
+            Fresh.Run(typeof(I_TalentEffectsTests), nameof(Frostborn));
+        }
+
+        [Fact]
+        public void T4_ashkin_trees()
+        {
+            Fresh.Run(typeof(I_TalentEffectsTests), nameof(Ashkin));
+        }
+
+        [Fact]
+        public void T4_mirewalker_trees()
+        {
+            Fresh.Run(typeof(I_TalentEffectsTests), nameof(Mirewalker));
+        }
+
         /// <summary>Boots both plugins, enters a world whose bosses are down at level 50, with the race given (or none).</summary>
         internal static Player Enter(string race)
         {
@@ -128,15 +152,38 @@ namespace Tests
         }
 
         /// <summary>The health a hit of <paramref name="slash"/> slash (or fire) from <paramref name="from"/> takes from the local player.</summary>
-        internal static float Taken(Player p, Character from, float slash, float fire = 0f)
+        internal static float Taken(Player p, Character from, float slash, float fire = 0f, float poison = 0f)
         {
             p.SetHealth(p.GetMaxHealth());
             HitData hit = new HitData();
             hit.m_damage.m_slash = slash;
             hit.m_damage.m_fire = fire;
+            hit.m_damage.m_poison = poison;
             hit.SetAttacker(from);
             p.Damage(hit);
             return p.GetMaxHealth() - p.GetHealth();
+        }
+
+        /// <summary>The health an arrow of 20 pierce from the local player takes from <paramref name="c"/>.</summary>
+        private static float Shot(Character c)
+        {
+            HitData hit = new HitData { m_skill = Skills.SkillType.Bows, m_ranged = true };
+            hit.m_damage.m_pierce = 20f;
+            hit.SetAttacker(Player.m_localPlayer);
+            float before = c.GetHealth();
+            c.Damage(hit);
+            return before - c.GetHealth();
+        }
+
+        /// <summary>The race power's cooldown in seconds, as the races plugin tells it.</summary>
+        internal static float Cooldown(string race)
+        {
+            return float.Parse(OriginalRaces.TalentHooks.PowerInfo(race).Split('\n')[2]);
+        }
+
+        internal static StatusEffect Effect(Player p, string name)
+        {
+            return p.GetSEMan().GetStatusEffect(name.GetStableHashCode());
         }
 
         internal static SE_Stats Passive(Player p)
@@ -198,6 +245,95 @@ namespace Tests
             Assert.Equal(0.4f * p.GetMaxHealth(), p.GetHealth(), 3);
             Taken(p, troll, 1000f);
             Assert.True(p.IsDead());
+        }
+
+        public static void Berserkir()
+        {
+            Player p = Enter("berserkir");
+            Character troll = Spawn("Troll");
+            Equip(p, "AxeBronze");
+            float plain = Swing(p, troll), stamina = SwingStamina(p), adrenaline = OriginalRaces.TalentHooks.AdrenalineMax;
+            Learn(Ranks("berserkir.off.DualAxeMastery", 4).Concat(Ranks("berserkir.off.AxeStamina", 3))
+                .Concat(Ranks("berserkir.def.MaxAdrenaline", 3)).Concat(Ranks("berserkir.def.ArmorConversion", 5))
+                .Concat(Ranks("berserkir.race.RageDuration", 3)).Concat(Ranks("berserkir.race.RageSpeed", 3))
+                .Concat(Ranks("berserkir.race.RageRecovery", 3)).Concat(Ranks("berserkir.race.AdrenalineRetention", 2))
+                .Concat(new[] { "berserkir.race.Unstoppable" }).ToArray());
+            Assert.Equal(0.85f * stamina, SwingStamina(p), 3);
+            Assert.Equal(adrenaline + 15f, OriginalRaces.TalentHooks.AdrenalineMax);
+            OriginalRaces.TalentHooks.Adrenaline = 20f;
+            Assert.Equal(20f, p.GetBodyArmor(), 3);
+            OriginalRaces.TalentHooks.Adrenaline = OriginalRaces.TalentHooks.AdrenalineMax;
+            Example.Program.Frames(1);
+            Assert.Equal(30f + 12f, Effect(p, "RotR_BerserkirRage").m_ttl);
+            // Unstoppable's 15% comes on top of the 15% of Axe Stamina, once.
+            Assert.Equal(0.7f * stamina, SwingStamina(p), 3);
+            // The path to Unstoppable passes Rage Damage (+5% in Rage).
+            Assert.Equal(1.15f * plain, Swing(p, troll), 3);
+        }
+
+        public static void Frostborn()
+        {
+            Player p = Enter("frostborn");
+            Character troll = Spawn("Troll", 3f);
+            Equip(p, "Bow");
+            float shot = Shot(troll), stamina = SwingStamina(p), cooldown = Cooldown("frostborn");
+            Learn(Ranks("frostborn.off.BowDamage", 5).Concat(Ranks("frostborn.def.SteadyAim", 4)).Concat(Ranks("frostborn.def.FallDamage", 3))
+                .Concat(new[] { "frostborn.def.DrawEconomy" }).Concat(Ranks("frostborn.race.CooldownReduction", 3))
+                .Concat(Ranks("frostborn.race.FrostAura", 3)).Concat(Ranks("frostborn.race.GlacierSkinArmor", 4))
+                .Concat(Ranks("frostborn.race.GlacierDuration", 3)).Concat(new[] { "frostborn.race.Avalanche" }).ToArray());
+            Assert.Equal(1.1f * shot, Shot(troll), 3);
+            Assert.Equal(0.9f * stamina, SwingStamina(p), 3);
+            Assert.Equal(Mathf.Round(0.76f * cooldown), Cooldown("frostborn"));
+            float health = troll.GetHealth();
+            Example.Program.Key("R");
+            Assert.Equal(5f, health - troll.GetHealth(), 3);
+            Assert.Equal(25f + 6f, Effect(p, "RotR_GlacierSkin").m_ttl);
+            Assert.Equal(30f + 16f, p.GetBodyArmor(), 3);
+            health = troll.GetHealth();
+            Taken(p, troll, 10f);
+            Assert.Equal(15f, health - troll.GetHealth(), 3);
+        }
+
+        public static void Ashkin()
+        {
+            Player p = Enter("ashkin");
+            Character troll = Spawn("Troll");
+            Equip(p, "Club");
+            float plain = Swing(p, troll), fire = Taken(p, troll, 0f, 10f), cooldown = Cooldown("ashkin");
+            Learn(Ranks("ashkin.off.ClubDamage", 5).Concat(Ranks("ashkin.off.PickaxeDamage", 2)).Concat(Ranks("ashkin.def.BlockForce", 3))
+                .Concat(new[] { "ashkin.off.ForgefireWrath" }).Concat(Ranks("ashkin.def.FireResistance", 5))
+                .Concat(Ranks("ashkin.def.HeavyArmorStamina", 3)).Concat(Ranks("ashkin.race.Radius", 3))
+                .Concat(Ranks("ashkin.race.FireDamage", 4)).Concat(Ranks("ashkin.race.Cooldown", 3)).ToArray());
+            // The path to Forgefire Wrath passes Fire Infusion (+2 fire) and Blunt Mastery (+2% blunt).
+            float club = 1.125f * 1.02f * plain;
+            Assert.Equal(club + 2f, Swing(p, troll), 3);
+            Assert.Equal(0.8f * fire, Taken(p, troll, 0f, 10f), 3);
+            Assert.Equal(Mathf.Round(0.82f * cooldown), Cooldown("ashkin"));
+            Equip(p, "ArmorIronChest");
+            Example.Program.Run("wait 1");
+            Assert.Equal(-0.12f, Passive(p).m_runStaminaDrainModifier, 3);
+            // The troll burns from the last swing's fire: a quarter of the blunt damage comes on top as fire.
+            Assert.Equal(1.25f * club + 2f, Swing(p, troll), 3);
+        }
+
+        public static void Mirewalker()
+        {
+            Player p = Enter("mirewalkers");
+            Character troll = Spawn("Troll");
+            Equip(p, "KnifeChitin");
+            float plain = Swing(p, troll), stamina = SwingStamina(p), poison = Taken(p, troll, 0f, 0f, 10f), cooldown = Cooldown("mirewalkers");
+            Learn(Ranks("mirewalkers.off.KnifeDamage", 5).Concat(Ranks("mirewalkers.def.PoisonResistance", 4))
+                .Concat(Ranks("mirewalkers.race.Duration", 4)).Concat(Ranks("mirewalkers.race.Cooldown", 3))
+                .Concat(Ranks("mirewalkers.race.Movement", 3)).Concat(new[] { "mirewalkers.race.QuietGrip", "mirewalkers.race.VeilStrike" }).ToArray());
+            Assert.Equal(0.8f * poison, Taken(p, troll, 0f, 0f, 10f), 3);
+            Assert.Equal(Mathf.Round(0.79f * cooldown), Cooldown("mirewalkers"));
+            Example.Program.Key("R");
+            StatusEffect veil = Effect(p, "RotR_Bogveil");
+            Assert.Equal(60f + 20f, veil.m_ttl);
+            Assert.Equal(0.15f, ((SE_Stats)veil).m_speedModifier, 3);
+            Assert.Equal(0.75f * stamina, SwingStamina(p), 3);
+            Assert.Equal(2.5f * 1.125f * plain, Swing(p, troll), 3);
+            Assert.Equal(1.125f * plain, Swing(p, troll), 3);
         }
     }
 }
