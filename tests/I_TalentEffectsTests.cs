@@ -229,15 +229,16 @@ namespace Tests
             ItemDrop.ItemData chest = Equip(p, "ArmorBronzeChest");
             Equip(p, "ShieldWood");
             float armor = p.GetBodyArmor();
-            p.SetBlocking(true);
+            Engine.Hold(KeyCode.Mouse1, true);
             Example.Program.Run("wait 0.5");
             Assert.Equal(12f, Taken(p, troll, 30f));
             Learn(Ranks("def.Toughness", 5).Concat(Ranks("def.Blockpower", 3)).Concat(Ranks("def.Elementalward", 4)).ToArray());
             Assert.Equal(1.1f * armor, p.GetBodyArmor(), 3);
             // 30 slash less 11.2 block power, then 8.8 armour.
             Assert.Equal(10f, Taken(p, troll, 30f), 3);
-            p.SetBlocking(false);
+            Engine.Hold(KeyCode.Mouse1, false);
             p.UnequipItem(chest);
+            Example.Program.Frames(1);
             Assert.Equal(0.88f * fire, Taken(p, troll, 0f, 10f), 3);
             Learn("def.Bulwark", "def.LastStand");
             string said = Fresh.Output(() => Taken(p, troll, 1000f));
