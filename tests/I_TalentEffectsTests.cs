@@ -107,9 +107,9 @@ namespace Tests
             return item;
         }
 
-        internal static Character Spawn(string prefab, float x = 1f)
+        internal static Character Spawn(string prefab, float x = 1f, float z = 0f)
         {
-            return Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), new Vector3(x, 0f, 0f), Quaternion.identity).GetComponent<Character>();
+            return Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), new Vector3(x, 0f, z), Quaternion.identity).GetComponent<Character>();
         }
 
         /// <summary>The health the local player's swing takes from <paramref name="c"/>.</summary>
@@ -133,7 +133,7 @@ namespace Tests
             return used;
         }
 
-        private static void Away(Player p, System.Action act)
+        internal static void Away(Player p, System.Action act)
         {
             p.transform.position += Vector3.forward * -50f;
             act();
@@ -164,10 +164,10 @@ namespace Tests
             return p.GetMaxHealth() - p.GetHealth();
         }
 
-        /// <summary>The health an arrow of 20 pierce from the local player takes from <paramref name="c"/>.</summary>
-        private static float Shot(Character c)
+        /// <summary>The health a shot (an arrow, or a spell) of 20 pierce from the local player takes from <paramref name="c"/>.</summary>
+        internal static float Shot(Character c, Skills.SkillType skill = Skills.SkillType.Bows)
         {
-            HitData hit = new HitData { m_skill = Skills.SkillType.Bows, m_ranged = true };
+            HitData hit = new HitData { m_skill = skill, m_ranged = true };
             hit.m_damage.m_pierce = 20f;
             hit.SetAttacker(Player.m_localPlayer);
             float before = c.GetHealth();

@@ -1433,7 +1433,7 @@ namespace RentaZa
                     shakeSwing = t;
                     if (++shakeCount % (dwegirDual ? 8 : 4)== 0)
                     {
-                        Splash(me, __instance, 4f, 0f, total * V(""), 4f);
+                        Splash(me, __instance, 4f, 0f, total * V("cap.earthshaker"), 4f);
                         TalentVfx.Play(__instance.transform.position, TalentVfx.Effect.Forge, 1f);
                     }
                 }
