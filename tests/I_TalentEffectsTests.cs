@@ -315,6 +315,10 @@ namespace Tests
             Assert.Equal(-0.12f, Passive(p).m_runStaminaDrainModifier, 3);
             // The troll burns from the last swing's fire: a quarter of the blunt damage comes on top as fire.
             Assert.Equal(1.25f * club + 2f, Swing(p, troll), 3);
+            // Cinder Burst reaches 3 m further, to a troll 10 m away, and burns for 24 more (Clubs Scaling on the path adds 0.3 a level).
+            Spawn("Troll", 10f);
+            float burn = 25f + 24f + 0.8f * p.GetSkills().GetSkillLevel(Skills.SkillType.Clubs);
+            Assert.Contains("Cinder Burst: " + burn.ToString("0") + " fire damage to 2 enemies", Fresh.Output(() => Example.Program.Key("R")));
         }
 
         public static void Mirewalker()
