@@ -265,7 +265,9 @@ namespace Tests
             Assert.Equal(20f, p.GetBodyArmor(), 3);
             OriginalRaces.TalentHooks.Adrenaline = OriginalRaces.TalentHooks.AdrenalineMax;
             Example.Program.Frames(1);
-            Assert.Equal(30f + 12f, Effect(p, "RotR_BerserkirRage").m_ttl);
+            SE_Stats rage = (SE_Stats)Effect(p, "RotR_BerserkirRage");
+            Assert.Equal(30f + 12f, rage.m_ttl);
+            Assert.Equal(0.15f + 0.09f, rage.m_speedModifier, 3);
             // Unstoppable's 15% comes on top of the 15% of Axe Stamina, once.
             Assert.Equal(0.7f * stamina, SwingStamina(p), 3);
             // The path to Unstoppable passes Rage Damage (+5% in Rage).
