@@ -3,6 +3,7 @@ using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
+using static Tests.I_TalentEffectsTests;
 
 namespace Tests
 {
@@ -47,26 +48,6 @@ namespace Tests
         private static object Node(string id)
         {
             return ((IDictionary)AccessTools.Field(AccessTools.TypeByName("RentaZa.Talents"), "ById").GetValue(null))[id];
-        }
-
-        /// <summary>Learns each node (and first a path of predecessors to it) as the talent screen does, then applies.</summary>
-        private static void Learn(params string[] ids)
-        {
-            foreach (string id in ids)
-            {
-                Learn(Node(id));
-            }
-            Progress("Apply");
-        }
-
-        private static void Learn(object node)
-        {
-            object[] before = (object[])AccessTools.Field(node.GetType(), "Predecessors").GetValue(node);
-            if ((int)Progress("Rank", node) == 0 && before.Length > 0 && before.All(n => (int)Progress("Rank", n) == 0))
-            {
-                Learn(before[0]);
-            }
-            Assert.True((bool)Progress("Learn", node), Progress("WhyNot", node) as string);
         }
 
         private static T Place<T>(string prefab, Vector3 at) where T : Component

@@ -97,19 +97,6 @@ namespace Tests
                 .Single(n => Traverse.Create(n).Field("Name").GetValue<string>() == "Twin Picks");
         }
 
-        /// <summary>Learns one rank of the node as the talent screen does, a predecessor first where it needs one.</summary>
-        private static void Learn(object node)
-        {
-            Func<object, int> rank = n => (int)AccessTools.Method(Progress, "Rank").Invoke(null, new[] { n });
-            Array before = Traverse.Create(node).Field("Predecessors").GetValue<Array>();
-            if (rank(node) == 0 && before.Length > 0 && !before.Cast<object>().Any(n => rank(n) > 0))
-            {
-                Learn(before.GetValue(0));
-            }
-            Assert.True((bool)AccessTools.Method(Progress, "Learn").Invoke(null, new[] { node }),
-                (string)AccessTools.Method(Progress, "WhyNot").Invoke(null, new[] { node }));
-        }
-
         private static float Stamina(Player p, string prefab)
         {
             ItemDrop.ItemData pick = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
@@ -131,11 +118,7 @@ namespace Tests
             Example.Program.Run("console talentlevel 20");
             Assert.False(Traverse.Create(TwinPicks()).Field("Planned").GetValue<bool>());
             float pickBefore = Stamina(p, "PickaxeAntler"), dualBefore = Stamina(p, "PickaxeDualMinerAntler");
-            for (int i = 0; i < 3; i++)
-            {
-                Learn(TwinPicks());
-            }
-            AccessTools.Method(Progress, "Apply").Invoke(null, null);
+            I_TalentEffectsTests.Learn(I_TalentEffectsTests.Ranks("dwegir.off.TwinPicks", 3));
             Assert.Equal(pickBefore, Stamina(p, "PickaxeAntler"));
             Assert.True(Stamina(p, "PickaxeDualMinerAntler") < dualBefore);
         }
