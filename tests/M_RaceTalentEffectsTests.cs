@@ -57,8 +57,7 @@ namespace Tests
                 .Concat(Ranks("wildwood.def.ForestStalker", 3)).Concat(new[] { "wildwood.def.WildResilience" })
                 .Concat(Ranks("wildwood.race.Duration", 4)).Concat(Ranks("wildwood.race.Radius", 3)).Concat(Ranks("wildwood.race.Cooldown", 3)).ToArray());
             Assert.Equal(0.82f * stamina, SwingStamina(p), 3);
-            // The path to Wild Resilience passes Animal Slayer: +2 to animals, whose faction the stand-in troll shares.
-            Assert.Equal(1.125f * plain + 2f, Swing(p, troll), 3);
+            Assert.Equal(1.125f * plain, Swing(p, troll), 3);
             // The spear's block power stops 18% more of the 30 slash.
             Assert.Equal(30f - 1.18f * (30f - blocked), Blocked(p, troll), 3);
             Assert.Equal(sneak + 15f, p.GetSkills().GetSkillLevel(Skills.SkillType.Sneak));

@@ -356,8 +356,11 @@ public static partial class GamePrefabs
             character.m_name = "$enemy_" + name.ToLowerInvariant().Replace("_", "");
             character.m_health = health;
             character.m_boss = boss;
+            // Bosses, the undead, the animals, and the other creatures their land's monsters.
             character.m_faction = boss ? Character.Faction.Boss
-                : name == "Skeleton" || name == "Wraith" ? Character.Faction.Undead : character.m_faction;
+                : name == "Skeleton" || name == "Wraith" ? Character.Faction.Undead : animal ? character.m_faction
+                : biome == Heightmap.Biome.Mountain ? Character.Faction.MountainMonsters
+                : biome == Heightmap.Biome.Plains ? Character.Faction.PlainsMonsters : Character.Faction.ForestMonsters;
             // A boar is tameable: a monster mind that can follow its tamer.
             if (animal && name != "Boar")
             {
