@@ -45,7 +45,7 @@ namespace Tests
         {
             Example.Program.Boot();
             Example.Program.Run("play");
-            AccessTools.Method("OriginalRaces.Effects:SetRace").Invoke(null, new object[] { Player.m_localPlayer, Races.Get(id) });
+            World.SetRace(Player.m_localPlayer, id);
             Example.Program.Run("wait 1.1");
             return Player.m_localPlayer;
         }
@@ -173,7 +173,7 @@ namespace Tests
             SE_Stats veil = Effect(p, "Bogveil");
             Assert.Equal((-0.8f, -0.7f, 60f), (veil.m_noiseModifier, veil.m_stealthModifier, veil.m_ttl));
 
-            AccessTools.Method("OriginalRaces.Effects:SetRace").Invoke(null, new object[] { p, Races.Get("dwegir") });
+            World.SetRace(p, "dwegir");
             AccessTools.Method("OriginalRaces.Effects:ResetPower").Invoke(null, new object[] { p });
             float carry = p.GetMaxCarryWeight();
             Key();
@@ -184,7 +184,7 @@ namespace Tests
             Assert.Equal(carry + 100f, p.GetMaxCarryWeight());
             Assert.Equal(180f, Effect(p, "DeepDelve").m_ttl);
 
-            AccessTools.Method("OriginalRaces.Effects:SetRace").Invoke(null, new object[] { p, Races.Get("berserkir") });
+            World.SetRace(p, "berserkir");
             Assert.Contains("Berserkir Rage comes by itself", Key());
         }
 
@@ -197,7 +197,7 @@ namespace Tests
             Key();
             Assert.True(sword.m_equipped);
 
-            AccessTools.Method("OriginalRaces.Effects:SetRace").Invoke(null, new object[] { p, null });
+            World.SetRace(p, null);
             Key();
             Assert.False(sword.m_equipped);
         }

@@ -1,4 +1,3 @@
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -53,7 +52,7 @@ namespace Tests
         /// <summary>Gives the local player a race through the plugin's own code, then lets a second pass.</summary>
         private static void Race(string id)
         {
-            AccessTools.Method("OriginalRaces.Effects:SetRace").Invoke(null, new object[] { Player.m_localPlayer, OriginalRaces.Races.Get(id) });
+            World.SetRace(Player.m_localPlayer, id);
             Example.Program.Run("wait 1.1");
         }
 

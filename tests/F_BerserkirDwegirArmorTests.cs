@@ -5,6 +5,7 @@ using HarmonyLib;
 using OriginalRaces;
 using UnityEngine;
 using Xunit;
+using static Tests.World;
 using Program = Example.Program;
 
 namespace Tests
@@ -43,22 +44,9 @@ namespace Tests
             return Player.m_localPlayer;
         }
 
-        // Gives the race through the plugin's own code.
-        private static void SetRace(Player p, string race)
-        {
-            AccessTools.Method("OriginalRaces.Effects:SetRace").Invoke(null, new object[] { p, Races.Get(race) });
-            Program.Frames(1);
-        }
-
         private static BepInEx.Configuration.ConfigEntry<T> Setting<T>(string section, string key)
         {
             return Chainloader.PluginInfos[OriginalRaces.Plugin.GUID].Instance.Config.Bind(section, key, default(T));
-        }
-
-        private static ItemDrop.ItemData Give(Player p, string prefab, int amount = 1)
-        {
-            p.GetInventory().AddItem(ZNetScene.instance.GetPrefab(prefab), amount);
-            return p.GetInventory().GetAllItems().Last();
         }
 
         private static Character Troll(Player p)
@@ -99,6 +87,7 @@ namespace Tests
             ItemDrop.ItemData trinket = Give(p, "TrinketBronzeStamina");
             Assert.True(p.EquipItem(trinket));
             SetRace(p, "berserkir");
+            Program.Frames(1);
             // a worn trinket is taken off and cannot be put on again
             Assert.False(trinket.m_equipped);
             Assert.False(p.EquipItem(trinket));
@@ -162,6 +151,7 @@ namespace Tests
         {
             Player p = Play();
             SetRace(p, "berserkir");
+            Program.Frames(1);
             Setting<float>("Berserkir", "Rage seconds").Value = 3f;
             int ended = 0;
             TalentHooks.RageEnded += () => ended++;
@@ -197,6 +187,7 @@ namespace Tests
         {
             Player p = Play();
             SetRace(p, "dwegir");
+            Program.Frames(1);
             Inventory inventory = p.GetInventory();
             ItemDrop.ItemData iron = Give(p, "Iron", 10);
             Assert.Equal(120f, inventory.GetTotalWeight());
@@ -236,6 +227,7 @@ namespace Tests
         {
             Player p = Play();
             SetRace(p, "dwegir");
+            Program.Frames(1);
             Give(p, "Wood", 10);
             Give(p, "Bronze", 20);
             Recipe recipe = ObjectDB.instance.m_recipes.Find(r => r.name == "Recipe_AxeBronze");
@@ -266,6 +258,7 @@ namespace Tests
         {
             Player p = Play();
             SetRace(p, "mirewalkers");
+            Program.Frames(1);
             p.EquipItem(Give(p, "HelmetLeather"));
             p.EquipItem(Give(p, "ArmorLeatherChest"));
             p.EquipItem(Give(p, "ArmorBronzeLegs"));

@@ -3,6 +3,7 @@ using HarmonyLib;
 using OriginalRaces;
 using UnityEngine;
 using Xunit;
+using static Tests.World;
 
 namespace Tests
 {
@@ -18,11 +19,6 @@ namespace Tests
             new GameObject("Land").AddComponent<Heightmap>().m_biome = biome;
             Example.Program.Run("wait 1.1");
             return p;
-        }
-
-        private static void SetRace(Player p, string race)
-        {
-            AccessTools.Method("OriginalRaces.Effects:SetRace").Invoke(null, new object[] { p, Races.Get(race) });
         }
 
         private static void Set<T>(string name, T value)

@@ -4,6 +4,7 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
+using static Tests.World;
 
 namespace Tests
 {
@@ -56,7 +57,7 @@ namespace Tests
             Example.Program.Run("console talentlevel 50");
             if (race != null)
             {
-                AccessTools.Method("OriginalRaces.Effects:SetRace").Invoke(null, new object[] { Player.m_localPlayer, OriginalRaces.Races.Get(race) });
+                SetRace(Player.m_localPlayer, race);
             }
             Example.Program.Run("wait 1.1");
             Crit(0f);
@@ -66,37 +67,6 @@ namespace Tests
         internal static void Crit(float percent)
         {
             ((ConfigEntry<float>)AccessTools.Field(typeof(RentaZa.Plugin), "CritChance").GetValue(null)).Value = percent;
-        }
-
-        private static object Progress(string method, params object[] args)
-        {
-            return AccessTools.Method("RentaZa.Progress:" + method).Invoke(null, args);
-        }
-
-        /// <summary>Learns each node id (given once a rank, a path of predecessors first) as the talent screen does, then applies.</summary>
-        internal static void Learn(params string[] ids)
-        {
-            IDictionary byId = (IDictionary)AccessTools.Field("RentaZa.Talents:ById").GetValue(null);
-            foreach (string id in ids)
-            {
-                Learn(byId[id]);
-            }
-            Progress("Apply");
-        }
-
-        private static void Learn(object node)
-        {
-            object[] before = (object[])AccessTools.Field(node.GetType(), "Predecessors").GetValue(node);
-            if ((int)Progress("Rank", node) == 0 && before.Length > 0 && before.All(n => (int)Progress("Rank", n) == 0))
-            {
-                Learn(before[0]);
-            }
-            Assert.True((bool)Progress("Learn", node), Progress("WhyNot", node) as string);
-        }
-
-        internal static string[] Ranks(string id, int n)
-        {
-            return Enumerable.Repeat(id, n).ToArray();
         }
 
         internal static ItemDrop.ItemData Equip(Player p, string prefab)

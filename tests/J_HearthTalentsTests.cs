@@ -3,7 +3,7 @@ using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
-using static Tests.I_TalentEffectsTests;
+using static Tests.World;
 
 namespace Tests
 {
@@ -53,12 +53,6 @@ namespace Tests
         private static T Place<T>(string prefab, Vector3 at) where T : Component
         {
             return Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<T>();
-        }
-
-        private static ItemDrop.ItemData Give(Player p, string prefab, int amount = 1)
-        {
-            p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), amount);
-            return p.GetInventory().GetAllItems().Last(i => i.m_dropPrefab.name == prefab);
         }
 
         /// <summary>How many of the item lie loose in the world.</summary>

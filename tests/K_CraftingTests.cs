@@ -3,9 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using OriginalRaces;
 using UnityEngine;
 using Xunit;
+using static Tests.World;
 using Program = Example.Program;
 
 namespace Tests
@@ -41,11 +41,6 @@ namespace Tests
             return p;
         }
 
-        private static void SetRace(Player p, string race)
-        {
-            AccessTools.Method("OriginalRaces.Effects:SetRace").Invoke(null, new object[] { p, Races.Get(race) });
-        }
-
         private static readonly Type Progress = AccessTools.TypeByName("RentaZa.Progress");
 
         // Learns the active node that gives the key up to the rank, as the talent screen does, then applies it.
@@ -56,27 +51,9 @@ namespace Tests
                     && Traverse.Create(n).Field<List<KeyValuePair<string, float>>>("Keys").Value.Any(k => k.Key == key));
             while ((int)AccessTools.Method(Progress, "Rank").Invoke(null, new[] { node }) < ranks)
             {
-                LearnRank(node);
+                World.Learn(node);
             }
             AccessTools.Method(Progress, "Apply").Invoke(null, null);
-        }
-
-        // A predecessor first where WhyNot says so.
-        private static void LearnRank(object node)
-        {
-            string why = (string)AccessTools.Method(Progress, "WhyNot").Invoke(null, new[] { node });
-            if (why != null && why.StartsWith("Learn "))
-            {
-                LearnRank(Traverse.Create(node).Field<Array>("Predecessors").Value.GetValue(0));
-                why = (string)AccessTools.Method(Progress, "WhyNot").Invoke(null, new[] { node });
-            }
-            Assert.True((bool)AccessTools.Method(Progress, "Learn").Invoke(null, new[] { node }), why);
-        }
-
-        private static ItemDrop.ItemData Give(Player p, string prefab, int amount = 1)
-        {
-            p.GetInventory().AddItem(ZNetScene.instance.GetPrefab(prefab), amount);
-            return p.GetInventory().GetAllItems().Last();
         }
 
         private static GameObject Place(string prefab, Player p, float metres)

@@ -111,14 +111,12 @@ namespace Tests
             Example.Program.Boot(typeof(ArtisanMastery.ArtisanMastery).Assembly);
             Example.Program.Run("play");
             Player p = Player.m_localPlayer;
-            object dwegir = Traverse.Create(AccessTools.TypeByName("OriginalRaces.Races")).Field("All").GetValue<System.Collections.IList>()
-                .Cast<object>().Single(r => Traverse.Create(r).Field("Id").GetValue<string>() == "dwegir");
-            AccessTools.Method("OriginalRaces.Effects:SetRace").Invoke(null, new[] { p, dwegir });
+            World.SetRace(p, "dwegir");
             Example.Program.Frames(2);
             Example.Program.Run("console talentlevel 20");
             Assert.False(Traverse.Create(TwinPicks()).Field("Planned").GetValue<bool>());
             float pickBefore = Stamina(p, "PickaxeAntler"), dualBefore = Stamina(p, "PickaxeDualMinerAntler");
-            I_TalentEffectsTests.Learn(I_TalentEffectsTests.Ranks("dwegir.off.TwinPicks", 3));
+            World.Learn(World.Ranks("dwegir.off.TwinPicks", 3));
             Assert.Equal(pickBefore, Stamina(p, "PickaxeAntler"));
             Assert.True(Stamina(p, "PickaxeDualMinerAntler") < dualBefore);
         }

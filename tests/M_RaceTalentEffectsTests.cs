@@ -2,6 +2,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 using static Tests.I_TalentEffectsTests;
+using static Tests.World;
 
 namespace Tests
 {
