@@ -144,7 +144,7 @@ namespace OriginalRaces
         {
             private static void Postfix(SE_Stats __instance, Skills.SkillType skill, ref float level)
             {
-                RaceDef r = Races.All.Find(x => __instance.name == "RotR_" + x.Id);
+                RaceDef r = __instance.name.StartsWith("RotR_") ? Races.Get(__instance.name.Substring(5)) : null;
                 if (r != null && skill != Skills.SkillType.None && (skill == r.Skill3 || skill == r.Skill4))
                     level += Plugin.ExtraSkillAmount(skill);
             }
