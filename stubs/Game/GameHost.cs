@@ -44,11 +44,9 @@ public static partial class GameHost
             Object.DestroyImmediate(FejdStartup.instance.gameObject);
         }
         // The world is the game's main scene, with a ZNetScene of its own (its Awake runs again).
-        GameObject netScene = new GameObject("_NetScene");
-        netScene.SetActive(false);
-        netScene.AddComponent<ZNetScene>().m_prefabs = new List<GameObject>(ZNetScene.instance.m_prefabs);
+        List<GameObject> prefabs = ZNetScene.instance.m_prefabs;
         Object.DestroyImmediate(ZNetScene.instance.gameObject);
-        netScene.SetActive(true);
+        GamePrefabs.NewScene(prefabs);
         new GameObject("_NetSceneRoot").AddComponent<ZNet>();
         new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
         GameObject hud = new GameObject("_GameMain");

@@ -72,6 +72,15 @@ public static partial class GamePrefabs
         "bombdynamite_explosion"
     };
 
+    // A ZNetScene with these prefabs: its Awake runs with the list filled.
+    internal static void NewScene(List<GameObject> prefabs)
+    {
+        GameObject sceneObject = new GameObject("_NetScene");
+        sceneObject.SetActive(false);
+        sceneObject.AddComponent<ZNetScene>().m_prefabs = new List<GameObject>(prefabs);
+        sceneObject.SetActive(true);
+    }
+
     // Called once by the host at start: creates every prefab, then the ZNetScene and the ObjectDB (their Awake runs
     // with the lists filled), and the EnvMan with the weathers.
     public static void Create()
@@ -117,10 +126,7 @@ public static partial class GamePrefabs
             Prefab(name).AddComponent<ParticleSystem>();
         }
 
-        GameObject sceneObject = new GameObject("_NetScene");
-        sceneObject.SetActive(false);
-        sceneObject.AddComponent<ZNetScene>().m_prefabs = new List<GameObject>(s_prefabs);
-        sceneObject.SetActive(true);
+        NewScene(s_prefabs);
 
         GameObject dbObject = new GameObject("_ObjectDB");
         dbObject.SetActive(false);
