@@ -12,7 +12,7 @@ namespace Tests
         [Fact]
         public void R2_race_screen_opens_by_itself_and_on_its_key_and_Escape_keeps_the_pause_menu_shut()
         {
-            Fresh.Run(typeof(C_RaceScreenTests), nameof(RaceScreen));
+            Fresh.Run(typeof(C_RaceScreenTests), nameof(RaceScreen), nameof(GuideSeenAtTheNextStart));
         }
 
         [Fact]
@@ -25,6 +25,7 @@ namespace Tests
         public void R4_the_creator_chooses_the_race_of_the_new_character()
         {
             Fresh.Run(typeof(C_RaceScreenTests), nameof(Creator));
+            Fresh.Run(typeof(C_RaceScreenTests), nameof(CancelledCreator));
         }
 
         private static bool Drawn(string text)
@@ -67,6 +68,15 @@ namespace Tests
             Run("frames 2");
             Run("key Escape");
             Assert.True(Menu.IsVisible());
+        }
+
+        public static void GuideSeenAtTheNextStart()
+        {
+            Boot();
+            Run("play");
+            Run("wait 4.2");
+            Assert.True(Drawn("Choose your people"));
+            Assert.False(Drawn("Got it"));
         }
 
         public static void ChoosingARace()
@@ -127,10 +137,29 @@ namespace Tests
             Assert.Equal("Hair6", preview.GetHair());
             Assert.Equal(0.85f, FejdStartup.instance.GetComponentInChildren<PlayerCustomizaton>(true).m_hairTone.value, 3);
             Assert.True(Drawn("Race: Frostborn"));
+            Vector3 hair = (Vector3)AccessTools.Field(typeof(Player), "m_hairColor").GetValue(preview);
             Run("done");
             Run("wait 1");
             Assert.Equal("frostborn", Player.m_localPlayer.m_customData["RotR.Race"]);
             Assert.NotNull(Passive("frostborn"));
+            // The new character keeps the looks made on the panel.
+            Assert.Equal(hair, (Vector3)AccessTools.Field(typeof(Player), "m_hairColor").GetValue(Player.m_localPlayer));
+        }
+
+        public static void CancelledCreator()
+        {
+            Boot();
+            Run("new");
+            Run("click Got it");
+            Run("click Details");
+            Run("click Choose Frostborn");
+            Run("key Escape");
+            Assert.False(FejdStartup.instance.m_newCharacterPanel.activeSelf);
+            // The cancelled pick is dropped: the next character enters raceless and the race screen opens by itself.
+            Run("play");
+            Run("wait 4.2");
+            Assert.False(Player.m_localPlayer.m_customData.ContainsKey("RotR.Race"));
+            Assert.True(Drawn("Choose your people"));
         }
     }
 }

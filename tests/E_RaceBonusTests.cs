@@ -125,13 +125,13 @@ namespace Tests
         public static void HitBonuses()
         {
             Player p = Play();
-            Character boar = Spawn("Boar"), skeleton = Spawn("Skeleton"), eikthyr = Spawn("Eikthyr");
+            Character wolf = Spawn("Wolf"), skeleton = Spawn("Skeleton"), eikthyr = Spawn("Eikthyr");
             Race("wildwood");
-            Assert.Equal(6f, Hit(boar, Skills.SkillType.Swords));
+            Assert.Equal(6f, Hit(wolf, Skills.SkillType.Swords));
             Assert.Equal(1f, Hit(skeleton, Skills.SkillType.Swords));
             Assert.Equal(1f, Hit(eikthyr, Skills.SkillType.Swords));
             Race("mirewalkers");
-            Assert.Equal(1f, Hit(boar, Skills.SkillType.Swords));
+            Assert.Equal(1f, Hit(wolf, Skills.SkillType.Swords));
             Assert.Equal(6f, Hit(skeleton, Skills.SkillType.Swords));
 
             Race("ashkin");

@@ -37,9 +37,9 @@ namespace Tests
             Fresh.Run(typeof(F_BerserkirDwegirArmorTests), nameof(Armor));
         }
 
-        private static Player Play()
+        private static Player Play(params System.Reflection.Assembly[] mods)
         {
-            Program.Boot();
+            Program.Boot(mods);
             Program.Run("play");
             return Player.m_localPlayer;
         }
@@ -185,7 +185,7 @@ namespace Tests
 
         public static void LightSlots()
         {
-            Player p = Play();
+            Player p = Play(typeof(ArtisanMastery.ArtisanMastery).Assembly);
             SetRace(p, "dwegir");
             Program.Frames(1);
             Inventory inventory = p.GetInventory();
@@ -216,8 +216,8 @@ namespace Tests
             Assert.Equal(5, inventory.CountItems("$item_coal"));
             Assert.False(p.m_customData.ContainsKey("RotR.Pouch"));
 
-            // a dual pickaxe counts as Pickaxes
-            Assert.True(p.EquipItem(Weapon("PickaxeDualMiner", ItemDrop.ItemData.ItemType.OneHandedWeapon)));
+            // Artisan Mastery's dual pickaxe, an Axes weapon, counts as Pickaxes
+            Assert.True(p.EquipItem(Give(p, "PickaxeDualMinerAntler")));
             Assert.True(p.StartAttack(Troll(p), false));
             Assert.Equal(0f, p.GetSkills().GetSkillLevel(Skills.SkillType.Axes));
             Assert.True(p.GetSkills().GetSkillLevel(Skills.SkillType.Pickaxes) > 15f);
@@ -240,18 +240,14 @@ namespace Tests
             Assert.Equal(115f, axe.m_durability);
             Assert.Equal("1", axe.m_customData["RotR.Dwegir"]);
 
-            // an upgrade with a Forge of Potential idol: its 60% chance rises by 10 points, by 15 with Deep Delve
-            Give(p, "Upgrader0Weapon");
-            recipe.m_resources = recipe.m_resources.Append(new Piece.Requirement
-            {
-                m_resItem = ZNetScene.instance.GetPrefab("Upgrader0Weapon").GetComponent<ItemDrop>(), m_amount = 0, m_upgraderResource = true
-            }).ToArray();
+            // an upgrade with the recipe's Forge of Potential idol: its 55% chance rises by 10 points, by 15 with Deep Delve
+            Give(p, "Upgrader1Weapon");
             gui.Field("m_craftUpgradeItem").SetValue(axe);
             string log = Fresh.Output(() => gui.Method("DoCrafting", p).GetValue());
-            Assert.Contains("Dwegir forge luck: success 60% + 10% (max 95%)", log);
+            Assert.Contains("Dwegir forge luck: success 55% + 10% (max 95%)", log);
             p.GetSEMan().AddStatusEffect("RotR_DeepDelve".GetStableHashCode());
             log = Fresh.Output(() => p.GetItemUpgradeChance());
-            Assert.Contains("success 60% + 15% (max 100%, Deep Delve)", log);
+            Assert.Contains("success 55% + 15% (max 100%, Deep Delve)", log);
         }
 
         public static void Armor()

@@ -30,23 +30,38 @@ namespace Tests
             }
         }
 
-        /// <summary>Calls the public static method <paramref name="method"/> of <paramref name="type"/> in a fresh game.</summary>
-        public static void Run(Type type, string method)
+        /// <summary>
+        /// Calls each public static method of <paramref name="methods"/> of <paramref name="type"/> in a fresh game, one start
+        /// after another in a new folder of their own, so the first begins with the default config and PlayerPrefs.
+        /// </summary>
+        public static void Run(Type type, params string[] methods)
         {
-            ProcessStartInfo start = new ProcessStartInfo("dotnet")
+            DirectoryInfo folder = Directory.CreateTempSubdirectory("game");
+            try
             {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false
-            };
-            start.ArgumentList.Add(typeof(Fresh).Assembly.Location);
-            start.ArgumentList.Add(type.FullName);
-            start.ArgumentList.Add(method);
-            using Process child = Process.Start(start);
-            Task<string> errors = child.StandardError.ReadToEndAsync();
-            string output = child.StandardOutput.ReadToEnd();
-            child.WaitForExit();
-            Assert.True(child.ExitCode == 0, method + " failed:\n" + output + errors.Result);
+                foreach (string method in methods)
+                {
+                    ProcessStartInfo start = new ProcessStartInfo("dotnet")
+                    {
+                        WorkingDirectory = folder.FullName,
+                        RedirectStandardOutput = true,
+                        RedirectStandardError = true,
+                        UseShellExecute = false
+                    };
+                    start.ArgumentList.Add(typeof(Fresh).Assembly.Location);
+                    start.ArgumentList.Add(type.FullName);
+                    start.ArgumentList.Add(method);
+                    using Process child = Process.Start(start);
+                    Task<string> errors = child.StandardError.ReadToEndAsync();
+                    string output = child.StandardOutput.ReadToEnd();
+                    child.WaitForExit();
+                    Assert.True(child.ExitCode == 0, method + " failed:\n" + output + errors.Result);
+                }
+            }
+            finally
+            {
+                folder.Delete(true);
+            }
         }
 
         /// <summary>What the game and the plugins print while <paramref name="action"/> runs.</summary>

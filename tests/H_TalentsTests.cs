@@ -162,12 +162,12 @@ namespace Tests
             Assert.Contains("Spend 5 points in Offensive first (4 so far)", Click("Momentum"));
             Click("Melee damage");
             Click("Momentum");
-            Assert.True(Shows("Apply  (6 points)"));
+            Assert.True(Shows("Apply  (8 points)")); // the keystone costs 3
             Click("Spell damage");
             Assert.Contains("No talent points left", Click("Stamina efficiency"));
             // Undo takes back the newest pending rank.
             Assert.Contains("Took back Spell damage (not applied yet)", Click("Undo"));
-            Click("Apply");
+            Assert.Contains("Applied 8 talent points", Click("Apply"));
             Assert.Equal(0.15f, OriginalRaces.TalentHooks.Value("cap.momentum"), 4);
             // Reset needs a second click within 4 s.
             Click("Reset talents");

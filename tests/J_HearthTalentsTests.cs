@@ -85,8 +85,8 @@ namespace Tests
             Assert.Equal("Bring a Wolf trophy to sacrifice", Progress("WhyNot", Node("wildwood.hunt.TrophyWolf")));
             ((BepInEx.Configuration.ConfigEntry<float>)AccessTools.Field(typeof(RentaZa.Plugin), "CritChance").GetValue(null)).Value = 0f;
             Humanoid troll = Place<Humanoid>("Troll", new Vector3(20f, 0f, 0f));
-            Humanoid wolf = Place<Humanoid>("Wolf", new Vector3(25f, 0f, 0f));
-            float[] taken = new[] { troll, wolf }.Select(c =>
+            Humanoid shaman = Place<Humanoid>("Greydwarf_Shaman", new Vector3(25f, 0f, 0f));
+            float[] taken = new[] { troll, shaman }.Select(c =>
             {
                 p.SetHealth(p.GetMaxHealth());
                 p.Damage(Hit(c, pierce: 20f));
@@ -94,8 +94,8 @@ namespace Tests
             }).ToArray();
             Assert.Equal(0.95f, taken[0] / taken[1], 3);
             troll.Damage(Hit(p, pierce: 10f));
-            wolf.Damage(Hit(p, pierce: 10f));
-            Assert.Equal(5f, (troll.GetMaxHealth() - troll.GetHealth()) - (wolf.GetMaxHealth() - wolf.GetHealth()), 3);
+            shaman.Damage(Hit(p, pierce: 10f));
+            Assert.Equal(5f, (troll.GetMaxHealth() - troll.GetHealth()) - (shaman.GetMaxHealth() - shaman.GetHealth()), 3);
             for (int i = 0; i < 3; i++)
             {
                 Place<Humanoid>("Troll", new Vector3(30f + 5f * i, 0f, 0f)).Damage(Hit(p, pierce: 10000f));

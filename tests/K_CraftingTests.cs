@@ -132,6 +132,7 @@ namespace Tests
             Learn("upgrade.weapon", 3);
             Learn("craft.thrifty", 3);
             int bronze = p.GetInventory().CountItems("$item_bronze");
+            Give(p, "Upgrader1Weapon");
             string log = Fresh.Output(() => Craft(p, "SwordBronze", sword));
             Assert.Equal(2, sword.m_quality);
             Assert.Equal(bronze - 3 + (log.Contains("Thrifty Smith: kept 1 $item_bronze") ? 1 : 0), p.GetInventory().CountItems("$item_bronze"));
@@ -141,11 +142,11 @@ namespace Tests
             }
             Assert.Contains("Thrifty Smith: kept 1", log);
 
-            // Master Weaponsmith: one first upgrade in four costs nothing
+            // Master Weaponsmith: one first upgrade in four costs nothing (tried until one is free and the idol's roll works)
             ZoneSystem.instance.m_globalKeys.Add("defeated_gdking");
             Learn("cap.masterWeapon");
             Inventory inv = p.GetInventory();
-            for (int i = 0; i < 20 && !log.Contains("Master Weaponsmith"); i++)
+            for (int i = 0; i < 40 && !(log.Contains("Master Weaponsmith") && sword.m_quality == 2); i++)
             {
                 inv.RemoveItem(sword);
                 Give(p, "Wood", 3);
@@ -153,6 +154,7 @@ namespace Tests
                 Give(p, "Bronze", 12);
                 sword = Craft(p, "SwordBronze");
                 bronze = inv.CountItems("$item_bronze");
+                Give(p, "Upgrader1Weapon");
                 log = Fresh.Output(() => Craft(p, "SwordBronze", sword));
             }
             Assert.Contains("Master Weaponsmith: this first upgrade cost no materials", log);

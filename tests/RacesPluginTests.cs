@@ -23,10 +23,15 @@ namespace Tests
 
         public static void Starts()
         {
+            // Settings edited in the .cfg before the start are kept.
+            string cfg = Path.Combine(Paths.ConfigPath, "telverel.races.cfg");
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllText(cfg, "[General]\nAllow race change = true\n[Keys]\nRace screen key = LeftShift + F9\n");
             string log = Fresh.Output(() => { Example.Program.Boot(); Example.Program.Frames(2); });
             Assert.Contains("BraroTro 1.4.35 loaded with 8 races", log);
             Assert.False(log.Contains("Could not patch"), log);
-            Assert.True(File.Exists(Path.Combine(Paths.ConfigPath, "telverel.races.cfg")));
+            Assert.Contains("Allow race change = true", File.ReadAllText(cfg));
+            Assert.Contains("Race screen key = LeftShift + F9", File.ReadAllText(cfg));
             Assert.Contains(ObjectDB.instance.m_StatusEffects, se => se.name.StartsWith("RotR_"));
             Assert.True(RacesPatched());
             Assert.DoesNotContain(Engine.Drawn, d => d.Text != null && d.Text.Contains("switched off"));

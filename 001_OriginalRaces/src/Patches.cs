@@ -161,13 +161,17 @@ namespace OriginalRaces
         }
 
         // While the grid is open, or on the frame its Escape was used, Escape does not cancel
-        // character creation.
+        // character creation. A cancel that goes through drops the pick and closes the creator screens.
         [HarmonyPatch(typeof(FejdStartup), nameof(FejdStartup.OnNewCharacterCancel))]
         private static class CreatorNotCancelled
         {
             private static bool Prefix()
             {
-                return !RaceMenu.BlocksCreatorCancel;
+                if (RaceMenu.BlocksCreatorCancel)
+                    return false;
+                RaceMenu.CreatorChoice = null;
+                RaceMenu.CloseCreator();
+                return true;
             }
         }
 

@@ -41,7 +41,7 @@ namespace RentaZa
         private static string lastRace;
         private static readonly HashSet<string> firsts = new HashSet<string>(); // first kills by prefab id
 
-        internal static int PendingCount { get { return pending.Count; } }
+        internal static int PendingCount { get { return pending.Sum(id => Talents.ById[id].Cost); } }
         internal static int UndoCount { get { return undoable.Count; } }
         internal static int PendingRank(Node n) { return pending.Count(id => id == n.Id); }
         internal static Node LastPending { get { return pending.Count > 0 && Talents.ById.TryGetValue(pending[pending.Count - 1], out var n) ? n : null; } }
@@ -448,10 +448,10 @@ namespace RentaZa
             return true;
         }
 
-        // Makes every pending rank count. Returns how many were applied.
+        // Makes every pending rank count. Returns the points they cost.
         internal static int Apply()
         {
-            int n = pending.Count;
+            int n = PendingCount;
             if (n == 0) return 0;
             undoable.AddRange(pending);
             while (undoable.Count > FreeUndos) undoable.RemoveAt(0);

@@ -249,7 +249,7 @@ public partial class Attack
         }
     }
 
-    // No flight is simulated: the shot's speed is kept, and the nearest creature in its range is hit.
+    // No flight is simulated: the shot's speed is kept, and the nearest creature in its range takes a ranged hit.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void FireProjectileBurst()
     {
@@ -263,7 +263,9 @@ public partial class Attack
         }
         if (nearest != null)
         {
-            nearest.Damage(MakeHit(nearest));
+            HitData hit = MakeHit(nearest);
+            hit.m_ranged = true;
+            nearest.Damage(hit);
             m_character.RaiseSkill(m_weapon.m_shared.m_skillType, 1f);
         }
     }

@@ -29,11 +29,13 @@ public static partial class GameHost
         FejdStartup.instance.OnNewCharacter();
     }
 
-    /// <summary>Finishes the new-character panel: the character made there enters the world.</summary>
+    /// <summary>Finishes the new-character panel: the character made there enters the world with the preview's looks.</summary>
     public static void CreateCharacter()
     {
+        Player preview = FejdStartup.instance.m_playerInstance.GetComponent<Player>();
         FejdStartup.instance.OnNewCharacterDone();
         Play("Viking");
+        Player.m_localPlayer.SetLooks(preview);
     }
 
     /// <summary>Leaves the start screen and spawns the local player named <paramref name="name"/> in the world.</summary>

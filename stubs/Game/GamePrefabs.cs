@@ -169,12 +169,16 @@ public static partial class GamePrefabs
         ItemDrop.ItemData.SharedData spear = Weapon("SpearFlint", Type.OneHandedWeapon, Skills.SkillType.Spears, 1.5f, 1);
         spear.m_damages.m_pierce = 20f;
         spear.m_blockPower = 10f;
+        spear.m_secondaryAttack.m_attackType = Attack.AttackType.Projectile;
         ItemDrop.ItemData.SharedData staff = Weapon("StaffFireball", Type.TwoHandedWeapon, Skills.SkillType.ElementalMagic, 3f, 1);
         staff.m_damages.m_fire = 30f;
         staff.m_attack.m_attackType = Attack.AttackType.Projectile;
         staff.m_attack.m_attackStamina = 0f;
         staff.m_attack.m_attackEitr = 10f;
-        Weapon("Bow", Type.Bow, Skills.SkillType.Bows, 1f, 1).m_drawStaminaDrain = 10f;
+        ItemDrop.ItemData.SharedData bow = Weapon("Bow", Type.Bow, Skills.SkillType.Bows, 1f, 1);
+        bow.m_damages.m_pierce = 22f;
+        bow.m_drawStaminaDrain = 10f;
+        bow.m_attack.m_attackType = Attack.AttackType.Projectile;
         ItemDrop.ItemData.SharedData crossbow = Weapon("CrossbowArbalest", Type.Bow, Skills.SkillType.Crossbows, 4f, 1);
         crossbow.m_reloadTime = 3.2f;
         crossbow.m_attack.m_requiresReload = true;
@@ -246,20 +250,20 @@ public static partial class GamePrefabs
         }
     }
 
-    // The recipes, once the stations exist.
+    // The recipes, once the stations exist. The forge's weapons take a Forge of Potential idol of their tier to upgrade.
     private static void CreateRecipes()
     {
         Recipe("ArrowFlint", 20, "piece_workbench", "Wood:8", "Flint:2", "Feathers:2");
         Recipe("ArrowBronze", 20, "forge", "Wood:8", "Bronze:1", "Feathers:2");
         Recipe("BoltIron", 20, "forge", "Wood:8", "Iron:1", "Feathers:2");
         Recipe("KnifeChitin", 1, "piece_workbench", "Chitin:4", "LeatherScraps:2");
-        Recipe("SwordBronze", 1, "forge", "Wood:2", "Bronze:8", "LeatherScraps:2");
-        Recipe("SwordSilver", 1, "forge", "Wood:2", "Silver:40", "Iron:5", "LeatherScraps:3");
-        Recipe("AxeBronze", 1, "forge", "Wood:4", "Bronze:8");
+        Recipe("SwordBronze", 1, "forge", "Wood:2", "Bronze:8", "LeatherScraps:2", "Upgrader1Weapon:0");
+        Recipe("SwordSilver", 1, "forge", "Wood:2", "Silver:40", "Iron:5", "LeatherScraps:3", "Upgrader3Weapon:0");
+        Recipe("AxeBronze", 1, "forge", "Wood:4", "Bronze:8", "Upgrader1Weapon:0");
         Recipe("Club", 1, null, "Wood:6");
         Recipe("Torch", 1, null, "Wood:1", "Resin:1");
         Recipe("Bow", 1, "piece_workbench", "Wood:10", "LeatherScraps:8");
-        Recipe("CrossbowArbalest", 1, "forge", "BlackMetal:20", "Iron:4", "RoundLog:10");
+        Recipe("CrossbowArbalest", 1, "forge", "BlackMetal:20", "Iron:4", "RoundLog:10", "Upgrader5Weapon:0");
         Recipe("ShieldWood", 1, "piece_workbench", "Wood:10", "Resin:4");
         Recipe("ShieldBronzeBuckler", 1, "forge", "Bronze:10", "Wood:4");
         Recipe("Hoe", 1, "piece_workbench", "Wood:5", "Stone:2");
@@ -367,8 +371,9 @@ public static partial class GamePrefabs
                 : name == "Skeleton" || name == "Wraith" ? Character.Faction.Undead : animal ? character.m_faction
                 : biome == Heightmap.Biome.Mountain ? Character.Faction.MountainMonsters
                 : biome == Heightmap.Biome.Plains ? Character.Faction.PlainsMonsters : Character.Faction.ForestMonsters;
-            // A boar is tameable: a monster mind that can follow its tamer.
-            if (animal && name != "Boar")
+            // Boars, wolves and lox are tameable: monster minds that can follow their tamer.
+            bool tameable = name == "Boar" || name == "Wolf" || name == "Lox";
+            if (animal && !tameable)
             {
                 go.AddComponent<AnimalAI>();
             }
@@ -380,7 +385,7 @@ public static partial class GamePrefabs
             {
                 ((Humanoid)character).m_defaultItems = new[] { Find("Club") };
             }
-            if (name == "Boar")
+            if (tameable)
             {
                 go.AddComponent<Tameable>();
             }
@@ -497,7 +502,8 @@ public static partial class GamePrefabs
         return shared;
     }
 
-    // A recipe for the item: the station's prefab name (null for none) and "prefab:amount" for each material.
+    // A recipe for the item: the station's prefab name (null for none) and "prefab:amount" for each material; an idol
+    // ("Upgrader...") is the upgrader resource, one a level.
     private static void Recipe(string item, int amount, string station, params string[] resources)
     {
         Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
@@ -510,7 +516,8 @@ public static partial class GamePrefabs
         {
             string[] part = resource.Split(':');
             int count = int.Parse(part[1]);
-            requirements.Add(new Piece.Requirement { m_resItem = Drop(part[0]), m_amount = count, m_amountPerLevel = Mathf.Max(1, count / 2) });
+            requirements.Add(new Piece.Requirement { m_resItem = Drop(part[0]), m_amount = count, m_amountPerLevel = Mathf.Max(1, count / 2),
+                m_upgraderResource = part[0].StartsWith("Upgrader") });
         }
         recipe.m_resources = requirements.ToArray();
         s_recipes.Add(recipe);

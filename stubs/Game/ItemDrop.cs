@@ -8,14 +8,19 @@ public partial class ItemDrop : MonoBehaviour
     public ItemData m_itemData = new ItemData();
     public bool m_autoPickup = true;
 
-    // A copy made by Instantiate gets its own item data (the shared data stays shared).
     private void Awake()
     {
-        m_itemData = m_itemData.Clone();
         if (m_itemData.m_dropPrefab == null)
         {
             m_itemData.m_dropPrefab = gameObject;
         }
+    }
+
+    // A copy made by Instantiate gets its own item data, shared data and attacks.
+    internal override void CopySerializedData()
+    {
+        m_itemData = m_itemData.Clone();
+        m_itemData.m_shared = m_itemData.m_shared.Clone();
     }
 
     public void SetStack(int stack)
@@ -232,6 +237,14 @@ public partial class ItemDrop : MonoBehaviour
             public float m_breakChance;
             public float m_maxAdrenaline;
             public int m_value;
+
+            internal SharedData Clone()
+            {
+                SharedData copy = (SharedData)MemberwiseClone();
+                copy.m_attack = m_attack.Clone();
+                copy.m_secondaryAttack = m_secondaryAttack.Clone();
+                return copy;
+            }
         }
     }
 }

@@ -283,6 +283,16 @@ public partial class Player : Humanoid
         m_hairColor = color;
     }
 
+    // Stand-in helper: a new character keeps the looks of the creator's preview, as the game's new profile does.
+    internal void SetLooks(Player preview)
+    {
+        m_modelIndex = preview.m_modelIndex;
+        m_hairItem = preview.m_hairItem;
+        m_beardItem = preview.m_beardItem;
+        m_skinColor = preview.m_skinColor;
+        m_hairColor = preview.m_hairColor;
+    }
+
     // ---------- health, stamina, eitr and food ----------
 
     // Base values plus what every eaten food still gives.

@@ -9,6 +9,11 @@ namespace UnityEngine
         internal GameObject m_gameObject;
         internal bool m_awoken;
 
+        // Instantiate's copy of the component's own serialised data (plain classes that Unity copies by value).
+        internal virtual void CopySerializedData()
+        {
+        }
+
         public GameObject gameObject
         {
             get { return m_gameObject; }

@@ -359,6 +359,7 @@ namespace UnityEngine
                 Component cc = (Component)c.ShallowCopy();
                 cc.m_gameObject = copy;
                 cc.m_awoken = false;
+                cc.CopySerializedData();
                 if (cc is MonoBehaviour mb)
                 {
                     mb.m_started = false;

@@ -1,11 +1,17 @@
-// Stand-in for Unity's PlayerPrefs (only the members the plugins use): kept in memory for the process.
+// Stand-in for Unity's PlayerPrefs (only the members the plugins use): kept in PlayerPrefs.txt in the current folder,
+// as the config is kept there, so the values last between starts.
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 
 namespace UnityEngine
 {
     public static partial class PlayerPrefs
     {
-        private static readonly Dictionary<string, int> s_ints = new Dictionary<string, int>();
+        private static readonly string s_path = Path.Combine(Directory.GetCurrentDirectory(), "PlayerPrefs.txt");
+        private static readonly Dictionary<string, int> s_ints = File.Exists(s_path)
+            ? File.ReadAllLines(s_path).Select(l => l.Split('=')).ToDictionary(kv => kv[0], kv => int.Parse(kv[1]))
+            : new Dictionary<string, int>();
 
         public static int GetInt(string key, int defaultValue)
         {
@@ -19,6 +25,7 @@ namespace UnityEngine
 
         public static void Save()
         {
+            File.WriteAllLines(s_path, s_ints.Select(kv => kv.Key + "=" + kv.Value));
         }
 
         // Engine.Reset forgets every value (for tests).

@@ -7,12 +7,15 @@ namespace Jotunn.Configs
         {
             Item = item;
             Amount = amount;
+            AmountPerLevel = amountPerLevel;
             Recover = recover;
         }
 
         internal string Item { get; }
 
         internal int Amount { get; }
+
+        internal int AmountPerLevel { get; }
 
         internal bool Recover { get; }
     }

@@ -40,6 +40,7 @@ namespace Jotunn.Entities
                 {
                     m_resItem = PrefabManager.Instance.GetPrefab(r.Item)?.GetComponent<ItemDrop>(),
                     m_amount = r.Amount,
+                    m_amountPerLevel = r.AmountPerLevel,
                     m_recover = r.Recover
                 }).ToArray();
             }

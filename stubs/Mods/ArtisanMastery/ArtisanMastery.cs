@@ -1,5 +1,6 @@
 // Stand-in for the Artisan Mastery mod (Dreanegade.Artisan_Mastery), which cannot be had here: only what the plugins
-// look at, its dual pickaxe items (prefabs named PickaxeDualMiner*), made from the game's pickaxe through Jotunn.
+// look at, its dual pickaxe items (prefabs named PickaxeDualMiner*), made from the game's pickaxe through Jotunn and
+// swung as axes: they train Axes.
 using BepInEx;
 using Jotunn.Configs;
 using Jotunn.Entities;
@@ -19,7 +20,9 @@ namespace ArtisanMastery
         private static void AddDualPicks()
         {
             PrefabManager.OnVanillaPrefabsAvailable -= AddDualPicks;
-            ItemManager.Instance.AddItem(new CustomItem("PickaxeDualMinerAntler", "PickaxeAntler", new ItemConfig { Name = "Dual antler pickaxes" }));
+            CustomItem dual = new CustomItem("PickaxeDualMinerAntler", "PickaxeAntler", new ItemConfig { Name = "Dual antler pickaxes" });
+            dual.ItemDrop.m_itemData.m_shared.m_skillType = Skills.SkillType.Axes;
+            ItemManager.Instance.AddItem(dual);
         }
     }
 }
