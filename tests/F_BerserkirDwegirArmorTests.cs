@@ -218,7 +218,7 @@ namespace Tests
 
             // Artisan Mastery's dual pickaxe, an Axes weapon, counts as Pickaxes
             Assert.True(p.EquipItem(Give(p, "PickaxeDualMinerAntler")));
-            Assert.True(p.StartAttack(Troll(p), false));
+            Assert.Contains("trains Axes; it counts as Pickaxes", Fresh.Output(() => Assert.True(p.StartAttack(Troll(p), false))));
             Assert.Equal(0f, p.GetSkills().GetSkillLevel(Skills.SkillType.Axes));
             Assert.True(p.GetSkills().GetSkillLevel(Skills.SkillType.Pickaxes) > 15f);
         }

@@ -92,12 +92,12 @@ namespace Tests
             return taken;
         }
 
-        /// <summary>The stamina a swing at nothing costs, away from every creature.</summary>
-        internal static float SwingStamina(Player p)
+        /// <summary>The stamina a swing (or secondary attack) at nothing costs, away from every creature.</summary>
+        internal static float SwingStamina(Player p, bool secondary = false)
         {
             p.AddStamina(1000f);
             float before = p.GetStamina();
-            Away(p, () => Assert.True(p.StartAttack(null, false)));
+            Away(p, () => Assert.True(p.StartAttack(null, secondary)));
             float used = before - p.GetStamina();
             SwingSteps(p, 1f / 60f);
             return used;
@@ -132,17 +132,6 @@ namespace Tests
             hit.SetAttacker(from);
             p.Damage(hit);
             return p.GetMaxHealth() - p.GetHealth();
-        }
-
-        /// <summary>The health a shot (an arrow, or a spell) of 20 pierce from the local player takes from <paramref name="c"/>.</summary>
-        internal static float Shot(Character c, Skills.SkillType skill = Skills.SkillType.Bows)
-        {
-            HitData hit = new HitData { m_skill = skill, m_ranged = true };
-            hit.m_damage.m_pierce = 20f;
-            hit.SetAttacker(Player.m_localPlayer);
-            float before = c.GetHealth();
-            c.Damage(hit);
-            return before - c.GetHealth();
         }
 
         /// <summary>The race power's cooldown in seconds, as the races plugin tells it.</summary>
@@ -249,12 +238,13 @@ namespace Tests
             Player p = Enter("frostborn");
             Character troll = Spawn("Troll", 3f);
             Equip(p, "Bow");
-            float shot = Shot(troll), stamina = SwingStamina(p), cooldown = Cooldown("frostborn");
+            float shot = Swing(p, troll), stamina = SwingStamina(p), cooldown = Cooldown("frostborn");
+            Assert.True(shot > 0f, "the bow's shot reaches the troll 3 m away");
             Learn(Ranks("frostborn.off.BowDamage", 5).Concat(Ranks("frostborn.def.SteadyAim", 4)).Concat(Ranks("frostborn.def.FallDamage", 3))
                 .Concat(new[] { "frostborn.def.DrawEconomy" }).Concat(Ranks("frostborn.race.CooldownReduction", 3))
                 .Concat(Ranks("frostborn.race.FrostAura", 3)).Concat(Ranks("frostborn.race.GlacierSkinArmor", 4))
                 .Concat(Ranks("frostborn.race.GlacierDuration", 3)).Concat(new[] { "frostborn.race.Avalanche" }).ToArray());
-            Assert.Equal(1.1f * shot, Shot(troll), 3);
+            Assert.Equal(1.1f * shot, Swing(p, troll), 3);
             Assert.Equal(0.9f * stamina, SwingStamina(p), 3);
             Assert.Equal(Mathf.Round(0.76f * cooldown), Cooldown("frostborn"));
             float health = troll.GetHealth();

@@ -205,12 +205,18 @@ namespace Tests
             // between flint (22) and bronze (32); the fang has the silver sword's damage times the razor's share of bronze
             Assert.Equal(27f, ObjectDB.instance.GetItemPrefab("ArrowBone_EST").GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_pierce);
             Assert.Equal(75f * 20f / 35f, ObjectDB.instance.GetItemPrefab("KnifeObsidian_EST").GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_slash, 3);
+            // the items they are made from stay as they were
+            ItemDrop.ItemData flint = Give(p, "ArrowFlint");
+            Assert.Equal("$item_arrowflint", flint.m_shared.m_name);
+            Assert.Equal(22f, flint.m_shared.m_damages.m_pierce);
+            Assert.Equal("$item_knifechitin", Give(p, "KnifeChitin").m_shared.m_name);
         }
 
         public static void Fang()
         {
             Player p = Play("mirewalkers");
-            p.EquipItem(Give(p, "KnifeObsidian_EST"));
+            ItemDrop.ItemData fang = Give(p, "KnifeObsidian_EST");
+            p.EquipItem(fang);
             Character troll = Place("Troll", p, 1f).GetComponent<Character>();
             Assert.True(p.StartAttack(troll, false));
             float health = troll.GetHealth();
@@ -227,6 +233,14 @@ namespace Tests
             hit.m_damage.m_poison = 20f;
             troll.Damage(hit);
             Assert.Equal(health - 23f, troll.GetHealth(), 3);
+
+            // its upgrade to level 2 takes 6 obsidian and 2 silver, and no chitin knife
+            Give(p, "Obsidian", 6);
+            Give(p, "Silver", 2);
+            Craft(p, "KnifeObsidian_EST", fang);
+            Assert.Equal(2, fang.m_quality);
+            Assert.Equal(0, p.GetInventory().CountItems("$item_obsidian") + p.GetInventory().CountItems("$item_silver"));
+            Assert.True(p.GetInventory().ContainsItem(fang));
         }
 
         public static void PotionsAndChests()

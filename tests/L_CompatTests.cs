@@ -115,6 +115,7 @@ namespace Tests
             Example.Program.Frames(2);
             Example.Program.Run("console talentlevel 20");
             Assert.False(Traverse.Create(TwinPicks()).Field("Planned").GetValue<bool>());
+            Assert.Equal("$item_pickaxeantler", ObjectDB.instance.GetItemPrefab("PickaxeAntler").GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
             float pickBefore = Stamina(p, "PickaxeAntler"), dualBefore = Stamina(p, "PickaxeDualMinerAntler");
             World.Learn(World.Ranks("dwegir.off.TwinPicks", 3));
             Assert.Equal(pickBefore, Stamina(p, "PickaxeAntler"));

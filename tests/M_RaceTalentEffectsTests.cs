@@ -53,12 +53,20 @@ namespace Tests
             Character troll = Spawn("Troll");
             Equip(p, "SpearFlint");
             float plain = Swing(p, troll), stamina = SwingStamina(p), blocked = Blocked(p, troll), hit = Taken(p, troll, 10f);
+            float thrown = Swing(p, troll, true), throwStamina = SwingStamina(p, true);
             float cooldown = Cooldown("wildwood"), sneak = p.GetSkills().GetSkillLevel(Skills.SkillType.Sneak);
-            Learn(Ranks("wildwood.off.SpearDamage", 5).Concat(Ranks("wildwood.off.Lunge", 3)).Concat(Ranks("wildwood.def.SpearParry", 3))
+            Learn(Ranks("wildwood.off.SpearDamage", 5).Concat(new[] { "wildwood.off.ThrowPower", "wildwood.off.LightShaft", "wildwood.off.PinningThrow" })
+                .Concat(Ranks("wildwood.off.Lunge", 3)).Concat(Ranks("wildwood.def.SpearParry", 3))
                 .Concat(Ranks("wildwood.def.ForestStalker", 3)).Concat(new[] { "wildwood.def.WildResilience" })
                 .Concat(Ranks("wildwood.race.Duration", 4)).Concat(Ranks("wildwood.race.Radius", 3)).Concat(Ranks("wildwood.race.Cooldown", 3)).ToArray());
+            // Lunge cuts the stab's stamina, Light Shaft the throw's.
             Assert.Equal(0.82f * stamina, SwingStamina(p), 3);
+            Assert.Equal(0.9f * throwStamina, SwingStamina(p, true), 3);
             Assert.Equal(1.125f * plain, Swing(p, troll), 3);
+            // The spear's throw is a ranged hit: Throw Power adds 4% (with the spear's 12.5% and the 5% mark of Open Wounds,
+            // on the way to Pinning Throw), and Pinning Throw slows.
+            Assert.Equal(1.215f * thrown, Swing(p, troll, true), 3);
+            Assert.True(troll.GetSEMan().HaveStatusEffect("EmbT_Pinned".GetStableHashCode()));
             // The spear's block power stops 18% more of the 30 slash.
             Assert.Equal(30f - 1.18f * (30f - blocked), Blocked(p, troll), 3);
             Assert.Equal(sneak + 15f, p.GetSkills().GetSkillLevel(Skills.SkillType.Sneak));
@@ -77,13 +85,15 @@ namespace Tests
             Character troll = Spawn("Troll", 3f);
             p.EatFood(Item("MushroomYellow"));
             Equip(p, "StaffFireball");
-            float spell = Shot(troll, Skills.SkillType.ElementalMagic), eitr = EitrUse(p), fire = Taken(p, troll, 0f, 10f);
+            p.AddEitr(100f);
+            float spell = Swing(p, troll), eitr = EitrUse(p), fire = Taken(p, troll, 0f, 10f);
             float cooldown = Cooldown("runeblood"), maxEitr = p.GetMaxEitr();
             Learn(Ranks("runeblood.off.ElementalMagic", 5).Concat(Ranks("runeblood.off.EitrCost", 4)).Concat(Ranks("runeblood.def.MaxEitr", 3))
                 .Concat(Ranks("runeblood.def.MagicResistance", 3)).Concat(new[] { "runeblood.def.RuneWard" })
                 .Concat(Ranks("runeblood.race.MistWalk", 3)).Concat(Ranks("runeblood.race.Cooldown", 3)).Concat(Ranks("runeblood.race.EitrBurst", 3)).ToArray());
             Example.Program.Frames(1);
-            Assert.Equal(1.125f * spell, Shot(troll, Skills.SkillType.ElementalMagic), 3);
+            p.AddEitr(100f);
+            Assert.Equal(1.125f * spell, Swing(p, troll), 3);
             Assert.Equal(0.88f * eitr, EitrUse(p), 3);
             Assert.Equal(maxEitr + 12f, p.GetMaxEitr(), 3);
             p.UseEitr(100f);
