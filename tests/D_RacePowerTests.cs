@@ -105,13 +105,18 @@ namespace Tests
         {
             Player p = Play("ashkin");
             Character near = Spawn<Character>("Wolf", 3f), far = Spawn<Character>("Wolf", 20f);
-            Assert.Contains("Cinder Burst (1 hit)", Key());
+            // With Chain Burst, a wolf that the burn kills sets off a fire that reaches one out of the burst's range.
+            Character dying = Spawn<Character>("Wolf", 7f), beside = Spawn<Character>("Wolf", 9.5f);
+            dying.SetHealth(2f);
+            TalentHooks.Value = key => key == "cinder.chain" ? 1f : 0f;
+            Assert.Contains("Cinder Burst (2 hit)", Key());
             Assert.True(near.IsStaggering());
             Assert.False(far.IsStaggering());
             Assert.NotNull(Effect(p, "CinderGlow"));
             Example.Program.Run("wait 10.5");
             Assert.True(near.GetHealth() <= 80f - 1f - 25f, "burnt to " + near.GetHealth());
             Assert.Equal(80f, far.GetHealth());
+            Assert.True(beside.GetHealth() < 80f, "the chain fire left it at " + beside.GetHealth());
         }
 
         public static void Beastcall()
@@ -157,6 +162,8 @@ namespace Tests
             {
                 pl.SetHealth(1f);
             }
+            // The registered effect, which the others get on their own clients, heals before any cast sets it.
+            Assert.Equal(25f, ((SE_Stats)ObjectDB.instance.GetStatusEffect("RotR_Hearthsong".GetStableHashCode())).m_healthOverTime);
             Assert.Contains("Hearthsong (2 healed)", Key());
             Assert.Equal(13.5f, p.GetHealth(), 1);
             Assert.Equal(13.5f, near.GetHealth(), 1);

@@ -136,6 +136,8 @@ namespace Tests
             Program.Run("wait 11.5");
             Assert.Null(p.GetSEMan().GetStatusEffect("RotR_BerserkirFrenzy".GetStableHashCode()));
             Assert.Equal(3f, TalentHooks.Adrenaline);
+            // the race's skill bonus of 15 goes to its axes, on top of what the swings taught
+            Assert.InRange(p.GetSkills().GetSkillLevel(Skills.SkillType.Axes), 15f, 20f);
 
             // a two-handed axe neither builds Frenzy nor saves stamina
             Assert.True(p.EquipItem(Weapon("Battleaxe", ItemDrop.ItemData.ItemType.TwoHandedWeapon)));

@@ -250,6 +250,13 @@ namespace Tests
             p.ConsumeItem(p.GetInventory(), Give(p, "MeadHealthMinor"));
             SE_Stats mead = (SE_Stats)p.GetSEMan().GetStatusEffects().Last();
             Assert.Equal(1.5f * 10f, mead.m_ttl);
+            // Mead Potency: 10% longer at the same rate, and 10% more on top
+            p.GetSEMan().RemoveStatusEffect(mead);
+            SetRace(p, "hearthfolk");
+            Learn("mead.potency");
+            p.ConsumeItem(p.GetInventory(), Give(p, "MeadHealthMinor"));
+            mead = (SE_Stats)p.GetSEMan().GetStatusEffects().Last();
+            Assert.Equal((1.1f * 10f, 50f * 1.1f * 1.1f), (mead.m_ttl, mead.m_healthOverTime));
 
             // Roomy Chests: a wood chest built with the talent has a sixth column, also when loaded again
             SetRace(p, "hearthfolk");

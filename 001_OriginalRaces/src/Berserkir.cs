@@ -53,7 +53,7 @@ namespace OriginalRaces
 
         // ---------- Rage timing ----------
 
-        // How the rage is doing, for effect-screen mods: the longest
+        // How the rage is doing, for the bars and effect-screen mods: the longest
         // duration the current (or latest) rage has had - stepped up if
         // bonus time is added - and the seconds left in it.
         internal static float RageTotal =>
@@ -291,7 +291,7 @@ namespace OriginalRaces
             if (Plugin.ShowAdrenalineHud.Value)
             {
                 AdrenalineField(p) = raging
-                    ? max * Mathf.Clamp01((rageEnds - now) / Mathf.Max(1f, RageSeconds)) : Adrenaline;
+                    ? max * Mathf.Clamp01((rageEnds - now) / RageTotal) : Adrenaline;
                 mirrored = true;
             }
             else if (mirrored)

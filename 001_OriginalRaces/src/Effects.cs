@@ -139,6 +139,8 @@ namespace OriginalRaces
             hearthsong.m_ttl = 5f;
             hearthsong.m_healthOverTimeDuration = 5f;
             hearthsong.m_healthOverTimeInterval = 1f;
+            // What the others in range get on their own clients, where no cast sets the amount.
+            hearthsong.m_healthOverTime = Plugin.HearthsongHps.Value * hearthsong.m_healthOverTimeDuration;
             hearthsong.m_icon = Portraits.IconSprite("Fx_HealingReceived") ?? Portraits.PowerIcon(PowerKind.Hearthsong);
             Add(hearthsong);
 
@@ -916,6 +918,16 @@ namespace OriginalRaces
                     d.m_point = c.GetCenterPoint();
                     d.SetAttacker(p);
                     c.Damage(d);
+                    // A target this tick kills is destroyed before the next, so its chain fire is
+                    // set off now.
+                    if (c.IsDead() || c.GetHealth() <= 0f)
+                    {
+                        exploded.Add(c);
+                        if (TalentHooks.On("cinder.chain"))
+                        {
+                            FireArea(p, c.transform.position, 3f, dmg * 0.3f, 1, 0f);
+                        }
+                    }
                 }
                 yield return new WaitForSeconds(1f);
             }

@@ -226,7 +226,7 @@ namespace OriginalRaces
                 Name = "Berserkir", Tagline = "Storm-blooded raiders",
                 Shines = "Mid game on the Plains",
                 Lore = "Berserkir go into battle with two axes and little else; trinkets and charms only slow the rage that carries them. Each blow feeds the storm in their blood until no wound can stop them.",
-                Skill1 = Skills.SkillType.Unarmed,
+                Skill1 = Skills.SkillType.Axes,
                 Berserk = true,
                 PowerName = "Berserkir Rage", Power = PowerKind.BerserkirRage, Cooldown = 0f,
                 SkinDarkness = 0.25f, HairTone = 0.6f, HairLevel = 0.5f,

@@ -1109,7 +1109,7 @@ namespace OriginalRaces
         private float AdrenalineBar(float x, float w, float y)
         {
             float fraction = Berserkir.InRage
-                ? Mathf.Clamp01(Berserkir.RageSecondsLeft / Mathf.Max(1f, Berserkir.RageSeconds))
+                ? Mathf.Clamp01(Berserkir.RageSecondsLeft / Berserkir.RageTotal)
                 : Mathf.Clamp01(Berserkir.Adrenaline / Mathf.Max(1f, Berserkir.MaxAdrenaline));
             GUI.color = new Color(0f, 0f, 0f, 0.6f);
             GUI.DrawTexture(new Rect(x, y + 4f, w, 14f), tLine);

@@ -226,10 +226,9 @@ namespace OriginalRaces
             bool returning = IsReturn(p, to);
             bool free = !returning && NextIsFree(p);
             int price = returning ? ReturnCost : CostNow(p);
-            if (price > 0) p.GetInventory().RemoveItem(Coins, price);
-
             Effects.SetRace(p, to);
-            if (Effects.GetRace(p) != to) return false; // refused; keep the credits
+            if (Effects.GetRace(p) != to) return false; // refused; keep the credits and the coins
+            if (price > 0) p.GetInventory().RemoveItem(Coins, price);
 
             // A return never uses the free change or a credit.
             if (!returning)

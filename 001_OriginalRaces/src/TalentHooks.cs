@@ -81,7 +81,7 @@ namespace OriginalRaces
         }
         /// <summary>Food that is not among the prepared meals</summary>
         public static bool IsRawFood(ItemDrop.ItemData item)
-        { return item != null && !Patches.MadeFood().Contains(item.m_shared.m_name); }
+        { return item != null && item.m_shared.m_food > 0f && !Patches.MadeFood().Contains(item.m_shared.m_name); }
 
         /// <summary>Armour of the worn medium-category pieces</summary>
         public static float MediumArmor(Player p)

@@ -62,7 +62,7 @@ internal static class PotionDuration
 
         // An over-time restore that lasts the whole effect is stretched by k; a shorter one is
         // stretched no further than the effect's length. With mead potency the amount is
-        // multiplied by the potency instead of by the stretch.
+        // multiplied by the potency on top of the stretch.
         private static void Longer(ref float amount, ref float duration, float ttl, float k, float potency, ref bool overTime, ref bool wholeEffect)
         {
             if (amount <= 0f) return;
@@ -73,7 +73,7 @@ internal static class PotionDuration
             // With ttl 60 and k 1.5, a 10 s restore becomes 15 s (amount ×1.5). A 50 s restore
             // would be 75 s, so it is capped at 60 s (amount ×1.2).
             float window = wholeEffectDrink ? start * k : Mathf.Min(start * k, ttl);
-            amount *= mead && potency > 1f ? potency : window / start;
+            amount *= window / start * potency;
             duration = window;
             overTime = true;
             if (wholeEffectDrink) wholeEffect = true;

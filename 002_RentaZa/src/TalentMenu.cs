@@ -1200,6 +1200,15 @@ namespace RentaZa
 
             if (n.MaxRank > 1 && lit)
                 RankStrokes(n, rank, new Vector2(c.x, c.y + size * 0.46f), 12f, col);
+
+            // The hover name goes in the box that the label search found; other stars get none.
+            if (labelBox.width > 0f)
+            {
+                var name = new GUIStyle(sNode) { alignment = labelSide == 0 ? TextAnchor.MiddleRight
+                    : labelSide == 1 ? TextAnchor.MiddleLeft : labelSide == 2 ? TextAnchor.LowerCenter : TextAnchor.UpperCenter };
+                GUI.Label(labelBox, n.Name + (n.Planned
+                    ? (n.NeedsMod != null ? " (needs " + n.NeedsMod + ")" : " (planned)") : ""), name);
+            }
         }
 
         /// <summary>Where the race artwork is drawn, in screen pixels: its top edge
