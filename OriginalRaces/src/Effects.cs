@@ -196,7 +196,7 @@ namespace OriginalRaces
         private static void FillPassive(SE_Stats se, RaceDef r)
         {
             // bonus lines not already covered by the status effect's own display
-            IEnumerable<string> powerLine = Plugin.BonusLines(r).Where(l =>
+            IEnumerable<string> otherBonuses = Plugin.BonusLines(r).Where(l =>
                 !l.EndsWith(" resistance") && !l.Contains(" regen") && !l.Contains("% jump") &&
                 !(r.Skill1 != Skills.SkillType.None && l == "+" + Plugin.SkillBonus.Value + " " + Races.SkillName(r.Skill1)) &&
                 !(r.Skill2 != Skills.SkillType.None && l == "+" + Plugin.SkillBonus.Value + " " + Races.SkillName(r.Skill2)));
@@ -204,7 +204,7 @@ namespace OriginalRaces
                            (r.Cooldown > 0f
                                ? "Power (" + Plugin.PowerKey.Value + "): " + r.PowerName
                                : r.PowerName + " comes with full adrenaline.") + "\n" +
-                           string.Join("\n", powerLine);
+                           string.Join("\n", otherBonuses);
             se.m_ttl = 0f;
             se.m_mods = r.Resist.HasValue
                 ? new List<HitData.DamageModPair>
@@ -550,10 +550,10 @@ namespace OriginalRaces
                 }
                 return;
             }
-            string rewriteable = race.PowerName + " ready (" + Plugin.PowerKey.Value + ")";
+            string label = race.PowerName + " ready (" + Plugin.PowerKey.Value + ")";
             // Rebuilt only when the text changes, such as after a key rebind. It is removed and
             // added again so the new name and icon appear.
-            if (shown && ready.m_name == rewriteable)
+            if (shown && ready.m_name == label)
             {
                 return;
             }
@@ -561,7 +561,7 @@ namespace OriginalRaces
             {
                 seman.RemoveStatusEffect(ready.NameHash(), true);
             }
-            ready.m_name = rewriteable;
+            ready.m_name = label;
             ready.m_tooltip = Plugin.PowerText(race) ?? "";
             ready.m_icon = Portraits.PowerIcon(race.Power) ?? Portraits.Icon(race.Id);
             seman.AddStatusEffect(ready);
@@ -634,7 +634,7 @@ namespace OriginalRaces
 
                 case PowerKind.CinderBurst:
                 {
-                    float crr = Plugin.CinderBurstRadius.Value + TalentHooks.V("power.radius");
+                    float radius = Plugin.CinderBurstRadius.Value + TalentHooks.V("power.radius");
                     float dmg = Plugin.CinderBurstDamage.Value + TalentHooks.V("power.damage")
                                 + (0.5f + TalentHooks.V("cinder.clubScale")) * p.GetSkills().GetSkillLevel(Skills.SkillType.Clubs);
                     float burnChance = TalentHooks.V("cinder.burnChance");
@@ -654,7 +654,7 @@ namespace OriginalRaces
                         {
                             continue;   // called beasts are spared
                         }
-                        if (Vector3.Distance(c.transform.position, p.transform.position) > crr)
+                        if (Vector3.Distance(c.transform.position, p.transform.position) > radius)
                         {
                             continue;
                         }
@@ -662,16 +662,16 @@ namespace OriginalRaces
                         {
                             continue;
                         }
-                        HitData hit1 = new HitData();
+                        HitData blast = new HitData();
                         // The blunt hit is a token point that carries the stagger and knockback;
                         // the fire damage comes from CinderBurn.
-                        hit1.m_damage.m_blunt = 1f;
-                        hit1.m_staggerMultiplier = 60f;
-                        hit1.m_point = c.GetCenterPoint();
-                        hit1.m_dir = (c.transform.position - p.transform.position).normalized;
-                        hit1.m_pushForce = 30f;
-                        hit1.SetAttacker(p);
-                        c.Damage(hit1);
+                        blast.m_damage.m_blunt = 1f;
+                        blast.m_staggerMultiplier = 60f;
+                        blast.m_point = c.GetCenterPoint();
+                        blast.m_dir = (c.transform.position - p.transform.position).normalized;
+                        blast.m_pushForce = 30f;
+                        blast.SetAttacker(p);
+                        c.Damage(blast);
                         // A successful burn roll doubles this target's share only; dmg itself
                         // stays the same for the chain fire.
                         targets.Add(new KeyValuePair<Character, float>(c, dmg * (burnChance > 0f && UnityEngine.Random.value < burnChance ? 2f : 1f)));
@@ -685,7 +685,7 @@ namespace OriginalRaces
                         // where the power was cast.
                         FireArea(p, p.transform.position, 6f, 8f, 6, 1f);
                     }
-                    PowerVfx.Play(p, PowerVfx.Kind.CinderBurst, crr);
+                    PowerVfx.Play(p, PowerVfx.Kind.CinderBurst, radius);
                     EnsureAuraLooks();
                     seman.AddStatusEffect(cinderGlow, true);
                     p.Message(MessageHud.MessageType.Center, "Cinder Burst (" + hit + " hit)");
@@ -695,7 +695,7 @@ namespace OriginalRaces
 
                 case PowerKind.Beastcall:
                 {
-                    float brr = Plugin.BeastcallRadius.Value + TalentHooks.V("power.radius");
+                    float radius = Plugin.BeastcallRadius.Value + TalentHooks.V("power.radius");
                     double expiry = Now() + Plugin.BeastcallSeconds.Value + TalentHooks.V("power.duration");
                     // Entries are lowercased, trimmed and split on commas, with empty ones
                     // dropped. Each one excludes any creature whose prefab or display name
@@ -718,7 +718,7 @@ namespace OriginalRaces
                             {
                                 continue;   // only tameable creatures and animals
                             }
-                            if (Vector3.Distance(c.transform.position, p.transform.position) > brr)
+                            if (Vector3.Distance(c.transform.position, p.transform.position) > radius)
                             {
                                 continue;
                             }
@@ -754,7 +754,7 @@ namespace OriginalRaces
                             {
                                 continue;
                             }
-                            if (Vector3.Distance(c.transform.position, p.transform.position) > brr)
+                            if (Vector3.Distance(c.transform.position, p.transform.position) > radius)
                             {
                                 continue;
                             }
@@ -790,7 +790,7 @@ namespace OriginalRaces
                         // no glow or effect.
                         return false;   // nothing spent on an empty call
                     }
-                    PowerVfx.Play(p, PowerVfx.Kind.Beastcall, brr);
+                    PowerVfx.Play(p, PowerVfx.Kind.Beastcall, radius);
                     p.Message(MessageHud.MessageType.Center, "Beastcall: " +
                         (followed > 0 ? followed + " beast" + (followed == 1 ? "" : "s") + " at your side" : "") +
                         (followed > 0 && boosted > 0 ? ", " : "") +
@@ -1078,14 +1078,14 @@ namespace OriginalRaces
             // The base max health is saved only once, so a second cast before expiry multiplies
             // the original and not the boosted value. With base 200 and a 0.5 talent, max becomes
             // 300 and 100 is healed.
-            float athirst = zdo.GetFloat(BeastBaseHpKey, 0f);
-            if (athirst <= 0f)
+            float baseHp = zdo.GetFloat(BeastBaseHpKey, 0f);
+            if (baseHp <= 0f)
             {
-                athirst = c.GetMaxHealth();
-                zdo.Set(BeastBaseHpKey, athirst);
+                baseHp = c.GetMaxHealth();
+                zdo.Set(BeastBaseHpKey, baseHp);
             }
-            c.SetMaxHealth(athirst * (1f + hp));
-            c.Heal(athirst * hp, false);
+            c.SetMaxHealth(baseHp * (1f + hp));
+            c.Heal(baseHp * hp, false);
         }
 
         private static void BeastRegen(Character c, ZDO zdo)
@@ -1100,17 +1100,17 @@ namespace OriginalRaces
         private static void BeastRestore(Character c, ZDO zdo)
         {
             zdo.Set(BeastRegenKey, 0f);
-            float athirst = zdo.GetFloat(BeastBaseHpKey, 0f);
-            if (athirst <= 0f)
+            float baseHp = zdo.GetFloat(BeastBaseHpKey, 0f);
+            if (baseHp <= 0f)
             {
                 return;
             }
             zdo.Set(BeastBaseHpKey, 0f);
-            c.SetMaxHealth(athirst);
+            c.SetMaxHealth(baseHp);
             // Health above the restored maximum is cut down to it; lower health is left as is.
-            if (c.GetHealth() > athirst)
+            if (c.GetHealth() > baseHp)
             {
-                c.SetHealth(athirst);
+                c.SetHealth(baseHp);
             }
         }
 
