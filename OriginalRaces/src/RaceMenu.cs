@@ -391,11 +391,11 @@ namespace OriginalRaces
                     Rect r = new Rect(Screen.width / 2f - 200f * scale, 14f * scale, 400f * scale, 44f * scale);
                     // sButton is shared with the scaled screens, so its size is restored after
                     // this button.
-                    int before0 = sButton.fontSize;
+                    int sizeBefore = sButton.fontSize;
                     sButton.fontSize = Mathf.RoundToInt(20f * scale);
                     if (GUI.Button(r, "Race: " + (CreatorChoice != null ? CreatorChoice.Name : "none")
                         + "  (change)", sButton)) OpenGrid(Mode.Creator);
-                    sButton.fontSize = before0;
+                    sButton.fontSize = sizeBefore;
                 }
                 return;
             }
@@ -599,7 +599,7 @@ namespace OriginalRaces
 
             // --- Hero portrait ---
             const float pad = 17f;
-            float lx = rect.x + pad, tw0 = rect.width - 2f * pad;
+            float lx = rect.x + pad, fullW = rect.width - 2f * pad;
             Rect art = new Rect(lx, rect.y + pad, 204f, 204f);
             Fill(new Rect(art.x - 1f, art.y - 1f, 206f, 206f), accent);
             Texture2D portrait = Portraits.Get(race.Id);
@@ -612,12 +612,12 @@ namespace OriginalRaces
             }
 
             // --- Right column: name, role and traits ---
-            float imgX = art.xMax + 16f;
-            float twR = rect.xMax - pad - imgX;
+            float textX = art.xMax + 16f;
+            float textW = rect.xMax - pad - textX;
             float y = rect.y + pad;
 
-            y = CardText(imgX, y, twR, race.Name, FitWidth(sName, race.Name, twR, wholeLine: true)) + 5f;
-            y = CardText(imgX, y, twR, race.Role, sRole) + 12f;
+            y = CardText(textX, y, textW, race.Name, FitWidth(sName, race.Name, textW, wholeLine: true)) + 5f;
+            y = CardText(textX, y, textW, race.Role, sRole) + 12f;
 
             // Chosen traits first, then the remaining bonus lines, shortened.
             List<string> bonus = Plugin.BonusLines(race);
@@ -636,27 +636,27 @@ namespace OriginalRaces
             for (int size = startSize; size >= Mathf.Max(12, startSize - 2); size--)
             {
                 traitStyle = new GUIStyle(sSmall) { fontSize = size };
-                float used = traits.Take(3).Sum(t => traitStyle.CalcHeight(new GUIContent(t), twR) + 2f)
+                float used = traits.Take(3).Sum(t => traitStyle.CalcHeight(new GUIContent(t), textW) + 2f)
                     + (traits.Count > 3 ? 22f : 0f);
                 if (y + used <= art.yMax) break;
             }
             foreach (string t in traits)
             {
-                float h = traitStyle.CalcHeight(new GUIContent(t), twR);
+                float h = traitStyle.CalcHeight(new GUIContent(t), textW);
                 // Room for the note is kept only while further traits remain after this one.
                 float more = slot + 1 < traits.Count ? 22f : 0f;
                 // Drawing stops at the first trait that does not fit above the portrait's bottom
                 // edge. slot then counts only the drawn ones.
                 if (y + h + more > art.yMax) break;
-                y = CardText(imgX, y, twR, t, traitStyle) + 2f;
+                y = CardText(textX, y, textW, t, traitStyle) + 2f;
                 slot++;
             }
             if (slot < traits.Count)
-                GUI.Label(new Rect(imgX, y, twR, 22f), "+" + (traits.Count - slot) + " more in Details", sCardNote);
+                GUI.Label(new Rect(textX, y, textW, 22f), "+" + (traits.Count - slot) + " more in Details", sCardNote);
 
             // --- Racial power ---
             float powerY = art.yMax + 19f;
-            Rule(lx, powerY - 6f, tw0, accent, 0.48f);
+            Rule(lx, powerY - 6f, fullW, accent, 0.48f);
             Texture2D powerIcon = Portraits.PowerTexture(race.Power);
             if (powerIcon != null)
                 GUI.DrawTexture(new Rect(lx, powerY + 2f, 42f, 42f), powerIcon, ScaleMode.ScaleToFit);
@@ -671,7 +671,7 @@ namespace OriginalRaces
             CardText(powerX, powerY, powerW - cooldownW, race.PowerName, sPowerName);
             CardText(powerX + powerW - cooldownW + 8f, powerY + 3f, cooldownW, cooldown, sCardNote);
             CardText(powerX, powerY + 25f, powerW, PowerSummary(race.Power), sPower);
-            CardText(lx, rect.yMax - 97f, tw0, "Shines · " + race.Shines, sCardNote);
+            CardText(lx, rect.yMax - 97f, fullW, "Shines · " + race.Shines, sCardNote);
 
             Rect btn = new Rect(rect.xMax - pad - 130f, rect.yMax - pad - 38f, 130f, 38f);
             if (Plugin.HomelandBonuses.Value)
@@ -875,7 +875,7 @@ namespace OriginalRaces
             RaceDef current = CurrentOf(back, p);
             // Live figures only appear for the local player looking at their own current race
             // outside the creator.
-            bool helpful = back != Mode.Creator && p != null
+            bool showLive = back != Mode.Creator && p != null
                 && p == Player.m_localPlayer && r == current;
             Color accent = Color.Lerp(r.Accent, Color.white, 0.35f);
             // Section draws its underline in this colour, so it is set before any Section call.
@@ -946,7 +946,7 @@ namespace OriginalRaces
             float rw = area.xMax - rx - 32f;
             float yr = area.y + 26f;
 
-            yr = Section(rx, rw, yr, helpful ? "What your blood gives you" : "What their blood gives them");
+            yr = Section(rx, rw, yr, showLive ? "What your blood gives you" : "What their blood gives them");
             List<string> bonuses = Plugin.BonusLines(r);
             // Two bullets per row.
             float bcol = (rw - 24f) / 2f;
@@ -954,9 +954,9 @@ namespace OriginalRaces
             // last line stands alone.
             for (int i = 0; i < bonuses.Count; i += 2)
             {
-                GUIContent a = new GUIContent(Colorize(bonuses[i]) + (helpful ? Live(p, r, bonuses[i]) : ""));
+                GUIContent a = new GUIContent(Colorize(bonuses[i]) + (showLive ? Live(p, r, bonuses[i]) : ""));
                 GUIContent b = i + 1 < bonuses.Count
-                    ? new GUIContent(Colorize(bonuses[i + 1]) + (helpful ? Live(p, r, bonuses[i + 1]) : "")) : null;
+                    ? new GUIContent(Colorize(bonuses[i + 1]) + (showLive ? Live(p, r, bonuses[i + 1]) : "")) : null;
                 float lh = Mathf.Max(sBig.CalcHeight(a, bcol), b != null ? sBig.CalcHeight(b, bcol) : 0f);
                 GUI.Label(new Rect(rx, yr, bcol, lh), a, sBig);
                 if (b != null) GUI.Label(new Rect(rx + bcol + 24f, yr, bcol, lh), b, sBig);
@@ -969,7 +969,7 @@ namespace OriginalRaces
                 ? "Trigger: press " + Plugin.PowerKey.Value + "  ·  cooldown " + Mathf.RoundToInt(Plugin.Cooldown(r) / 60f) + " min"
                 : "Trigger: automatic when adrenaline is full") + "</color>");
             yr = Line(rx, rw, yr, Plugin.PowerText(r));
-            if (helpful)
+            if (showLive)
             {
                 yr = Line(rx, rw, yr, PowerStatus(p, r));
                 if (r.Berserk) yr = AdrenalineBar(rx, Mathf.Min(rw, 520f), yr);
@@ -980,7 +980,7 @@ namespace OriginalRaces
                 Homeland.Home home = Homeland.Of(r);
                 yr = Section(rx, rw, yr + 18f, "Home");
                 yr = Line(rx, rw, yr, "<b><color=#9fd08a>" + home.Name + "</color></b>  " + home.Text);
-                if (helpful)
+                if (showLive)
                 {
                     bool active = Homeland.AtHome(p, r);
                     string place = p.InInterior() ? "underground" : p.GetCurrentBiome().ToString();
