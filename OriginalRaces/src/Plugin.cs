@@ -627,8 +627,8 @@ namespace OriginalRaces
             }
             if (r.Power == PowerKind.RuneSight)
             {
-                // The mist-clear time of 10 s is fixed here and is not read from config.
-                return "Reveals the map " + (RuneSightRadius.Value + TalentHooks.V("power.radius")) + " m around you and clears mist within " + Homeland.RuneSightMistRadius + " m for " + 10 + " s.";
+                // The mist-clear time of 10 s is fixed and is not read from config.
+                return "Reveals the map " + (RuneSightRadius.Value + TalentHooks.V("power.radius")) + " m around you and clears mist within " + Homeland.RuneSightMistRadius + " m for " + Effects.RuneSightMistSeconds + " s.";
             }
             if (r.Power == PowerKind.Hearthsong)
             {

@@ -1199,7 +1199,7 @@ namespace OriginalRaces
             {
                 noticeStyle = new GUIStyle(GUI.skin.box)
                 {
-                    fontSize = Mathf.RoundToInt(16 * Screen.height / 1080f),
+                    fontSize = Mathf.RoundToInt(16 * Screen.height / H),
                     wordWrap = true, alignment = TextAnchor.MiddleCenter
                 };
                 noticeStyle.normal.textColor = new Color(1f, 0.85f, 0.6f);
