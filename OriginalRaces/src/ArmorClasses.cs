@@ -93,27 +93,27 @@ namespace OriginalRaces
             foreach (GameObject prefab in ObjectDB.instance.m_items)
                 if (prefab != null) names.Add(prefab.name);
 
-            List<string> missing = new List<string>();
+            List<string> listed = new List<string>();
             // Only the vanilla lists are checked for unknown names. Mod names are expected to be
             // absent whenever that mod isn't installed.
             string[] all = new string[] { Plugin.LightArmor.Value, Plugin.MediumArmor.Value, Plugin.HeavyArmor.Value };
             for (int g = 0; g < all.Length; g++)
             {
-                string[] names2 = (all[g] ?? "").Split(new char[] { ',' });
-                for (int i = 0; i < names2.Length; i++)
+                string[] entries = (all[g] ?? "").Split(new char[] { ',' });
+                for (int i = 0; i < entries.Length; i++)
                 {
-                    string name = names2[i].Trim();
-                    if (name.Length > 0) missing.Add(name);
+                    string name = entries[i].Trim();
+                    if (name.Length > 0) listed.Add(name);
                 }
             }
-            List<string> none = missing.FindAll(n => !names.Contains(n));
+            List<string> unknown = listed.FindAll(n => !names.Contains(n));
             int matched = 0;
             // Counts distinct names from all six lists, so a name listed twice counts once.
             foreach (string cfg in ByPrefab.Keys)
                 if (names.Contains(cfg)) matched++;
 
-            if (none.Count > 0)
-                Plugin.Log.LogWarning("Armor classes: no item named " + string.Join(", ", none));
+            if (unknown.Count > 0)
+                Plugin.Log.LogWarning("Armor classes: no item named " + string.Join(", ", unknown));
             Plugin.Log.LogInfo("Armor classes: " + matched + " of " + ByPrefab.Count
                 + " listed armor pieces are in this game (mod pieces count only when that mod is installed).");
         }

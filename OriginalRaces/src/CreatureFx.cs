@@ -59,7 +59,7 @@ namespace OriginalRaces
                 var shared = best.m_itemData.m_shared;
                 // Null attacks are filtered out below.
                 var owners = new List<object> { shared, shared.m_attack, shared.m_secondaryAttack };
-                var projectiles = new List<string>();
+                var effectNames = new List<string>();
                 foreach (var atk in new[] { shared.m_attack, shared.m_secondaryAttack })
                 {
                     var proj = atk?.m_attackProjectile != null ? atk.m_attackProjectile.GetComponent<Projectile>() : null;
@@ -77,10 +77,10 @@ namespace OriginalRaces
                             // A new list holding only the kept entries; the creature's own list is
                             // not changed.
                             result.Add(new EffectList { m_effectPrefabs = kept });
-                            projectiles.AddRange(kept.Select(e => e.m_prefab!.name));
+                            effectNames.AddRange(kept.Select(e => e.m_prefab!.name));
                         }
                     }
-                Plugin.Log.LogInfo(key + " look: using " + best.name + " (" + string.Join(", ", projectiles.Distinct()) + ")");
+                Plugin.Log.LogInfo(key + " look: using " + best.name + " (" + string.Join(", ", effectNames.Distinct()) + ")");
             }
             catch (Exception e) { Plugin.Log.LogWarning(key + " look: " + e.Message); }
             return result;

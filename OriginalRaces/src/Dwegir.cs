@@ -169,11 +169,11 @@ namespace OriginalRaces
             }
 
             /// <summary>The loop, on its own: also the way to paint the feathers on demand.</summary>
-            internal static void Refresh(InventoryGrid __instance, List<InventoryElement> elements)
+            internal static void Refresh(InventoryGrid grid, List<InventoryElement> elements)
             {
                 var gui = InventoryGui.instance;
                 // Only the local player's grid gets feathers. Container grids are left untouched.
-                if (gui == null || __instance != gui.m_playerGrid) return;
+                if (gui == null || grid != gui.m_playerGrid) return;
                 var p = Player.m_localPlayer;
                 bool dwegir = IsDwegir(p);
                 int width = dwegir ? p.GetInventory().GetWidth() : 0;
@@ -403,8 +403,8 @@ namespace OriginalRaces
                 // an idol chance of 0.65 and a cap of 0.95, the gap is 0.30, so a 40% bonus is cut
                 // to 30%. An idol already at or above the cap leaves a gap of 0 and gets no bonus
                 // at all.
-                float floor = Mathf.Max(0f, max - idolChance);
-                bonus = Mathf.Clamp(bonus, 0f, floor);
+                float gap = Mathf.Max(0f, max - idolChance);
+                bonus = Mathf.Clamp(bonus, 0f, gap);
                 __result = Mathf.Max(0f, __result - bonus);
                 // Steady Hands: the roll never goes above just under (1 - the idol's break chance)
                 float worst = 1f - idolBreak - 0.001f;

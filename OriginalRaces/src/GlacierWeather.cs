@@ -27,10 +27,10 @@ namespace OriginalRaces
             if (env == null || string.IsNullOrEmpty(env.m_name)) return false;
             string name = env.m_name.ToLowerInvariant();
             // "blizzard" alone passes both the storm test and the wintry test.
-            bool ends = name.Contains("storm") || name.Contains("blizzard");
+            bool stormy = name.Contains("storm") || name.Contains("blizzard");
             bool wintry = name.Contains("snow") || name.Contains("blizzard") || env.m_isFreezing
                 || env.m_isFreezingAtNight || env.m_isCold;
-            return ends && wintry;
+            return stormy && wintry;
         }
 
         // the weather that calms a storm: its own dying phase when the world
