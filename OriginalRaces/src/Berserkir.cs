@@ -192,7 +192,7 @@ namespace OriginalRaces
             bool has = seman.HaveStatusEffect(frenzySe.NameHash());
             // Adds or removes only when presence and stack count disagree, so calling it every
             // frame does nothing most of the time.
-            if (stacks > 0 && !has) seman.AddStatusEffect(frenzySe, false, 0, 0f, (short)(-1));
+            if (stacks > 0 && !has) seman.AddStatusEffect(frenzySe, false, 0, 0f, -1);
             else if (stacks <= 0 && has) seman.RemoveStatusEffect(frenzySe.NameHash(), true);
         }
 
@@ -242,7 +242,7 @@ namespace OriginalRaces
                 rage.m_ttl = RageSeconds;
                 // Fist-scale, like every other Berserk number.
                 rage.m_speedModifier = Plugin.RageSpeed.Value + TalentHooks.V("rage.speed");
-                p.GetSEMan().AddStatusEffect(rage, true, 0, 0f, (short)(-1));
+                p.GetSEMan().AddStatusEffect(rage, true, 0, 0f, -1);
                 PowerVfx.Play(p, PowerVfx.Kind.Rage, 1.5f);
                 p.Message(MessageHud.MessageType.Center, "BERSERKIR RAGE", 0, null, false);
                 Plugin.Log.LogInfo("Berserkir Rage started (" + RageSeconds + " s).");

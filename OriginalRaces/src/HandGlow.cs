@@ -48,7 +48,7 @@ namespace OriginalRaces
             // Runs at most once per OwnerEvery seconds of accumulated dt.
             if ((ownerTimer -= dt) > 0f) return;
             ownerTimer = OwnerEvery;
-            ZNetView nv = ((Component)p).GetComponent<ZNetView>();
+            ZNetView nv = p.GetComponent<ZNetView>();
             ZDO zdo = nv != null && nv.IsValid() ? nv.GetZDO() : null;
             // only our own characters are ours to report
             if (zdo == null || !nv.IsOwner()) return;
@@ -93,7 +93,7 @@ namespace OriginalRaces
             foreach (Player p in Player.GetAllPlayers())
             {
                 if (p == null) continue;
-                ZNetView nv = ((Component)p).GetComponent<ZNetView>();
+                ZNetView nv = p.GetComponent<ZNetView>();
                 ZDO zdo = nv != null && nv.IsValid() ? nv.GetZDO() : null;
                 // with the glow turned off every player reads as 0; players never
                 // shown get no entry until they glow
@@ -126,7 +126,7 @@ namespace OriginalRaces
             s.Hands.Clear();
             if (now == Kind.None) return;
 
-            VisEquipment ve = ((Component)p).GetComponent<VisEquipment>();
+            VisEquipment ve = p.GetComponent<VisEquipment>();
             if (ve == null) return;
             // One copy is made per template per hand, so Rage with two templates shows four glows.
             foreach (Transform hand in new[] { ve.m_leftHand, ve.m_rightHand })
