@@ -698,8 +698,8 @@ namespace RentaZa
                 if (heal > 0f) me.Heal(heal, true);
                 if (skill == Skills.SkillType.Knives && Has("cap.silentDeath")) me.AddStamina(me.GetMaxStamina());
             }
-            var head = V("killheal");
-            if (head > 0f) me.Heal((head + 0.5f) * (1 + Mathf.Max(0, target.GetLevel() - 1)), true);
+            var killHeal = V("killheal");
+            if (killHeal > 0f) me.Heal((killHeal + 0.5f) * (1 + Mathf.Max(0, target.GetLevel() - 1)), true);
             if (skill == Skills.SkillType.Knives && target.m_faction == Character.Faction.Undead
                 && Has("cap.cryptReaper"))
             {
@@ -1331,8 +1331,8 @@ namespace RentaZa
                 if (FromStealth(me)) dmg += V("dmg.ambush");
                 if (t < packUntil) dmg += V("cap.packLeader") * packStacks;
                 if (spell && t < runeMarkerUntil && Vector3.Distance(me.transform.position, runeMarker) <= 20f) dmg += V("cap.allSeeing");
-                if (marked.TryGetValue(__instance, out var marked2) && t < marked2) dmg += V("cap.mark") + V("hunt.wounds");
-                if (sundered.TryGetValue(__instance, out var sundered2) && t < sundered2) dmg += V("sunder");
+                if (marked.TryGetValue(__instance, out var markedUntil) && t < markedUntil) dmg += V("cap.mark") + V("hunt.wounds");
+                if (sundered.TryGetValue(__instance, out var sunderedUntil) && t < sunderedUntil) dmg += V("sunder");
                 if (undead && race && skill == Skills.SkillType.Knives) dmg += V("cap.cryptReaper");
                 var guardBreak = race && melee && skill == Skills.SkillType.Clubs;
                 if (guardBreak && __instance.IsStaggering()) dmg += V("cap.guardBreaker");
@@ -1520,11 +1520,11 @@ namespace RentaZa
         }
 
         [HarmonyPatch(typeof(MineRock), nameof(MineRock.Damage))]
-        private static class MineA { private static void Prefix(HitData hit) => Mining(hit, true); private static void Postfix() => miningContext = false; }
+        private static class MineRockMining { private static void Prefix(HitData hit) => Mining(hit, true); private static void Postfix() => miningContext = false; }
         [HarmonyPatch(typeof(MineRock5), nameof(MineRock5.Damage))]
-        private static class MineB { private static void Prefix(HitData hit) => Mining(hit, true); private static void Postfix() => miningContext = false; }
+        private static class MineRock5Mining { private static void Prefix(HitData hit) => Mining(hit, true); private static void Postfix() => miningContext = false; }
         [HarmonyPatch(typeof(Destructible), nameof(Destructible.Damage))]
-        private static class MineC { private static void Prefix(HitData hit) => Mining(hit, false); private static void Postfix() => miningContext = false; }
+        private static class DestructibleMining { private static void Prefix(HitData hit) => Mining(hit, false); private static void Postfix() => miningContext = false; }
 
         [HarmonyPatch(typeof(DropTable), nameof(DropTable.GetDropList), new Type[] { })]
         private static class ExtraOre
@@ -1541,8 +1541,8 @@ namespace RentaZa
                 }
                 if (!miningContext || __result == null || __result.Count == 0) return;
                 var p = Player.m_localPlayer;
-                var the = V("drop.ore") + (RacesBridge.PowerActive(p, "DeepDelve") ? V("delve.yield") : 0f);
-                if (the > 0f && UnityEngine.Random.value < the)
+                var chance = V("drop.ore") + (RacesBridge.PowerActive(p, "DeepDelve") ? V("delve.yield") : 0f);
+                if (chance > 0f && UnityEngine.Random.value < chance)
                     __result.Add(__result[UnityEngine.Random.Range(0, __result.Count)]);
             }
         }
