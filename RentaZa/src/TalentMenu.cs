@@ -680,7 +680,7 @@ namespace RentaZa
             var U = new Vector2(Mathf.Cos(rad), Mathf.Sin(rad));   // outward
             var V = new Vector2(-Mathf.Sin(rad), Mathf.Cos(rad));  // along the arm
 
-            bool horizontal = Mathf.Abs(U.y) > 0.7f;              // pointing up or down
+            bool vertical = Mathf.Abs(U.y) > 0.7f;              // pointing up or down
             var starters = t.Nodes.Where(n => n.Tier == Tier.Basic && !n.AbovePortrait).ToList();
             var keystone = t.Nodes.Where(n => n.Tier == Tier.Keystone).ToList();
             var caps = t.Nodes.Where(n => n.Tier == Tier.Capstone).ToList();
@@ -701,7 +701,7 @@ namespace RentaZa
 
             // Fit the arm into the room it has, so it never reaches the window edge.
             float step = Mathf.Min((avail - R0) / (gaps + 0.35f), 150f * s);
-            float lat = horizontal ? 95f * s : Mathf.Max(64f * s, step * 0.62f);
+            float lat = vertical ? 95f * s : Mathf.Max(64f * s, step * 0.62f);
             // The root star sits just under one step out from the portrait rim.
             float u0 = R0 + step * 0.95f;
 
@@ -772,10 +772,10 @@ namespace RentaZa
             }
 
             var badgeStyle = new GUIStyle(sTree)
-            { alignment = horizontal ? TextAnchor.MiddleRight : TextAnchor.UpperCenter };
+            { alignment = vertical ? TextAnchor.MiddleRight : TextAnchor.UpperCenter };
             badgeStyle.normal.textColor = tc;
             string badge = (t.Slot == 2 ? "Race" : t.Sub) + "  ·  " + k + " pt" + (k == 1 ? "" : "s");
-            if (horizontal)
+            if (vertical)
             {
                 // On arms pointing up or down, the name sits left of the root star, right-aligned.
                 // On the others it sits above the lateral spread.
@@ -793,9 +793,9 @@ namespace RentaZa
 
             // Names sit beside the stars on arms that point up or down, above or
             // below them otherwise.
-            float labelW = horizontal ? 150f*s : Mathf.Max(92f*s, step - 8f*s);
+            float labelW = vertical ? 150f*s : Mathf.Max(92f*s, step - 8f*s);
             void PlaceNode(Node n, Vector2 c, float size, bool outward = false)
-                => DrawNode(n, c, size, center, horizontal, labelW, mouse, outward);
+                => DrawNode(n, c, size, center, vertical, labelW, mouse, outward);
             PlaceNode(chainA, o, 68f*s);
             for (int i = 0; i < pa.Count; i++) PlaceNode(chainB[i], pa[i], 52f*s);
             for (int i = 0; i < pb.Count; i++) PlaceNode(chainC[i], pb[i], 52f*s);
@@ -906,12 +906,12 @@ namespace RentaZa
                 var foot = new Vector2[starters.Count];
                 for (int p = 0; p < paths; p++)
                 {
-                    int spi = splits[p].Count;
+                    int onPath = splits[p].Count;
                     float total = PathLength(st.Paths[p]);
                     // Stars are spread evenly over their path; a lone star sits at its start.
-                    for (int i = 0; i < spi; i++)
+                    for (int i = 0; i < onPath; i++)
                         foot[splits[p][i]] = PointAt(st.Paths[p],
-                            spi == 1 ? 0f : total * i / (spi - 1));
+                            onPath == 1 ? 0f : total * i / (onPath - 1));
                 }
 
                 // A path with a parent hangs from the parent's last talent rather
@@ -1015,16 +1015,16 @@ namespace RentaZa
             // Label boxes for the hover-only names. They try the side the branch
             // bends away to first, then the others; every candidate has to stay on
             // screen and off every star and panel.
-            var names = new List<Rect>();
+            var obstacles = new List<Rect>();
             // Every star, the portrait disc, the legend and two fixed bottom and top rects count
             // as obstacles for a name box. These rects repeat where those panels are drawn and
             // must move with them.
-            foreach (var sc in stars) names.Add(Square(sc.Value.Key, sc.Value.Value));
-            names.Add(Square(center, R0 * 2f));
-            names.Add(LegendRect(trees));
-            names.Add(new Rect(24f*s, Screen.height - 60f*s, 210f*s, 36f*s)); // summary
-            names.Add(new Rect(20f*s, 92f*s, 400f*s, 50f*s));                // portrait
-            // Indices into names line up with stars, because the star squares were added first and
+            foreach (var sc in stars) obstacles.Add(Square(sc.Value.Key, sc.Value.Value));
+            obstacles.Add(Square(center, R0 * 2f));
+            obstacles.Add(LegendRect(trees));
+            obstacles.Add(new Rect(24f*s, Screen.height - 60f*s, 210f*s, 36f*s)); // summary
+            obstacles.Add(new Rect(20f*s, 92f*s, 400f*s, 50f*s));                // portrait
+            // Indices into obstacles line up with stars, because the star squares were added first and
             // in the same order. The i != idx test below relies on that to ignore the star's own
             // square.
             for (int idx = 0; idx < stars.Count; idx++)
@@ -1060,25 +1060,25 @@ namespace RentaZa
                     ? (node.NeedsMod != null ? " (needs " + node.NeedsMod + ")" : " (planned)") : "");
                 float nameW = sNode.CalcSize(new GUIContent(nm)).x;
                 var box = default(Rect); int chosen = outSide;
-                foreach (int side2 in order)
+                foreach (int trySide in order)
                 {
                     // A side box may be up to 140 px wide at scale 1. A box above or below is also
                     // held to 95% of the distance to the nearest other star, between 80 and 140
                     // px. No box is ever wider than the name itself.
-                    float bw = Mathf.Min(side2 <= 1 ? 140f*s : Mathf.Clamp(closest * 0.95f, 80f*s, 140f*s), nameW) + 3f*s;
+                    float bw = Mathf.Min(trySide <= 1 ? 140f*s : Mathf.Clamp(closest * 0.95f, 80f*s, 140f*s), nameW) + 3f*s;
                     float bh = Mathf.Max(20f*s, sNode.CalcHeight(new GUIContent(nm), bw));
-                    var tryBox = side2 == 2 ? new Rect(pos.x - bw/2, pos.y - half - 6f*s - bh, bw, bh)
-                        : side2 == 1 ? new Rect(pos.x + half + 10f*s, pos.y - bh/2, bw, bh)
-                        : side2 == 0 ? new Rect(pos.x - half - 10f*s - bw, pos.y - bh/2, bw, bh)
+                    var tryBox = trySide == 2 ? new Rect(pos.x - bw/2, pos.y - half - 6f*s - bh, bw, bh)
+                        : trySide == 1 ? new Rect(pos.x + half + 10f*s, pos.y - bh/2, bw, bh)
+                        : trySide == 0 ? new Rect(pos.x - half - 10f*s - bw, pos.y - bh/2, bw, bh)
                         : new Rect(pos.x - bw/2, pos.y + half + 9f*s, bw, bh);
                     // A box must stay 10 px in from the sides, below the 88 px header line and 5
                     // px above the bottom.
                     bool onScreen = tryBox.xMin >= 10 && tryBox.xMax <= Screen.width - 10f && tryBox.yMin >= 88f * s && tryBox.yMax <= Screen.height - 5f;
                     bool clear = true;
-                    for (int i = 0; i < names.Count; i++)
-                        if (i != idx && names[i].Overlaps(tryBox)) { clear = false; break; }
+                    for (int i = 0; i < obstacles.Count; i++)
+                        if (i != idx && obstacles[i].Overlaps(tryBox)) { clear = false; break; }
                     // If no side fits, box stays empty and chosen keeps the outward side.
-                    if (onScreen && clear) { box = tryBox; chosen = side2; break; }
+                    if (onScreen && clear) { box = tryBox; chosen = trySide; break; }
                 }
                 DrawStar(node, pos, size, mouse, box, chosen);
             }
@@ -1204,10 +1204,10 @@ namespace RentaZa
             // The hover name goes in the box that the label search found; other stars get none.
             if (labelBox.width > 0f)
             {
-                var name = new GUIStyle(sNode) { alignment = labelSide == 0 ? TextAnchor.MiddleRight
+                var nameStyle = new GUIStyle(sNode) { alignment = labelSide == 0 ? TextAnchor.MiddleRight
                     : labelSide == 1 ? TextAnchor.MiddleLeft : labelSide == 2 ? TextAnchor.LowerCenter : TextAnchor.UpperCenter };
                 GUI.Label(labelBox, n.Name + (n.Planned
-                    ? (n.NeedsMod != null ? " (needs " + n.NeedsMod + ")" : " (planned)") : ""), name);
+                    ? (n.NeedsMod != null ? " (needs " + n.NeedsMod + ")" : " (planned)") : ""), nameStyle);
             }
         }
 
@@ -1473,8 +1473,8 @@ namespace RentaZa
             // (1848 − 56) / 5 = 358.4 px.
             int cardGridColumns = Mathf.Clamp(Mathf.FloorToInt((gridWidth + cardGap)
                 / (335f * s + cardGap)), 1, 6);
-            float width2 = (gridWidth - cardGap * (cardGridColumns - 1)) / cardGridColumns;
-            float contentW = width2 - 2 * cardPadding;
+            float cardWidth = (gridWidth - cardGap * (cardGridColumns - 1)) / cardGridColumns;
+            float contentW = cardWidth - 2 * cardPadding;
             float textW = contentW - emblem - 12f * s;
             var nameStyle = new GUIStyle(sText) { fontStyle = FontStyle.Bold,
                 alignment = TextAnchor.UpperLeft, richText = false };
@@ -1564,7 +1564,7 @@ namespace RentaZa
                 foreach (var item in group.Value)
                 {
                     var card = item.Key;
-                    var box = new Rect(horizontalPadding + item.Value*(width2+cardGap), rowTop, width2, rowHeight);
+                    var box = new Rect(horizontalPadding + item.Value*(cardWidth+cardGap), rowTop, cardWidth, rowHeight);
                     bool hover = inView && box.Contains(scrollMouse);
                     if (hover) hovered = card.Node;
                     GUI.color = card.Ready || hover ? Gold : CardEdge;
@@ -1578,12 +1578,12 @@ namespace RentaZa
                     var trophy = Professions.TrophySprite(card.Node);
                     if (trophy != null && trophy.texture != null)
                     {
-                        var tex = trophy.texture; var rects = trophy.textureRect;
+                        var tex = trophy.texture; var spriteRect = trophy.textureRect;
                         GUI.color = card.Known ? Color.white : new Color(0.74f,0.74f,0.74f,0.65f);
                         // The sprite's pixel rect is turned into texture coordinates, so a sprite
                         // packed into a shared texture draws only its own region.
                         GUI.DrawTextureWithTexCoords(new Rect(cx+3*s,cy+3*s,emblem-6*s,emblem-6*s), tex,
-                            new Rect(rects.x/tex.width,rects.y/tex.height,rects.width/tex.width,rects.height/tex.height));
+                            new Rect(spriteRect.x/tex.width,spriteRect.y/tex.height,spriteRect.width/tex.width,spriteRect.height/tex.height));
                         GUI.color=Color.white;
                     }
                     float tx=medalBox.xMax+12f*s;
@@ -1594,10 +1594,10 @@ namespace RentaZa
                     for (int k = 0; k < card.Node.MaxRank; k++)
                         Disc(new Vector2(tx + (5f+k*15f)*s, cy + nameH + 11f*s), 9f*s, k < card.Rank ? Gold : CardEdge);
 
-                    float left=cy+card.HeaderHeight+7f*s;
+                    float statusTop=cy+card.HeaderHeight+7f*s;
                     statusStyle.normal.textColor = card.Ready || card.Rank>=card.Node.MaxRank ? Gold : Muted;
-                    GUI.Label(new Rect(cx,left,contentW,card.StatusHeight), card.Status, statusStyle);
-                    float ruleY=left+card.StatusHeight+5f*s;
+                    GUI.Label(new Rect(cx,statusTop,contentW,card.StatusHeight), card.Status, statusStyle);
+                    float ruleY=statusTop+card.StatusHeight+5f*s;
                     GUI.color = CardEdge; GUI.DrawTexture(new Rect(cx,ruleY,contentW,1*s), Icons.White); GUI.color=Color.white;
                     perkStyle.normal.textColor = card.Known ? Ink : Muted;
                     GUI.Label(new Rect(cx,ruleY+7f*s,contentW,card.PerksHeight), card.Perks, perkStyle);
@@ -1833,9 +1833,9 @@ namespace RentaZa
 
             string name = race == null ? "RentaZa"
                 : (RacesBridge.Summary(race)?.Split('\n')[0] ?? race);
-            var t = new GUIStyle(sTree) { alignment = TextAnchor.MiddleCenter, wordWrap = false };
+            var nameStyle = new GUIStyle(sTree) { alignment = TextAnchor.MiddleCenter, wordWrap = false };
             if (showName)
-                GUI.Label(new Rect(c.x - 200f*s, c.y - R0 - 46f*s, 400f*s, 34f*s), name, t);
+                GUI.Label(new Rect(c.x - 200f*s, c.y - R0 - 46f*s, 400f*s, 34f*s), name, nameStyle);
 
             // The level chip, its caption and the portrait hover are for the player's own race
             // only.
@@ -2268,18 +2268,18 @@ namespace RentaZa
                 GUI.Label(Square(at, 20f*s), n.Cost.ToString(), lb);
             }
 
-            var name = new GUIStyle(sNode);
-            if (n.Planned) name.normal.textColor = new Color(0.45f, 0.43f, 0.4f);
-            else if (bigger) name.normal.textColor = col;
+            var nameStyle = new GUIStyle(sNode);
+            if (n.Planned) nameStyle.normal.textColor = new Color(0.45f, 0.43f, 0.4f);
+            else if (bigger) nameStyle.normal.textColor = col;
             string nm = n.Name + (n.Planned
                 ? (n.NeedsMod != null ? " <i>(needs " + n.NeedsMod + ")</i>" : " <i>(planned)</i>") : "");
 
             if (labelSide >= 0) // a box given by the caller
             {
-                name.alignment = labelSide == 0 ? TextAnchor.MiddleRight
+                nameStyle.alignment = labelSide == 0 ? TextAnchor.MiddleRight
                     : labelSide == 1 ? TextAnchor.MiddleLeft
                     : labelSide == 2 ? TextAnchor.LowerCenter : TextAnchor.UpperCenter;
-                GUI.Label(labelBox, nm, name);
+                GUI.Label(labelBox, nm, nameStyle);
                 // A caller-given box still keeps the hover disc on the star itself.
                 if ((mouse - c).sqrMagnitude <= size * size / 4f) hovered = n;
                 return;
@@ -2295,17 +2295,17 @@ namespace RentaZa
             {
                 // Labels left of centre are right-aligned so they end at the star.
                 bool left = c.x < center.x - 1f;
-                name.alignment = left ? TextAnchor.MiddleRight : TextAnchor.MiddleLeft;
+                nameStyle.alignment = left ? TextAnchor.MiddleRight : TextAnchor.MiddleLeft;
                 GUI.Label(new Rect(left ? c.x - size/2 - 10f*s - labelW : c.x + size/2 + 10f*s,
-                    c.y - 20f*s, labelW, 40f*s), nm, name);
+                    c.y - 20f*s, labelW, 40f*s), nm, nameStyle);
             }
             else if (c.y < center.y - 1f)
             {
-                name.alignment = TextAnchor.LowerCenter;
-                GUI.Label(new Rect(c.x - labelW / 2, c.y - size / 2 - 40f*s, labelW, 34f*s), nm, name);
+                nameStyle.alignment = TextAnchor.LowerCenter;
+                GUI.Label(new Rect(c.x - labelW / 2, c.y - size / 2 - 40f*s, labelW, 34f*s), nm, nameStyle);
             }
             else
-                GUI.Label(new Rect(c.x - labelW / 2, c.y + size / 2 + 9f*s, labelW, 34f*s), nm, name);
+                GUI.Label(new Rect(c.x - labelW / 2, c.y + size / 2 + 9f*s, labelW, 34f*s), nm, nameStyle);
 
             if ((mouse - c).sqrMagnitude <= size * size / 4f)
                 hovered = n;
