@@ -2148,7 +2148,7 @@ namespace RentaZa
                 if (spent > 0) Sfx(apply: true);
                 Player.m_localPlayer?.Message(MessageHud.MessageType.Center,
                     "Applied " + spent + " talent point" + (spent == 1 ? "" : "s")
-                    + ". The last " + 3
+                    + ". The last " + Progress.FreeUndos
                     + " can still be undone for free.");
             }
             GUI.enabled = was;
@@ -2165,7 +2165,7 @@ namespace RentaZa
                 Tooltip(last == null ? "Nothing to undo."
                     : pending > 0 ? "Take back " + last.Name + " (not applied yet)."
                     : "Take back " + last.Name + " for free.\nThe last "
-                        + 3 + " applied points can be undone without a reset ("
+                        + Progress.FreeUndos + " applied points can be undone without a reset ("
                         + undos + " left).", mouse);
             }
             else if (apply.Contains(mouse))
@@ -2327,7 +2327,7 @@ namespace RentaZa
                 have = Progress.Xp - lo;
                 need = Progress.XpFor(level + 1) - lo;
                 // The built-in level stops at 50.
-                capped = level >= 50;
+                capped = level >= Progress.MaxLevel;
             }
             var box = new Rect(Screen.width / 2f - 280f*s, Screen.height - 44f*s, 560f*s, 40f*s);
             GUI.DrawTexture(box, panel);
@@ -2575,7 +2575,7 @@ namespace RentaZa
             float x = Screen.width * Plugin.HudX.Value - w / 2f, y = Screen.height * Plugin.HudY.Value;
             double cur = Progress.XpFor(level), next = Progress.XpFor(level + 1);
             // Max(1, …) guards a zero XP step. At level 50 or above the bar is full.
-            float t = level >= 50 ? 1f : (float)((Progress.Xp - cur) / Math.Max(1, next - cur));
+            float t = level >= Progress.MaxLevel ? 1f : (float)((Progress.Xp - cur) / Math.Max(1, next - cur));
             GUI.DrawTexture(new Rect(x - 1, y - 1, w + 2, h + 2), panel);
             GUI.DrawTexture(new Rect(x, y, w, h), bar);
             GUI.DrawTexture(new Rect(x, y, w * Mathf.Clamp01(t), h), barFill);
