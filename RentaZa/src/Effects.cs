@@ -635,7 +635,7 @@ namespace RentaZa
         }
 
         private static double Now() =>
-            ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : (double)Time.time;
+            ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
 
         private static float FightingDamage(HitData.DamageTypes d) =>
             d.m_damage + d.m_blunt + d.m_slash + d.m_pierce + d.m_fire + d.m_frost + d.m_lightning + d.m_poison + d.m_spirit;
@@ -1002,11 +1002,10 @@ namespace RentaZa
             var extra = IsEpicLootMagic(it)
                 ? "\n\n<color=#e0796a>Its enchantments are lost.</color> Epic Loot's Disenchant gives magic materials instead."
                 : "";
-            var back2 = back;
             UnifiedPopup.Push(new YesNoPopup($"Dismantle {name}?",
                 $"Are you sure you want to dismantle <color=#ffd166>{name}</color>" +
                 (it.m_quality > 1 ? $" (level {it.m_quality})" : "") + $"?\n\nYou get back: {list}." + extra + "\n\nThis cannot be undone.",
-                () => { UnifiedPopup.Pop(); FinishDismantle(p, it, from, back2, name, list, loss); },
+                () => { UnifiedPopup.Pop(); FinishDismantle(p, it, from, back, name, list, loss); },
                 () => UnifiedPopup.Pop(), false, false));
         }
 
