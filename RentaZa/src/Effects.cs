@@ -281,7 +281,7 @@ namespace RentaZa
                         break;
                     case "RuneSight":
                         if (V("runesight.mark") > 0f) runeMarks.Clear();
-                    if (V("runesight.mark") > 0f) foreach (var c in Enemies(p, at, TameRange))
+                    if (V("runesight.mark") > 0f) foreach (var c in Enemies(p, at, 40f))
                         {
                             runeMarks[c] = Time.time + 15f;
                             TalentVfx.Play(c.GetCenterPoint(), TalentVfx.Effect.Ward, 0.8f);
@@ -398,7 +398,7 @@ namespace RentaZa
                 var dist = Vector3.Distance(b.transform.position, at);
                 if (dist <= 30f) nearBase30 = true;
                 if (BedOwner == null || !(BedOwner.Invoke(b, null) is long i) || i != id) continue;
-                if (dist <= TameRange) nearBed40 = true;
+                if (dist <= 40f) nearBed40 = true;
                 if (dist <= HearthBedRange) nearBed50 = true;
             }
             nearFire = EffectArea.IsPointInsideArea(at, EffectArea.Type.Heat, 3f) != null
