@@ -483,9 +483,9 @@ namespace RentaZa
 
             var regen = V("regen.flat");
             if (glacier && Has("cap.livingGlacier")) regen += 2f;
-            var forestbound = Talents.AtHome(p);
-            if (ForestEmbraceActive(p, forestbound)) regen += 2f;
-            if (LivingShadowActive(p, forestbound)) regen += 1.5f;
+            var atHome = Talents.AtHome(p);
+            if (ForestEmbraceActive(p, atHome)) regen += 2f;
+            if (LivingShadowActive(p, atHome)) regen += 1.5f;
             if (LivingVeinActive(p)) regen += 2f;
             if (nearFire && sem.HaveStatusEffect(Rested)) regen += V("hearth.regen");
             if (AshBurning(p)) regen += V("burn.heal");
