@@ -281,7 +281,7 @@ namespace RentaZa
                         break;
                     case "RuneSight":
                         if (V("runesight.mark") > 0f) runeMarks.Clear();
-                    if (V("runesight.mark") > 0f) foreach (var c in Enemies(p, at, TameRange))
+                    if (V("runesight.mark") > 0f) foreach (var c in Enemies(p, at, 40f))
                         {
                             runeMarks[c] = Time.time + 15f;
                             TalentVfx.Play(c.GetCenterPoint(), TalentVfx.Effect.Ward, 0.8f);
@@ -398,7 +398,7 @@ namespace RentaZa
                 var dist = Vector3.Distance(b.transform.position, at);
                 if (dist <= 30f) nearBase30 = true;
                 if (BedOwner == null || !(BedOwner.Invoke(b, null) is long i) || i != id) continue;
-                if (dist <= TameRange) nearBed40 = true;
+                if (dist <= 40f) nearBed40 = true;
                 if (dist <= HearthBedRange) nearBed50 = true;
             }
             nearFire = EffectArea.IsPointInsideArea(at, EffectArea.Type.Heat, 3f) != null
@@ -483,9 +483,9 @@ namespace RentaZa
 
             var regen = V("regen.flat");
             if (glacier && Has("cap.livingGlacier")) regen += 2f;
-            var forestbound = Talents.AtHome(p);
-            if (ForestEmbraceActive(p, forestbound)) regen += 2f;
-            if (LivingShadowActive(p, forestbound)) regen += 1.5f;
+            var atHome = Talents.AtHome(p);
+            if (ForestEmbraceActive(p, atHome)) regen += 2f;
+            if (LivingShadowActive(p, atHome)) regen += 1.5f;
             if (LivingVeinActive(p)) regen += 2f;
             if (nearFire && sem.HaveStatusEffect(Rested)) regen += V("hearth.regen");
             if (AshBurning(p)) regen += V("burn.heal");
@@ -635,7 +635,7 @@ namespace RentaZa
         }
 
         private static double Now() =>
-            ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : (double)Time.time;
+            ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
 
         private static float FightingDamage(HitData.DamageTypes d) =>
             d.m_damage + d.m_blunt + d.m_slash + d.m_pierce + d.m_fire + d.m_frost + d.m_lightning + d.m_poison + d.m_spirit;
@@ -698,8 +698,8 @@ namespace RentaZa
                 if (heal > 0f) me.Heal(heal, true);
                 if (skill == Skills.SkillType.Knives && Has("cap.silentDeath")) me.AddStamina(me.GetMaxStamina());
             }
-            var head = V("killheal");
-            if (head > 0f) me.Heal((head + 0.5f) * (1 + Mathf.Max(0, target.GetLevel() - 1)), true);
+            var killHeal = V("killheal");
+            if (killHeal > 0f) me.Heal((killHeal + 0.5f) * (1 + Mathf.Max(0, target.GetLevel() - 1)), true);
             if (skill == Skills.SkillType.Knives && target.m_faction == Character.Faction.Undead
                 && Has("cap.cryptReaper"))
             {
@@ -1002,11 +1002,10 @@ namespace RentaZa
             var extra = IsEpicLootMagic(it)
                 ? "\n\n<color=#e0796a>Its enchantments are lost.</color> Epic Loot's Disenchant gives magic materials instead."
                 : "";
-            var back2 = back;
             UnifiedPopup.Push(new YesNoPopup($"Dismantle {name}?",
                 $"Are you sure you want to dismantle <color=#ffd166>{name}</color>" +
                 (it.m_quality > 1 ? $" (level {it.m_quality})" : "") + $"?\n\nYou get back: {list}." + extra + "\n\nThis cannot be undone.",
-                () => { UnifiedPopup.Pop(); FinishDismantle(p, it, from, back2, name, list, loss); },
+                () => { UnifiedPopup.Pop(); FinishDismantle(p, it, from, back, name, list, loss); },
                 () => UnifiedPopup.Pop(), false, false));
         }
 
@@ -1331,8 +1330,8 @@ namespace RentaZa
                 if (FromStealth(me)) dmg += V("dmg.ambush");
                 if (t < packUntil) dmg += V("cap.packLeader") * packStacks;
                 if (spell && t < runeMarkerUntil && Vector3.Distance(me.transform.position, runeMarker) <= 20f) dmg += V("cap.allSeeing");
-                if (marked.TryGetValue(__instance, out var marked2) && t < marked2) dmg += V("cap.mark") + V("hunt.wounds");
-                if (sundered.TryGetValue(__instance, out var sundered2) && t < sundered2) dmg += V("sunder");
+                if (marked.TryGetValue(__instance, out var markedUntil) && t < markedUntil) dmg += V("cap.mark") + V("hunt.wounds");
+                if (sundered.TryGetValue(__instance, out var sunderedUntil) && t < sunderedUntil) dmg += V("sunder");
                 if (undead && race && skill == Skills.SkillType.Knives) dmg += V("cap.cryptReaper");
                 var guardBreak = race && melee && skill == Skills.SkillType.Clubs;
                 if (guardBreak && __instance.IsStaggering()) dmg += V("cap.guardBreaker");
@@ -1520,11 +1519,11 @@ namespace RentaZa
         }
 
         [HarmonyPatch(typeof(MineRock), nameof(MineRock.Damage))]
-        private static class MineA { private static void Prefix(HitData hit) => Mining(hit, true); private static void Postfix() => miningContext = false; }
+        private static class MineRockMining { private static void Prefix(HitData hit) => Mining(hit, true); private static void Postfix() => miningContext = false; }
         [HarmonyPatch(typeof(MineRock5), nameof(MineRock5.Damage))]
-        private static class MineB { private static void Prefix(HitData hit) => Mining(hit, true); private static void Postfix() => miningContext = false; }
+        private static class MineRock5Mining { private static void Prefix(HitData hit) => Mining(hit, true); private static void Postfix() => miningContext = false; }
         [HarmonyPatch(typeof(Destructible), nameof(Destructible.Damage))]
-        private static class MineC { private static void Prefix(HitData hit) => Mining(hit, false); private static void Postfix() => miningContext = false; }
+        private static class DestructibleMining { private static void Prefix(HitData hit) => Mining(hit, false); private static void Postfix() => miningContext = false; }
 
         [HarmonyPatch(typeof(DropTable), nameof(DropTable.GetDropList), new Type[] { })]
         private static class ExtraOre
@@ -1541,8 +1540,8 @@ namespace RentaZa
                 }
                 if (!miningContext || __result == null || __result.Count == 0) return;
                 var p = Player.m_localPlayer;
-                var the = V("drop.ore") + (RacesBridge.PowerActive(p, "DeepDelve") ? V("delve.yield") : 0f);
-                if (the > 0f && UnityEngine.Random.value < the)
+                var chance = V("drop.ore") + (RacesBridge.PowerActive(p, "DeepDelve") ? V("delve.yield") : 0f);
+                if (chance > 0f && UnityEngine.Random.value < chance)
                     __result.Add(__result[UnityEngine.Random.Range(0, __result.Count)]);
             }
         }
