@@ -245,36 +245,4 @@ namespace RentaZa
             }
         }
     }
-
-    internal sealed class ShapeTree
-    {
-        public Vector2[][] Paths;
-        public Vector2[] Keys;
-        public Vector2 Cap;
-        public Vector2[][] Deco;
-        public int[] Groups;
-        public int[] From;
-        public int[] KeyFrom;
-        public bool Detached;
-        public bool NoCapLines;
-        public Vector2[] Caps;
-        public int[][] CapKeys;
-        public int CapFrom = -1;
-        /// <summary>
-        /// The index is clamped to the last cap, so with 3 caps an index of 5 uses Caps[2]. With no
-        /// caps, Cap is used.
-        /// </summary>
-        public Vector2 CapAt(int i) => (Caps == null || Caps.Length == 0)
-            ? Cap : Caps[Math.Min(i, Caps.Length - 1)];
-    }
-
-    internal sealed class WeaponShape
-    {
-        /// <summary>
-        /// Three slots, all initially null.
-        /// </summary>
-        public ShapeTree[] Trees = new ShapeTree[3];
-        public float CenterY;
-        public float CenterX = 0.5f;
-    }
 }
