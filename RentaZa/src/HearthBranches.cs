@@ -408,7 +408,7 @@ internal static class HearthBranches
 
     /// <summary>
     /// These go through Enum.ToObject into m_placementStatus, so each must equal the matching value
-    /// of the game's enum. Zero is also compared literally in the patches.
+    /// of the game's enum.
     /// </summary>
     private const int Valid = 0, Invalid = 1, MoreSpace = 5, WrongBiome = 8, NeedCultivated = 9;
     private static int spaceMask, roofMask, terrainMask;
@@ -708,10 +708,10 @@ internal static class HearthBranches
                 // This only runs on a spot the game already accepted, and it can only turn that
                 // spot red. The soil, biome, ward and reach checks were already done by the game,
                 // so full is false here.
-                if (HearthBranches.Has("farm.spacing") && HearthBranches.Status(__instance) == 0)
+                if (HearthBranches.Has("farm.spacing") && HearthBranches.Status(__instance) == HearthBranches.Valid)
                 {
                     int spot = HearthBranches.SpotStatus(__instance, piece, plant, ghost.transform.position, false);
-                    if (spot != 0)
+                    if (spot != HearthBranches.Valid)
                     {
                         HearthBranches.SetStatus(__instance, spot);
                         HearthBranches.SetGhostValid.Invoke(__instance, new object[] { false });
@@ -719,7 +719,7 @@ internal static class HearthBranches
                 }
                 // A row is only offered while the clicked spot is valid, after the spacing check
                 // above.
-                List<Vector3> spots = HearthBranches.Status(__instance) == 0
+                List<Vector3> spots = HearthBranches.Status(__instance) == HearthBranches.Valid
                     ? HearthBranches.RowSpots(__instance, plant, ghost.transform.position)
                     : new List<Vector3>();
                 // A new ghost object, from a different seed, means the old copies no longer match,
@@ -740,7 +740,7 @@ internal static class HearthBranches
                     row.SetActive(used);
                     if (!used) continue;
                     row.transform.SetPositionAndRotation(spots[i], ghost.transform.rotation);
-                    bool ok = HearthBranches.SpotStatus(__instance, piece, plant, spots[i], true) == 0;
+                    bool ok = HearthBranches.SpotStatus(__instance, piece, plant, spots[i], true) == HearthBranches.Valid;
                     HearthBranches.rowOk.Add(ok);
                     row.GetComponent<Piece>()?.SetInvalidPlacementHeightlight(!ok);
                 }
@@ -794,7 +794,7 @@ internal static class HearthBranches
                 {
                     // A bad spot is skipped and the row goes on. Running out of seeds or stamina
                     // ends it.
-                    if (HearthBranches.SpotStatus(__instance, piece, plant, spot, true) != 0) continue;
+                    if (HearthBranches.SpotStatus(__instance, piece, plant, spot, true) != HearthBranches.Valid) continue;
                     if (!__instance.HaveRequirements(piece, Player.RequirementMode.CanBuild)) break;   // no seeds left
                     float stamina = (float)HearthBranches.BuildStamina.Invoke(__instance, null);
                     if (!__instance.HaveStamina(stamina)) break;

@@ -21,9 +21,9 @@ namespace RentaZa;
 [BepInDependency(RacesGuid, BepInDependency.DependencyFlags.SoftDependency)]
 // Mods Talents works together with: soft dependencies, so the load order is right when they
 // are installed and Talents still starts when they are not.
-[BepInDependency("WackyMole.EpicMMOSystem", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(EpicMMOCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency(PovCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("Dreanegade.Artisan_Mastery", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(ArtisanCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
 [NetworkCompatibility(CL.EveryoneMustHaveMod, VS.Minor)]
 [SynchronizationMode(AdminOnlyStrictness.Always)]
 public class Plugin : BaseUnityPlugin

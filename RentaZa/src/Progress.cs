@@ -107,7 +107,7 @@ namespace RentaZa
             // dropped. Profession ranks always stay; from version 7, ranks outside the rebuilt
             // frostborn and hearthfolk trees stay too.
             int treeVersion = (int)Get(p, KTreeVer, 0);
-            bool markerOk = treeVersion == 8;
+            bool markerOk = treeVersion == Talents.TreeVersion;
             if (p.m_customData.TryGetValue(KRanks, out string encoded) && !string.IsNullOrEmpty(encoded))
                 foreach (string part in encoded.Split(','))
                 {
@@ -177,7 +177,7 @@ namespace RentaZa
             {
                 // A race starting fresh records the skill levels it enters with as its baseline,
                 // so a later reload doesn't read them as earned.
-                d[KTreeVer] = 8.ToString(CultureInfo.InvariantCulture);
+                d[KTreeVer] = Talents.TreeVersion.ToString(CultureInfo.InvariantCulture);
                 try { d[KSkillMax] = string.Join(",", p.GetSkills().GetSkillList().Select(sk => ((int)sk.m_info.m_skill).ToString(CultureInfo.InvariantCulture) + ":" + Mathf.FloorToInt(sk.m_level))); }
                 catch (Exception) { }
             }
@@ -397,7 +397,7 @@ namespace RentaZa
             if (FreePoints < n.Cost) return n.Cost == 1 ? "No talent points left" : "Needs " + n.Cost + " talent points";
             // The cap counts every active tree, pending ranks included, and applies only to race
             // trees and nodes that cost points.
-            if (n.Cost > 0 && n.Tree.Race != null && Talents.ActiveTrees.Sum(PointsIn) + n.Cost > 100) return "Race trees are capped at 100 points"; // all active trees together
+            if (n.Cost > 0 && n.Tree.Race != null && Talents.ActiveTrees.Sum(PointsIn) + n.Cost > Talents.RaceTreeBudget) return "Race trees are capped at 100 points"; // all active trees together
             return null;
         }
         internal static int PassedGates(Node n)
