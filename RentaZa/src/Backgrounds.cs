@@ -83,8 +83,6 @@ namespace RentaZa
         /// <summary>An embedded image, by race and extension.</summary>
         private static Texture2D FromResource(string race, string extension)
         {
-            Texture2D t = null;
-
             // For example "RentaZa.Backgrounds.dwegir.art.jpg". A missing resource gives a null
             // stream, and null is returned.
             using (Stream s = typeof(Backgrounds).Assembly.GetManifestResourceStream(
@@ -98,7 +96,7 @@ namespace RentaZa
                     }
             }
 
-            return t;
+            return null;
         }
 
         internal static Texture2D Get(string race, out Style style)

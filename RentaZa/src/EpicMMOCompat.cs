@@ -147,7 +147,7 @@ namespace RentaZa
             // The first valid reading only sets the baseline. Going from 2 to 4 points shows "+2
             // talent points".
             if (lastPoints >= 0 && points > lastPoints)
-                ((Character)p).Message(MessageHud.MessageType.Center,
+                p.Message(MessageHud.MessageType.Center,
                     string.Concat("<color=#ffd166>EpicMMO level ", Level.ToString(), "</color>\n+",
                         (points - lastPoints).ToString(), " talent point", (points - lastPoints == 1 ? "" : "s"),
                         "  (", Plugin.MenuKey.Value.ToString(), ")"),

@@ -723,9 +723,9 @@ internal static class HearthBranches
                     ? HearthBranches.RowSpots(__instance, plant, ghost.transform.position)
                     : new List<Vector3>();
                 // A new ghost object, from a different seed, means the old copies no longer match,
-                // so they are rebuilt. The cast uses Unity's equality, which treats a destroyed
+                // so they are rebuilt. The comparison uses Unity's equality, which treats a destroyed
                 // ghost as null.
-                if (HearthBranches.rowGhostOf != (UnityEngine.Object)ghost) HearthBranches.ClearRowGhosts();
+                if (HearthBranches.rowGhostOf != ghost) HearthBranches.ClearRowGhosts();
                 HearthBranches.rowGhostOf = ghost;
                 // The pool only grows. Copies past the current spot count are hidden below rather
                 // than destroyed.

@@ -698,7 +698,7 @@ namespace RentaZa
             // Underground races are at home inside any interior, whatever the biome. Every other
             // race needs the biome to equal its home exactly.
             return t.HomeUnderground
-                ? ((Character)p).InInterior()
+                ? p.InInterior()
                 : p.GetCurrentBiome() == t.Home;
         }
 
