@@ -113,10 +113,10 @@ namespace RentaZa
                     currentXp = AccessTools.Method(ls, "getCurrentExp", Type.EmptyTypes);
                     requiredXp = AccessTools.Method(ls, "getNeedExp", new Type[] { typeof(int) });
                 }
-                object ls2 = levelInstance?.GetValue(null, null);
-                if (ls2 == null || currentXp == null || requiredXp == null) return false;
-                earned = Convert.ToDouble(currentXp.Invoke(ls2, null));
-                target = Convert.ToDouble(requiredXp.Invoke(ls2, new object[] { 0 }));
+                object instance = levelInstance?.GetValue(null, null);
+                if (instance == null || currentXp == null || requiredXp == null) return false;
+                earned = Convert.ToDouble(currentXp.Invoke(instance, null));
+                target = Convert.ToDouble(requiredXp.Invoke(instance, new object[] { 0 }));
                 // The method returns true only with a positive target, so callers can divide by
                 // it.
                 return target > 0;

@@ -64,16 +64,16 @@ internal static class HearthBranches
 
         // The stars of the Telverel shield at centre (838, 352), and the threads
         // drawn between them (from the shield's painted star data).
-        Vector2[] f1 = { V2(838, 305), V2(769, 247), V2(666, 190), V2(721, 186), V2(837, 243),
+        Vector2[] woodStars = { V2(838, 305), V2(769, 247), V2(666, 190), V2(721, 186), V2(837, 243),
             V2(797, 187), V2(874, 186), V2(906, 246), V2(951, 186), V2(1007, 190) };
-        Vector2[] f2 = { V2(783, 380), V2(770, 485), V2(786, 617), V2(728, 575), V2(708, 419),
+        Vector2[] forageStars = { V2(783, 380), V2(770, 485), V2(786, 617), V2(728, 575), V2(708, 419),
             V2(664, 500), V2(614, 407), V2(684, 332), V2(581, 315), V2(578, 247) };
-        Vector2[] f3 = { V2(892, 380), V2(989, 332), V2(1094, 246), V2(1089, 312), V2(966, 416),
+        Vector2[] fieldStars = { V2(892, 380), V2(989, 332), V2(1094, 246), V2(1089, 312), V2(966, 416),
             V2(1060, 404), V2(1011, 493), V2(906, 482), V2(948, 567), V2(890, 611) };
 
         // Fells trees, splits logs, carries it all off. Everything here makes wood,
         // or is the axe working.
-        Branch(tree, f1,
+        Branch(tree, woodStars,
             N("Woodcutting", 1, "ChopPower", "+5 chop damage to trees and logs, +5 wood per harvest, and +20 carry weight", "wood.damage", 5f, Fmt.Flat, 1)
                 .And("wood.yield", 5f)
                 .And("carry", 20f)
@@ -89,7 +89,7 @@ internal static class HearthBranches
             N("Safe Felling", 1, "Armor", "Falling trees and rolling logs never hurt you", "wood.safe", 1f, Fmt.Flag));
 
         // Finds and picks: wild plants, berries, herbs and mushrooms.
-        Branch(tree, f2,
+        Branch(tree, forageStars,
             N("Forager", 3, "HealingReceived", "10% chance per rank of one more from any wild plant you pick", "forage.extra", 0.1f),
             N("Berry Mastery", 2, "HealingReceived", "+25% chance of an extra berry per rank", "farm.berries", 0.25f)
                 .SavedAs("hearthfolk.def.BerryMastery"),
@@ -103,7 +103,7 @@ internal static class HearthBranches
             N("Fresh Pick", 2, "HearthStrength", "Berries and mushrooms you eat last 10% longer per rank", "food.fresh", 0.1f));
 
         // The field side. The cultivator and the hoe, and the road between the farms.
-        Branch(tree, f3,
+        Branch(tree, fieldStars,
             N("Green Thumb", 3, "HomeRegen", "Crops you plant grow 5% faster per rank", "farm.grow", 0.05f),
             N("Crop Yield", 3, "HomeRegen", "+20% chance of an extra planted crop per rank", "farm.crops", 0.2f)
                 .SavedAs("hearthfolk.off.CropYield"),
@@ -124,15 +124,15 @@ internal static class HearthBranches
     // and the two nodes after each fork hang off that fork.
     private static void Branch(TreeDef tree, Vector2[] pos, params Node[] nodes)
     {
-        Node a = null, b = null;
+        Node root = null, fork = null;
         for (int i = 0; i < nodes.Length; i++)
         {
             Node n = Add(tree, nodes[i]);
             // Fork nodes 1, 4 and 7 take the root as parent and then become the fork, so 2 and 3
-            // hang off 1, 5 and 6 off 4, and 8 and 9 off 7. The parent is read before b is
+            // hang off 1, 5 and 6 off 4, and 8 and 9 off 7. The parent is read before fork is
             // replaced, and that order is what makes the fork link to the root.
-            Node from = i == 0 ? null : (i - 1) % 3 == 0 ? a : b;
-            if (i == 0) a = n; else if ((i - 1) % 3 == 0) b = n;
+            Node from = i == 0 ? null : (i - 1) % 3 == 0 ? root : fork;
+            if (i == 0) root = n; else if ((i - 1) % 3 == 0) fork = n;
             n.Predecessors = from == null ? Array.Empty<Node>() : new[] { from };
             // pos must be at least as long as nodes, or this throws. Art positions pair with nodes
             // by index, and only index 4 is marked Yellow.

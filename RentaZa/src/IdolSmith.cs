@@ -55,24 +55,24 @@ namespace RentaZa
             if (forge == null) { Plugin.Log.LogWarning("Idol Smith: forge not found"); return; }
             foreach (KeyValuePair<int, string[][]> pair in Costs)
             {
-                foreach (string copy in new[] { "Weapon", "Armor" })
+                foreach (string kind in new[] { "Weapon", "Armor" })
                 {
-                    GameObject and = Prefab("Upgrader" + pair.Key + copy);
-                    ItemDrop idol = and != null ? and.GetComponent<ItemDrop>() : null;
-                    if (idol == null) { Plugin.Log.LogInfo("Idol Smith: no Upgrader" + pair.Key + copy); continue; }
+                    GameObject idolPrefab = Prefab("Upgrader" + pair.Key + kind);
+                    ItemDrop idol = idolPrefab != null ? idolPrefab.GetComponent<ItemDrop>() : null;
+                    if (idol == null) { Plugin.Log.LogInfo("Idol Smith: no Upgrader" + pair.Key + kind); continue; }
                     List<Piece.Requirement> reqs = new List<Piece.Requirement>();
-                    foreach (string[] lump in pair.Value)
+                    foreach (string[] material in pair.Value)
                     {
-                        GameObject mg = Prefab(lump[0]);
-                        ItemDrop item = mg != null ? mg.GetComponent<ItemDrop>() : null;
+                        GameObject materialPrefab = Prefab(material[0]);
+                        ItemDrop item = materialPrefab != null ? materialPrefab.GetComponent<ItemDrop>() : null;
                         // One missing material drops that idol's whole recipe instead of listing a
                         // partial cost.
-                        if (item == null) { reqs = null; Plugin.Log.LogWarning("Idol Smith: missing material " + lump[0]); break; }
-                        reqs.Add(new Piece.Requirement { m_resItem = item, m_amount = int.Parse(lump[1]), m_recover = true });
+                        if (item == null) { reqs = null; Plugin.Log.LogWarning("Idol Smith: missing material " + material[0]); break; }
+                        reqs.Add(new Piece.Requirement { m_resItem = item, m_amount = int.Parse(material[1]), m_recover = true });
                     }
                     if (reqs == null) continue;
                     Recipe r = ScriptableObject.CreateInstance<Recipe>();
-                    r.name = "Recipe_EST_Upgrader" + pair.Key + copy;
+                    r.name = "Recipe_EST_Upgrader" + pair.Key + kind;
                     r.m_item = idol;
                     r.m_amount = 1;
                     r.m_enabled = true;

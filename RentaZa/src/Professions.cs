@@ -239,7 +239,7 @@ namespace RentaZa
                         fighters.Add(node);
                     // A hand placement wins, then the creature's spawn biome, then MonstrumBiomes,
                     // but the last only when nothing else was found.
-                    biomeOf[node] = TrophyBiome.TryGetValue(drop.m_prefab.name, out var bracketed) ? bracketed
+                    biomeOf[node] = TrophyBiome.TryGetValue(drop.m_prefab.name, out var placed) ? placed
                         : spawns.TryGetValue(prefab.name, out var biome) ? biome : Heightmap.Biome.None;
                     if (biomeOf[node] == Heightmap.Biome.None && MonstrumBiomes.TryGetValue(drop.m_prefab.name, out var known))
                         biomeOf[node] = known;
@@ -542,18 +542,18 @@ namespace RentaZa
 
             ZNetScene scene = ZNetScene.instance;
             UnityEngine.GameObject prefab = scene != null ? scene.GetPrefab(Utils.GetPrefabName(c.gameObject)) : null;
-            CharacterDrop.Drop tw = TrophyDrop(prefab);
+            CharacterDrop.Drop trophy = TrophyDrop(prefab);
             // A chance of 1 or more is skipped because 1 - m_chance would be zero. A chance of 0
             // is skipped because nothing could be scaled. A trophy already in the drops is skipped
             // because the formula assumes the first roll failed.
-            if (tw == null || tw.m_prefab == null || tw.m_chance <= 0f || tw.m_chance >= 1f || drops.Exists(kv => kv.Key != null && kv.Key.name == tw.m_prefab.name))
+            if (trophy == null || trophy.m_prefab == null || trophy.m_chance <= 0f || trophy.m_chance >= 1f || drops.Exists(kv => kv.Key != null && kv.Key.name == trophy.m_prefab.name))
                 return;
 
             // The game already rolled m_chance; a second roll of
             // (chance - m_chance) / (1 - m_chance) lifts the total to chance.
-            float chance = Mathf.Min(1f, tw.m_chance * bonus);
-            if (UnityEngine.Random.value < (chance - tw.m_chance) / (1f - tw.m_chance))
-                drops.Add(new KeyValuePair<UnityEngine.GameObject, int>(tw.m_prefab, 1));
+            float chance = Mathf.Min(1f, trophy.m_chance * bonus);
+            if (UnityEngine.Random.value < (chance - trophy.m_chance) / (1f - trophy.m_chance))
+                drops.Add(new KeyValuePair<UnityEngine.GameObject, int>(trophy.m_prefab, 1));
         }
 
         /// <summary>From rank 3 each meat, hide, pelt, scale, feather or bone drop gains one;
@@ -573,15 +573,15 @@ namespace RentaZa
                 return;
             ZNetScene scene = ZNetScene.instance;
             UnityEngine.GameObject prefab = scene != null ? scene.GetPrefab(Utils.GetPrefabName(c.gameObject)) : null;
-            CharacterDrop.Drop tw = TrophyDrop(prefab);
+            CharacterDrop.Drop trophy = TrophyDrop(prefab);
             // As in HunterTrophy, this only rolls when the game's own roll left the trophy out,
             // and never for a certain or impossible trophy.
-            if (tw == null || tw.m_chance <= 0f || tw.m_chance >= 1f || drops.Exists(kv => kv.Key != null && kv.Key.name == tw.m_prefab.name))
+            if (trophy == null || trophy.m_chance <= 0f || trophy.m_chance >= 1f || drops.Exists(kv => kv.Key != null && kv.Key.name == trophy.m_prefab.name))
                 return;
 
             // After the game's own roll of p, a second roll of p / (1 - p) brings the total to 2p.
-            if (UnityEngine.Random.value < Mathf.Min(1f, tw.m_chance / (1f - tw.m_chance)))
-                drops.Add(new KeyValuePair<UnityEngine.GameObject, int>(tw.m_prefab, 1));
+            if (UnityEngine.Random.value < Mathf.Min(1f, trophy.m_chance / (1f - trophy.m_chance)))
+                drops.Add(new KeyValuePair<UnityEngine.GameObject, int>(trophy.m_prefab, 1));
         }
 
         private static bool WildPick(string name)

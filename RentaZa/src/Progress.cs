@@ -157,10 +157,10 @@ namespace RentaZa
             var d = p.m_customData;
             // True when at least one per-race key is already stored under the target slot, meaning
             // that race has progress to restore.
-            bool toEmpty = RaceKeys.Any(k => d.ContainsKey(k + "@" + to));
+            bool toStored = RaceKeys.Any(k => d.ContainsKey(k + "@" + to));
             // Leaving "no race" for a race with nothing stored only relabels the slot, so progress
             // earned without a race carries over to the new race.
-            if (from == "none" && !toEmpty) { d[KSlot] = to; return; } // adopting a race: its own progress may already be running
+            if (from == "none" && !toStored) { d[KSlot] = to; return; } // adopting a race: its own progress may already be running
             foreach (string k in RaceKeys)
             {
                 // The live value is stashed as key@from. A key that is absent live also removes
@@ -173,7 +173,7 @@ namespace RentaZa
             }
             // Marking a fresh race as version 8 keeps the loader's allow-list from filtering it.
             // The skill baseline is stored as "skillId:floorLevel" pairs.
-            if (!toEmpty)
+            if (!toStored)
             {
                 // A race starting fresh records the skill levels it enters with as its baseline,
                 // so a later reload doesn't read them as earned.
@@ -182,7 +182,7 @@ namespace RentaZa
                 catch (Exception) { }
             }
             d[KSlot] = to;
-            Plugin.Log.LogInfo("Talents: progress of " + from + " stored, " + (toEmpty ? "progress of " + to + " restored" : to + " starts fresh") + ".");
+            Plugin.Log.LogInfo("Talents: progress of " + from + " stored, " + (toStored ? "progress of " + to + " restored" : to + " starts fresh") + ".");
         }
 
         private static double Get(Player p, string key, double def)

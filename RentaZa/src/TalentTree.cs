@@ -19,10 +19,10 @@ internal static class TalentPaths
             for (var i = 0; i < count; i++) paths[i % paths.Length].Add(i);
             return paths;
         }
-        var i2 = 0;
+        var next = 0;
         for (var g = 0; g < paths.Length && g < shape.Groups.Length; g++)
-            for (var n = 0; n < shape.Groups[g] && i2 < count; n++) paths[g].Add(i2++);
-        while (i2 < count) paths[paths.Length - 1].Add(i2++); // spares a group couldn't hold
+            for (var n = 0; n < shape.Groups[g] && next < count; n++) paths[g].Add(next++);
+        while (next < count) paths[paths.Length - 1].Add(next++); // spares a group couldn't hold
         return paths;
     }
 
