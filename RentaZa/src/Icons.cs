@@ -96,7 +96,7 @@ namespace RentaZa
         internal static Texture2D ForNode(Node n)
         {
             if (n == null) return null;
-            if (n.Tree != null && (n.Tree.Id == "hearthfolk.support" || n.Tree.Id == "frostborn.def"))
+            if (n.Tree != null && (n.Tree.Id == HearthBranches.TreeId || n.Tree.Id == FrostString.TreeId))
             {
                 string item;
                 // ?? also tests the plain reference, so the drawn icon shows until the item icon

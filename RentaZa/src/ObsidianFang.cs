@@ -79,7 +79,7 @@ namespace RentaZa
 
         private static bool IsFang(ItemDrop.ItemData item)
         {
-            return item != null && item.m_dropPrefab != null && item.m_dropPrefab.name == "KnifeObsidian_EST";
+            return item != null && item.m_dropPrefab != null && item.m_dropPrefab.name == RaceCrafts.ObsidianFang;
         }
 
         // A local player's melee knife hit on a living creature with the obsidian knife carries the bleed,
