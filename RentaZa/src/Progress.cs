@@ -107,7 +107,7 @@ namespace RentaZa
             // dropped. Profession ranks always stay; from version 7, ranks outside the rebuilt
             // frostborn and hearthfolk trees stay too.
             int treeVersion = (int)Get(p, KTreeVer, 0);
-            bool markerOk = treeVersion == 8;
+            bool markerOk = treeVersion == Talents.TreeVersion;
             if (p.m_customData.TryGetValue(KRanks, out string encoded) && !string.IsNullOrEmpty(encoded))
                 foreach (string part in encoded.Split(','))
                 {
@@ -157,10 +157,10 @@ namespace RentaZa
             var d = p.m_customData;
             // True when at least one per-race key is already stored under the target slot, meaning
             // that race has progress to restore.
-            bool toEmpty = RaceKeys.Any(k => d.ContainsKey(k + "@" + to));
+            bool toStored = RaceKeys.Any(k => d.ContainsKey(k + "@" + to));
             // Leaving "no race" for a race with nothing stored only relabels the slot, so progress
             // earned without a race carries over to the new race.
-            if (from == "none" && !toEmpty) { d[KSlot] = to; return; } // adopting a race: its own progress may already be running
+            if (from == "none" && !toStored) { d[KSlot] = to; return; } // adopting a race: its own progress may already be running
             foreach (string k in RaceKeys)
             {
                 // The live value is stashed as key@from. A key that is absent live also removes
@@ -173,16 +173,16 @@ namespace RentaZa
             }
             // Marking a fresh race as version 8 keeps the loader's allow-list from filtering it.
             // The skill baseline is stored as "skillId:floorLevel" pairs.
-            if (!toEmpty)
+            if (!toStored)
             {
                 // A race starting fresh records the skill levels it enters with as its baseline,
                 // so a later reload doesn't read them as earned.
-                d[KTreeVer] = 8.ToString(CultureInfo.InvariantCulture);
+                d[KTreeVer] = Talents.TreeVersion.ToString(CultureInfo.InvariantCulture);
                 try { d[KSkillMax] = string.Join(",", p.GetSkills().GetSkillList().Select(sk => ((int)sk.m_info.m_skill).ToString(CultureInfo.InvariantCulture) + ":" + Mathf.FloorToInt(sk.m_level))); }
                 catch (Exception) { }
             }
             d[KSlot] = to;
-            Plugin.Log.LogInfo("Talents: progress of " + from + " stored, " + (toEmpty ? "progress of " + to + " restored" : to + " starts fresh") + ".");
+            Plugin.Log.LogInfo("Talents: progress of " + from + " stored, " + (toStored ? "progress of " + to + " restored" : to + " starts fresh") + ".");
         }
 
         private static double Get(Player p, string key, double def)
@@ -397,7 +397,7 @@ namespace RentaZa
             if (FreePoints < n.Cost) return n.Cost == 1 ? "No talent points left" : "Needs " + n.Cost + " talent points";
             // The cap counts every active tree, pending ranks included, and applies only to race
             // trees and nodes that cost points.
-            if (n.Cost > 0 && n.Tree.Race != null && Talents.ActiveTrees.Sum(PointsIn) + n.Cost > 100) return "Race trees are capped at 100 points"; // all active trees together
+            if (n.Cost > 0 && n.Tree.Race != null && Talents.ActiveTrees.Sum(PointsIn) + n.Cost > Talents.RaceTreeBudget) return "Race trees are capped at 100 points"; // all active trees together
             return null;
         }
         internal static int PassedGates(Node n)
