@@ -14,7 +14,7 @@ namespace RentaZa
                it.m_shared.m_skillType == Skills.SkillType.ElementalMagic
             || it.m_shared.m_skillType == Skills.SkillType.BloodMagic;
 
-        #region ShieldDrain
+        #region Refunds
         /// <summary>
         /// Reads the attack's private owner field.
         /// </summary>
