@@ -884,6 +884,16 @@ namespace OriginalRaces
         private static IEnumerator CinderBurn(Player p, List<KeyValuePair<Character, float>> targets, float dmg)
         {
             var exploded = new HashSet<Character>();
+            // A dying target is marked so that its chain fire is set off only once, dealing 30%
+            // of dmg in a single instant tick.
+            void Explode(Character c)
+            {
+                exploded.Add(c);
+                if (TalentHooks.On("cinder.chain"))
+                {
+                    FireArea(p, c.transform.position, 3f, dmg * 0.3f, 1, 0f);
+                }
+            }
             for (int tick = 0; tick < 10; tick++)
             {
                 // Unity's null check also catches a destroyed player, which ends the burn early.
@@ -900,13 +910,7 @@ namespace OriginalRaces
                     }
                     if (c.IsDead() || c.GetHealth() <= 0f)
                     {
-                        // A dying target is marked so that its chain fire is set off only once,
-                        // dealing 30% of dmg in a single instant tick.
-                        exploded.Add(c);
-                        if (TalentHooks.On("cinder.chain"))
-                        {
-                            FireArea(p, c.transform.position, 3f, dmg * 0.3f, 1, 0f);
-                        }
+                        Explode(c);
                         continue;
                     }
                     HitData d = new HitData();
@@ -922,11 +926,7 @@ namespace OriginalRaces
                     // set off now.
                     if (c.IsDead() || c.GetHealth() <= 0f)
                     {
-                        exploded.Add(c);
-                        if (TalentHooks.On("cinder.chain"))
-                        {
-                            FireArea(p, c.transform.position, 3f, dmg * 0.3f, 1, 0f);
-                        }
+                        Explode(c);
                     }
                 }
                 yield return new WaitForSeconds(1f);

@@ -1056,8 +1056,7 @@ namespace RentaZa
                 float closest = float.MaxValue;
                 foreach (var o in stars)
                     if (o.Key != node) closest = Mathf.Min(closest, Vector2.Distance(o.Value.Key, pos));
-                string nm = node.Name + (node.Planned
-                    ? (node.NeedsMod != null ? " (needs " + node.NeedsMod + ")" : " (planned)") : "");
+                string nm = PlainName(node);
                 float nameW = sNode.CalcSize(new GUIContent(nm)).x;
                 var box = default(Rect); int chosen = outSide;
                 foreach (int trySide in order)
@@ -1204,12 +1203,19 @@ namespace RentaZa
             // The hover name goes in the box that the label search found; other stars get none.
             if (labelBox.width > 0f)
             {
-                var nameStyle = new GUIStyle(sNode) { alignment = labelSide == 0 ? TextAnchor.MiddleRight
-                    : labelSide == 1 ? TextAnchor.MiddleLeft : labelSide == 2 ? TextAnchor.LowerCenter : TextAnchor.UpperCenter };
-                GUI.Label(labelBox, n.Name + (n.Planned
-                    ? (n.NeedsMod != null ? " (needs " + n.NeedsMod + ")" : " (planned)") : ""), nameStyle);
+                var nameStyle = new GUIStyle(sNode) { alignment = SideAnchor(labelSide) };
+                GUI.Label(labelBox, PlainName(n), nameStyle);
             }
         }
+
+        /// <summary>A star's name as the label search measures it: plain text, with its planned note.</summary>
+        static string PlainName(Node n) => n.Name + (n.Planned
+            ? (n.NeedsMod != null ? " (needs " + n.NeedsMod + ")" : " (planned)") : "");
+
+        /// <summary>How a name is aligned in a label box on side 0 (left), 1 (right), 2 (above) or 3 (below) of its star.</summary>
+        static TextAnchor SideAnchor(int side) => side == 0 ? TextAnchor.MiddleRight
+            : side == 1 ? TextAnchor.MiddleLeft
+            : side == 2 ? TextAnchor.LowerCenter : TextAnchor.UpperCenter;
 
         /// <summary>Where the race artwork is drawn, in screen pixels: its top edge
         /// starts just under the top bar, and its own anchor point is kept over the
@@ -2276,9 +2282,7 @@ namespace RentaZa
 
             if (labelSide >= 0) // a box given by the caller
             {
-                nameStyle.alignment = labelSide == 0 ? TextAnchor.MiddleRight
-                    : labelSide == 1 ? TextAnchor.MiddleLeft
-                    : labelSide == 2 ? TextAnchor.LowerCenter : TextAnchor.UpperCenter;
+                nameStyle.alignment = SideAnchor(labelSide);
                 GUI.Label(labelBox, nm, nameStyle);
                 // A caller-given box still keeps the hover disc on the star itself.
                 if ((mouse - c).sqrMagnitude <= size * size / 4f) hovered = n;
